@@ -5,11 +5,11 @@ using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
 using LanviVel;
-using Tmds.MDns;
 using LanviVel.GUI;
 using static LanviVel.GUI.DeviceButtonBox;
 using static LanviVel.GUI.DeviceNotebook;
 using static LanviVel.PWM.ComboBox;
+using PWM = LanviVel.PWM;
 using static LanviVel.PWM.PulseCfgTreeView;
 using Insight;
 using static Insight.Event;
@@ -211,8 +211,8 @@ public partial class MainWindow : Gtk.Window
 
 			// The extension is forced to .cfg, so "a.txt" becomes "a.cfg" and "a" becomes "a.cfg".
 			// The comparison is case-sensitive, so "a.CFG" is rewritten too.
-			if(Path.GetExtension(cfg_file)!=".cfg") {
-				cfg_file=Path.ChangeExtension(cfg_file,".cfg");
+			if(System.IO.Path.GetExtension(cfg_file)!=".cfg") {
+				cfg_file=System.IO.Path.ChangeExtension(cfg_file,".cfg");
 			}
 
 			bool result;
@@ -244,7 +244,7 @@ public partial class MainWindow : Gtk.Window
 			}
 			else
 			{
-				InfoLabel.Text = "Configuration written to file " + Path.GetFileName(cfg_file);
+				InfoLabel.Text = "Configuration written to file " + System.IO.Path.GetFileName(cfg_file);
 			}
 
 			SetInfoProgressBar(1.0);
@@ -326,7 +326,7 @@ public partial class MainWindow : Gtk.Window
 
 	protected void applyButtonPressed(object sender, EventArgs e)
 	{
-		PIAdapter adapter=PIAdapter.Instance;
+		Adapter adapter=PIAdapter.Instance;
 		PIAdapter.Instance.UserActiveOnGUI();
 		if(_gd!=null) {
 			DefaultUndoRedoButtons();
@@ -387,7 +387,7 @@ public partial class MainWindow : Gtk.Window
 		md2.Destroy();
 		if((int)response==(int)ResponseType.Ok) 
 		{
-			PIAdapter adapter=PIAdapter.Instance;
+			Adapter adapter=PIAdapter.Instance;
 
 			GateDrive gd=_gd;
 			// Note: ensuring old changes for the other gate drives don't lapse
@@ -843,7 +843,7 @@ public partial class MainWindow : Gtk.Window
 				InfoLabel.Text = "Pulses loaded from file "+pul_file;
 				_pwm_using_custom_view = false;
 				foreach(SavedComboInfo sci in spi.combos) {
-					ComboBox combo=_pwm_combos[idx];
+					Gtk.ComboBox combo=_pwm_combos[idx];
 					// The handler is detached while entries are set, so PWMComboChanged does not
 					// run for each combo and alter masters, slave lists and start offsets halfway
 					// through the load. Combos are filled by position, so spi.combos must not have

@@ -25,7 +25,7 @@ public partial class MainWindow : Gtk.Window {
    {
       // Index 0 is Device0; any other device value selects index 1, so the drop-down order must
       // match this mapping.
-      ivscopeDeviceDrop.Active     = (options.Device == LanviVel.IV.ScopeDevice.Device0 ? 0 : 1);
+      ivscopeDeviceDrop.Active     = (options.Device == LanviVel.IV.DevicePos.Upper ? 0 : 1);
       ivScopeTimeSpin.Value        = options.TimePerDivMs;
       ivScopeVceSpin.Value         = options.VceRange.Max;
       ivScopeISpin.Value           = options.IRange.Max;
@@ -35,12 +35,12 @@ public partial class MainWindow : Gtk.Window {
       _iv_scope_i_trig_level       = options.ITrigLevel;
       // Rising maps to index 0 and every other edge to 1; the same two-entry rule applies to the
       // source and Tj drop-downs below.
-      ivscopeTrigEdgeDrop.Active   = (options.TrigEdge == LanviVel.IV.ScopeTrigEdge.Rising ? 0 : 1);
-      ivscopeTrigSrcDrop.Active    = (options.TrigSource == LanviVel.IV.ScopeTrigSource.VCE ? 0 : 1);
+      ivscopeTrigEdgeDrop.Active   = (options.TrigEdge == LanviVel.IV.TriggerDetect.EdgeType.Rising ? 0 : 1);
+      ivscopeTrigSrcDrop.Active    = (options.TrigSource == LanviVel.IV.TriggerSource.Vce ? 0 : 1);
       // The spin shows the level for the selected trigger source, while both levels stay cached in
       // fields so the other can be restored when the source changes.
-      ivScopeTrigLevSpin.Value     = (options.TrigSource == LanviVel.IV.ScopeTrigSource.VCE ? _iv_scope_vce_trig_level : _iv_scope_i_trig_level);
-      ivscopeTjSrcDrop.Active      = (options.TSource == LanviVel.IV.ScopeTempSource.TC1 ? 0 : 1);
+      ivScopeTrigLevSpin.Value     = (options.TrigSource == LanviVel.IV.TriggerSource.Vce ? _iv_scope_vce_trig_level : _iv_scope_i_trig_level);
+      ivscopeTjSrcDrop.Active      = (options.TSource == LanviVel.IV.ScopeTempSource.Estimate ? 0 : 1);
       ivScopeEmAoutCheck.Active    = options.EmulateAouts;
    }
 

@@ -16,7 +16,6 @@ using Cairo;
 
 using PIGUI = InsightConfig;
 using Insight;
-using Insight.EventSources;
 using LanviVel;
 
 using LanviVel.PWM;

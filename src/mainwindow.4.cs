@@ -298,8 +298,8 @@ public partial class MainWindow: Gtk.Window
 		if (fname != null) {
 			// The comparison is case-sensitive, so "plot.PNG" becomes "plot.png", and "plot" or
 			// "plot.jpg" also end up as "plot.png".
-			if (Path.GetExtension(fname) != ".png") {
-				fname = Path.ChangeExtension(fname, ".png");
+			if (System.IO.Path.GetExtension(fname) != ".png") {
+				fname = System.IO.Path.ChangeExtension(fname, ".png");
 			}
 			try {
 				// A short placeholder is written first, so an unwritable path throws
@@ -654,13 +654,13 @@ public partial class MainWindow: Gtk.Window
 	{
 		// Both radio handlers read ltIRadioRMS rather than the sender. A switch fires both, one
 		// turning off and one on, and each sets the same mode.
-		_iv_longterm.IMode = ltIRadioRMS.Active ? IModeValues.RMS : IModeValues.Instantaneous;
+		_iv_longterm.IMode = ltIRadioRMS.Active ? IModeValues.RMS : IModeValues.MaxPositive;
 		Console.WriteLine("peak: RMS is " + (ltIRadioRMS.Active ? "Active!" : "Inactive"));
 	}
 
 	protected void OnLtIRadioRMSToggled (object sender, System.EventArgs e)
 	{
-		_iv_longterm.IMode = ltIRadioRMS.Active ? IModeValues.RMS : IModeValues.Instantaneous;
+		_iv_longterm.IMode = ltIRadioRMS.Active ? IModeValues.RMS : IModeValues.MaxPositive;
 		Console.WriteLine("rms: RMS is " + (ltIRadioRMS.Active ? "Active!" : "Inactive"));
 	}
 
@@ -743,8 +743,8 @@ public partial class MainWindow: Gtk.Window
 		                                                                   Files.MakeWspFileFilter());
 		if (fname != null) {
 			// The workspace extension is forced to ".wsp" in the same way PNG saves get ".png".
-			if (Path.GetExtension(fname) != ".wsp") {
-				fname = Path.ChangeExtension(fname, ".wsp");
+			if (System.IO.Path.GetExtension(fname) != ".wsp") {
+				fname = System.IO.Path.ChangeExtension(fname, ".wsp");
 			}
 			
 			try {
@@ -767,7 +767,7 @@ public partial class MainWindow: Gtk.Window
 			}
 			
 			if (saved) {
-				InfoLabel.Text = "Worksapce written to file" + Path.GetFileName(fname);
+				InfoLabel.Text = "Worksapce written to file" + System.IO.Path.GetFileName(fname);
 			}
 		}
 		SetInfoProgressBar(1.0);

@@ -51,8 +51,8 @@ public partial class MainWindow : Gtk.Window
 				// The comparison is exact and case-sensitive, so any other extension is replaced.
 				// For example, "info.log" becomes "info.txt", "info" becomes "info.txt" and
 				// "INFO.TXT" becomes "INFO.txt".
-				if (Path.GetExtension (fname) != ".txt") {
-					fname = Path.ChangeExtension (fname, ".txt");
+				if (System.IO.Path.GetExtension (fname) != ".txt") {
+					fname = System.IO.Path.ChangeExtension (fname, ".txt");
 				}
 
 				bool success;
@@ -95,7 +95,7 @@ public partial class MainWindow : Gtk.Window
 				}
 
 				if (success) {
-					InfoLabel.Text = "Information written to file " + Path.GetFileName (fname);
+					InfoLabel.Text = "Information written to file " + System.IO.Path.GetFileName (fname);
 				} else {
 					InfoLabel.Text = "Information save to file failed";
 					var dialog = new MessageDialog (
@@ -358,9 +358,9 @@ public partial class MainWindow : Gtk.Window
 				LanviVel.Files.MakeUfmFileFilter ()
 			);
 
-			if (String.IsNullOrEmpty(Path.GetExtension(fn)))
+			if (String.IsNullOrEmpty(System.IO.Path.GetExtension(fn)))
 			{
-				fn = Path.ChangeExtension (fn, ".ufm");
+				fn = System.IO.Path.ChangeExtension (fn, ".ufm");
 			}
 
 			// Make sure Diagnose tab does not steal the message
@@ -712,7 +712,7 @@ public partial class MainWindow : Gtk.Window
 
         if (fname != null) {
             LoadActiveMeasurementsFromFile (fname);
-            InfoLabel.Text = "Measurements loaded from file" + Path.GetFileName (fname);
+            InfoLabel.Text = "Measurements loaded from file" + System.IO.Path.GetFileName (fname);
             SetInfoProgressBar (1.0);
         }
         SetMeasControls ();
@@ -731,7 +731,7 @@ public partial class MainWindow : Gtk.Window
 
         if (fname != null) {
             SaveActiveMeasurementsToFile (fname);
-            InfoLabel.Text = "Measurements written to file " + Path.GetFileName (fname);
+            InfoLabel.Text = "Measurements written to file " + System.IO.Path.GetFileName (fname);
             SetInfoProgressBar (1.0);
         }
     }
@@ -755,7 +755,7 @@ public partial class MainWindow : Gtk.Window
                 // This is a comma-separated header, and each logged line is expected to follow
                 // this column order.
                 _measurement_writer.WriteLine ("Timestamp, Port, Gate drive, Name, Value, Units");
-                InfoLabel.Text = "Opened log file " + Path.GetFileName (fname);
+                InfoLabel.Text = "Opened log file " + System.IO.Path.GetFileName (fname);
                 SetInfoProgressBar (1.0);
                 measlogLabel.Visible = true;
             }

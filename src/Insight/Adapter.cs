@@ -1460,7 +1460,7 @@ namespace Insight {
         {
             SCPI.Request dir;
             dir = new SCPI.DeviceInfoRequest(_con, idx, retries, tmout_ms);
-	    LanviVel.SCPI.RequestResult dires;
+	    SCPI.RequestResult dires;
 	    dires = dir.Do();
             if (!dir.Succeeded)
             {
@@ -1500,7 +1500,7 @@ namespace Insight {
             if (!InhibitEvents)
                 Event.RaiseEvent(Event.Values.DeviceInfo_INFO, "4, Requesting Device Info..");
             SCPI.Request gdir = new SCPI.DeviceInfoRequest(_con, idx, retries, tmout_ms);
-	    LanviVel.SCPI.RequestResult gdires;
+	    SCPI.RequestResult gdires;
 	    gdires = gdir.Do();
             if (!gdir.Succeeded)
             {

@@ -417,7 +417,7 @@ namespace Insight
             return IsModeApp(mode);
         }
 
-        protected bool IsModeLocked(LanviVel.CoAP.SystemMode mode) { return (mode == LanviVel.CoAP.SystemMode.BoardLocked || mode == LanviVel.CoAP.SystemMode.ReprogLocked); }
+        protected bool IsModeLocked(LanviVel.CoAP.SystemMode mode) { return (mode == LanviVel.CoAP.SystemMode.Normal || mode == LanviVel.CoAP.SystemMode.ReprogLocked); }
         protected bool IsModeBLD(LanviVel.CoAP.SystemMode mode) { return mode == LanviVel.CoAP.SystemMode.Reprog || mode == LanviVel.CoAP.SystemMode.ReprogLocked; }
         /// <summary>
         /// Any mode other than Reprog or ReprogLocked counts as application mode, Unknown included.

@@ -15,7 +15,7 @@ namespace Insight
     /// </summary>
     public class SavedPulseInfo
     {
-        public List<PWM.PulseData> pd { get; set; }
+        public List<LanviVel.PWM.PulseData> pd { get; set; }
         public List<int> pulse_masters;
         public List<List<int>> master_slaves;
         public List<SavedComboInfo> combos { get; set; }

@@ -9,8 +9,6 @@ using Gdk;
 using GLib;
 using Gtk;
 
-using QualarexInterface;
-
 using VELMENEX;
 
 using static System.Convert;

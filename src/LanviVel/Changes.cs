@@ -24,7 +24,7 @@ namespace LanviVel
     
     bool _do_events;
 
-    private Object _lock = new Object ();
+    private object _lock = new object ();
 
     public int UndoCount
     {

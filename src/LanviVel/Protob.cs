@@ -451,7 +451,7 @@ namespace LanviVel
         /// Drops the two-character prefix and decodes the hex pairs as ASCII. An odd number of hex
         /// digits makes Substring throw.
         /// </summary>
-        public static string SCPIBlockToString(string block)
+        public static string SCPIBlockToString(this string block)
         {
             block = block.Remove(0, 2).ToUpper();
             byte[] bytes = Enumerable.Range(0, block.Length)
@@ -484,7 +484,7 @@ namespace LanviVel
         /// Input must be "#h" or another two-character prefix followed by hex pairs, so the total
         /// length must be even. Anything else, including null, is logged and returns null.
         /// </summary>
-        public static byte[] SCPIBlockToByteArray(string block)
+        public static byte[] SCPIBlockToByteArray(this string block)
         {
             if (block != null && block.Length >= 2 && ((block.Length % 2) == 0))
             {
@@ -601,6 +601,14 @@ namespace LanviVel
             Unknown
         }
 
+        /// <summary>
+        /// Index of each firmware image under /sys/image/N.
+        /// </summary>
+        public static class ImageType
+        {
+            public const int Application = 1;
+        }
+
         public enum SystemMode
         {
             Normal,
@@ -610,7 +618,7 @@ namespace LanviVel
             Unknown
         }
 
-        public static DateTime NTPToDateTime(timestamp ts)
+        public static DateTime NTPToDateTime(this timestamp ts)
         {
             var time = new DateTime(1900, 01, 1);
             long ticks = ts.Seconds * TimeSpan.TicksPerSecond;
@@ -624,7 +632,7 @@ namespace LanviVel
             return time.AddTicks(ticks);
         }
 
-        public static timestamp DateTimetoNTP(DateTime time)
+        public static timestamp DateTimetoNTP(this DateTime time)
         {
             var pb_ts = new timestamp();
             var ntp = new DateTime(1900, 1, 1);
@@ -650,7 +658,7 @@ namespace LanviVel
         /// Unfiltered, Unknown and any other value all map to Raw. So Unknown does not survive a
         /// round trip, because it comes back as Unfiltered.
         /// </summary>
-        public static nalp_mode.Types.Nalp_Mode GetPBNalpMode(NalpMode mode)
+        public static nalp_mode.Types.Nalp_Mode GetPBNalpMode(this NalpMode mode)
         {
             switch (mode)
             {
@@ -669,7 +677,7 @@ namespace LanviVel
         /// <summary>
         /// Raw and any value not listed here map to Unfiltered.
         /// </summary>
-        public static NalpMode GetCoAPNalpMode(nalp_mode.Types.Nalp_Mode mode)
+        public static NalpMode GetCoAPNalpMode(this nalp_mode.Types.Nalp_Mode mode)
         {
             switch (mode)
             {

@@ -83,7 +83,7 @@ namespace SCPI
                 }
             }
 
-            _req_st = (rc == 404 || rc == 406) ? Request.RequestState.BadRequest : Request.RequestState.Failed;
+            _req_st = (rc == 404 || rc == 406) ? Request.RequestState.Failed_NoRetry : Request.RequestState.Failed;
             return null;
         }
     }

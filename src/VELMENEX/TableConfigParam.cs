@@ -206,7 +206,7 @@ namespace VELMENEX
 			}
 			// Linear interpolation between the bracketing points. For example, with double values,
 			// axis 10 and 20, values 100 and 200, and input 15: 100 + 5/10 * 100 = 150.
-			return rowvals[i - 1] + (row_axis_val - ax[i-1]) / (ax[i] - ax[i-1]) * (rowvals[i] - rowvals[i-1]);
+			return rowvals[i - 1] + (row_axis_val - ax[i-1]) / ((dynamic)ax[i] - ax[i-1]) * ((dynamic)rowvals[i] - rowvals[i-1]);
 		}
 
 
@@ -231,7 +231,7 @@ namespace VELMENEX
 			// j-1 and j, then blend the two results along the column axis.
 			dynamic row_interp_lo = Lookup1DRow(table, row_axis_val, j - 1, page_idx);
 			dynamic row_interp_hi = Lookup1DRow(table, row_axis_val, j, page_idx);
-			return row_interp_lo + (col_axis_val - axy[j - 1]) / (axy[j] - axy[j - 1]) * (row_interp_hi - row_interp_lo);
+			return row_interp_lo + (col_axis_val - axy[j - 1]) / ((dynamic)axy[j] - axy[j - 1]) * (row_interp_hi - row_interp_lo);
 		}
 
 		public override void ToDefault()

@@ -237,7 +237,7 @@ namespace LanviVel.GUI
         /// The layout is a VBox holding the image and then the label. GetButtonImage,
         /// ChangeToggleButtonImage and ChangeToggleButtonLabel depend on this layout.
         /// </summary>
-        private static Button AddToggleButton(ButtonBox bbox, Image image, string label_text,
+        private static ToggleButton AddToggleButton(ButtonBox bbox, Image image, string label_text,
                                            string name, EventHandler ev)
         {
             var button = new ToggleButton();

@@ -125,8 +125,8 @@ namespace LanviVel.IV
 			// 600 points, and the oldest point is dropped beyond that.
 			_samples_per_point = 500;
 			_max_data_points = 300000 / _samples_per_point;
-			_sample_lock = new Object();
-			_points_lock = new Object();
+			_sample_lock = new object();
+			_points_lock = new object();
 			Options = options;
 			_new_points_available = false;
 		}
@@ -507,13 +507,13 @@ namespace LanviVel.IV
 			lock (_points_lock)
 			{
 				i_low = relevant_points.Select(p =>
-					Options.IMode == IModeValues.Peak ? p.Lower.IPeakAvg : p.Lower.IRMSAvg).ToList();
+					Options.IMode == IModeValues.MaxPositive ? p.Lower.IPeakAvg : p.Lower.IRMSAvg).ToList();
 				tji_act_low = relevant_points.Select(p => p.Lower.TjiActAvg).ToList();
 				tji_est_low = relevant_points.Select(p => p.Lower.TjiEstAvg).ToList();
 				tjd_act_low = relevant_points.Select(p => p.Lower.TjdActAvg).ToList();
 				tjd_est_low = relevant_points.Select(p => p.Lower.TjdEstAvg).ToList();
 				i_up = relevant_points.Select(p =>
-					Options.IMode == IModeValues.Peak ? p.Upper.IPeakAvg : p.Upper.IRMSAvg).ToList();
+					Options.IMode == IModeValues.MaxPositive ? p.Upper.IPeakAvg : p.Upper.IRMSAvg).ToList();
 				tji_act_up = relevant_points.Select(p => p.Upper.TjiActAvg).ToList();
 				tji_est_up = relevant_points.Select(p => p.Upper.TjiEstAvg).ToList();
 				tjd_act_up = relevant_points.Select(p => p.Upper.TjdActAvg).ToList();

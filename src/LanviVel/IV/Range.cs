@@ -2,8 +2,6 @@ using System;
 
 namespace LanviVel.IV
 {
-    using Extensions;
-
     [Serializable]
     public class Range
     {

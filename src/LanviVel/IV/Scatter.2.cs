@@ -681,11 +681,7 @@ namespace LanviVel.IV
                 if (_zoom_surface == null || !_zoom_dimension.Compare((int)this.Width, (int)this.Height))
                 {
                     Console.WriteLine("New zoom surface!");
-                    _zoom_dimension = new Dimension()
-                    {
-                        Width = (int)this.Width,
-                        Height = (int)this.Height
-                    };
+                    _zoom_dimension = new Dimension((int)this.Width, (int)this.Height);
                     if (_zoom_surface != null)
                         _zoom_surface.Dispose();
                     _zoom_surface = new ImageSurface(Format.Argb32, (int)w, (int)h);

@@ -46,6 +46,18 @@ namespace LanviVel.PWM
 
         private const double _adapter_clock_interval_us = 0.02;
 
+        /// <summary>
+        /// Longest period, 80 s: the 80000000 us limit of the offset and duration rows, which a
+        /// 32 bit count of adapter clocks (85.9 s) still holds.
+        /// </summary>
+        public const double MAX_PERIOD_MS = 80000.0;
+
+        /// <summary>
+        /// Shortest period, 1 us (1 MHz): the pulse view's end time starts at 1 us, so a period
+        /// below 0.5 us would give that spin an empty range.
+        /// </summary>
+        public const double MIN_PERIOD_US = 1.0;
+
         private double _startoffset_us;
         private bool _startoffset_changed;
         private double _offset1_us;

@@ -1,0 +1,379 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Timers;
+using Gtk;
+using Insight;
+using LanviVel;
+using LanviVel.GUI;
+using LanviVel.IV;
+using LanviVel.PWM;
+using InsightConfig;
+
+public partial class MainWindow : Gtk.Window
+{
+	private ToggleButton _active_toggle_button;
+	private ListStore _adapter_about_ls;
+	private ListStore _gd_about_ls;
+	private ListStore _evalboard_stats_ls;
+	private ListStore _model_stats_ls;
+	private NotebookView _adapter_nbview;
+	private NotebookView _adapter_gw_nbview;
+	private NotebookView _evalboard_nbview;
+	private NotebookView _curr_nbview;
+	private Button _apply_button;
+	private Button _applytoall_button;
+	private Button _revert_button;
+	private ButtonBoxImages _bbox_images;
+	private bool _caldatro_user;
+	private bool _doing_config_write;
+	private bool _reverting_config_write;
+	private bool _inhibit_scan_result;
+	private bool _fr_toggle;
+	private bool _pulse_controls_enabled;
+	private bool _pulse_controls_valid;
+	private bool _pulses_running;
+	private bool _pwm_using_custom_view;
+	private GateDrive _gd;
+	private GateDrive _context_gd;
+	private CoAPResource _context_res;
+	private Changes _curr_changes;
+	private string _default_update_tempdir;
+	private System.Timers.Timer _fr_toggle_timer;
+	private Dictionary<string, GdInfo> _gd_infos;
+	private List<int> _gd_nb_pages;
+	private List<int> _gd_bld_nb_pages;
+	private IRSensorOptions _ir_sensor_options;
+	private IRSensorDisplay _iv_irdisplay;
+	private LongtermData _iv_longterm;
+	private Scatter _iv_scat;
+	private Scope _iv_scope;
+	private TempScale _iv_temp_scale;
+	private double _iv_scope_i_trig_level;
+	private double _iv_scope_vce_trig_level;
+	private double _last_ir_therm1_degC;
+	private double _last_ir_therm2_degC;
+	private double _last_tjdact_lower_degC;
+	private double _last_tjdact_upper_degC;
+	private double _last_tjiact_lower_degC;
+	private double _last_tjiact_upper_degC;
+	private double _period_ms;
+	private double _pwm_longest_pulse_us;
+	private double _scat_i_range;
+	private int _last_nb_page;
+	private List<int>[] _master_slaves;
+	private List<int> _pulse_masters;
+	private System.IO.StreamWriter _measurement_writer;
+	private PopOutIRSensorWindow _popped_out_irsensor_window;
+	private PopOutTjLTWindow _popped_out_lt_window;
+	private PopOutTjScatWindow _popped_out_scat_window;
+	private PopOutTjScopeWindow _popped_out_scope_window;
+	private List<TreeModel> _pulse_tree_models;
+	private Gtk.ComboBox[] _pwm_combos;
+	private DrawingArea[] _pwm_das;
+	private List<Pulse> _pwm_pulses;
+	private TreeView[] _pwm_tvs;
+	private ScatOptions _scat_options;
+	private ScatPersistValues _scat_persist;
+	private TjBoardSetup _tj_board_setup_dialog;
+	private VceCompWindow _vce_comp_window;
+	private VisualisationOptions _vis_options;
+	private long milli;
+	private System.Diagnostics.Stopwatch tmpsw;
+
+	public static void Main(string[] args)
+	{
+		Gtk.Application.Init();
+		MainWindow win = new MainWindow();
+		win.Show();
+		Gtk.Application.Run();
+	}
+
+	public MainWindow() : base(Gtk.WindowType.Toplevel)
+	{
+		Build();
+
+		_gd_infos = new Dictionary<string, GdInfo>();
+		_bbox_images = new ButtonBoxImages(StockImage("gtk-network", true), StockImage("gtk-network", false),
+			StockImage("gtk-harddisk", true), StockImage("gtk-harddisk", false),
+			StockImage("gtk-execute", true), StockImage("gtk-execute", false),
+			StockImage("gtk-dialog-warning", true), StockImage("gtk-dialog-warning", false));
+		BuildApplyButtons();
+
+		_gd_nb_pages = DeviceNotebook.GateDrivePages;
+		_gd_bld_nb_pages = DeviceNotebook.BootloaderPages;
+		_adapter_nbview = new NotebookView(gdConfigNotebook, DeviceNotebook.AdapterPages, DeviceNotebook.AdapterPages[0]);
+		_adapter_gw_nbview = new NotebookView(gdConfigNotebook, DeviceNotebook.AdapterGatewayPages, DeviceNotebook.AdapterGatewayPages[0]);
+		_evalboard_nbview = new NotebookView(gdConfigNotebook, DeviceNotebook.EvalBoardPages, DeviceNotebook.EvalBoardPages[0]);
+		_curr_nbview = _adapter_nbview;
+
+		_pwm_combos = new Gtk.ComboBox[] { pwm_ch0_combo, pwm_ch1_combo, pwm_ch2_combo, pwm_ch3_combo };
+		_pwm_tvs = new TreeView[] { pwm_ch0_tv, pwm_ch1_tv, pwm_ch2_tv, pwm_ch3_tv };
+		_pwm_das = new DrawingArea[] { pwm_ch0_da, pwm_ch1_da, pwm_ch2_da, pwm_ch3_da };
+		_pulse_masters = new List<int>();
+		_master_slaves = new List<int>[_pwm_combos.Length];
+		for (int i = 0; i < _master_slaves.Length; i++) {
+			_master_slaves[i] = new List<int>();
+		}
+		_pwm_pulses = new List<Pulse>();
+		foreach (Gtk.ComboBox combo in _pwm_combos) {
+			combo.Changed += PWMComboChanged;
+		}
+		pwm_period_units_combo.Active = 1;
+		pwm_ch0_tv.Selection.Changed += pwm_ch0_tvSelectionChanged;
+		pwm_ch1_tv.Selection.Changed += pwm_ch1_tvSelectionChanged;
+		pwm_ch2_tv.Selection.Changed += pwm_ch2_tvSelectionChanged;
+		pwm_ch3_tv.Selection.Changed += pwm_ch3_tvSelectionChanged;
+		treeview1.Selection.Changed += TreeView1SelectionChanged;
+
+		measurementTreeView.Model = new ListStore(typeof(CoAPResource), typeof(CoAPCapParams), typeof(GateDrive));
+		measparamTreeview.Model = new ListStore(typeof(CoAPResource));
+		ConfigDragNDropMeasurements();
+		measurementTreeView.ButtonPressEvent += MeasurementTVButtonHndler;
+
+		TextTag tag = new TextTag("new_event");
+		tag.Foreground = "red";
+		evsumm_tv.Buffer.TagTable.Add(tag);
+		tag = new TextTag("italics");
+		tag.Style = Pango.Style.Italic;
+		evsumm_tv.Buffer.TagTable.Add(tag);
+
+		_scat_options = new ScatOptions(ScatPersist.Persist_Low,
+			new ScatterOptions(new LanviVel.IV.Range(-1000, 1000), new LanviVel.IV.Range(-3, 3), new LanviVel.IV.Range(20, 80)));
+		_scat_persist = new ScatPersistValues(_scat_options.Persist);
+		_iv_scat = new Scatter(TjDrawScat, 1.0, _scat_options.PlotOptions, ColourSchemes.ColourScheme.Jet,
+			_scat_persist.LtAlpha, _scat_persist.LtAlphaInterval, _scat_persist.StAlpha, _scat_persist.StAlphaInterval);
+		_iv_temp_scale = new TempScale(tjDrawScatTemp, _scat_options.PlotOptions.RangeTRef, ColourSchemes.ColourScheme.Jet, 20);
+		ScopeOptions scope_options = new ScopeOptions();
+		_iv_scope = new Scope(TjDrawScope, scope_options);
+		_iv_longterm = new LongtermData(TjDrawLT, new LongTermOptions());
+		_ir_sensor_options = new IRSensorOptions();
+		_iv_irdisplay = new IRSensorDisplay(TjDrawIR, _ir_sensor_options);
+		_vis_options = new VisualisationOptions(scope_options, _ir_sensor_options, _iv_longterm.Options, _scat_options);
+		SetIVScopeControls(scope_options);
+		InitGUILongTerm();
+		_iv_longterm.Start();
+		_iv_irdisplay.Start();
+
+		compatibilityModeAction.Toggled += OnCompatibilityModeActionToggled;
+		gatewayModeAction.Toggled += OnGatewayModeActionToggled;
+		disconnectAction.Sensitive = false;
+		SetMeasControls();
+		Insight.Event.RegisterHandler(OnInsightEvent);
+	}
+
+	private static Image StockImage(string stock_id, bool active)
+	{
+		Gdk.Pixbuf pb = new Gtk.Invisible().RenderIcon(stock_id, IconSize.Dialog, null);
+		if (!active) {
+			Gdk.Pixbuf grey = pb.Copy();
+			pb.SaturateAndPixelate(grey, 0.0f, false);
+			pb = grey;
+		}
+		return new Image(pb);
+	}
+
+	/// <summary>
+	/// Shows the long-term plot's options in its controls.
+	/// </summary>
+	void InitGUILongTerm()
+	{
+		LongTermOptions o = _iv_longterm.Options;
+		ltUpperICheck.Active = o.Upper.DrawI;
+		ltUpperTjiEstCheck.Active = o.Upper.DrawTjiEst;
+		ltUpperTjiActCheck.Active = o.Upper.DrawTjiAct;
+		ltUpperTjdEstCheck.Active = o.Upper.DrawTjdEst;
+		ltUpperTjdActCheck.Active = o.Upper.DrawTjdAct;
+		ltLowerICheck.Active = o.Lower.DrawI;
+		ltLowerTjiEstCheck.Active = o.Lower.DrawTjiEst;
+		ltLowerTjiActCheck.Active = o.Lower.DrawTjiAct;
+		ltLowerTjdEstCheck.Active = o.Lower.DrawTjdEst;
+		ltLowerTjdActCheck.Active = o.Lower.DrawTjdAct;
+		ltNTC1Check.Active = o.DrawTref1;
+		ltNTC2Check.Active = o.DrawTref2;
+		ltNTC3Check.Active = o.DrawTref3;
+		ltIRTherm1Check.Active = o.DrawIRTherm1;
+		ltIRTherm2Check.Active = o.DrawIRTherm2;
+		ltShowLegendCheck.Active = o.DrawLegend;
+		ltRangeScale.Value = o.XMs / 60000.0;
+		if (o.IMode == IModeValues.RMS) {
+			ltIRadioRMS.Active = true;
+		} else {
+			ltIRadioPeak.Active = true;
+		}
+		ivLTTMinSpin.Value = o.TRange.Min;
+		ivLTTMaxSpin.Value = o.TRange.Max;
+	}
+
+	/// <summary>
+	/// While a gate drive's firmware is updated its progress shows and no other device can be picked.
+	/// </summary>
+	void SetGDUpdateScreenActive(bool active)
+	{
+		gdfuProgBar.Visible = active;
+		vbuttonbox1.Sensitive = !active;
+	}
+
+	protected void OnCompatibilityModeActionToggled(object sender, EventArgs e)
+	{
+		PIAdapter.Instance.EnableCompatiblityMode(compatibilityModeAction.Active);
+	}
+
+	protected void OnGatewayModeActionToggled(object sender, EventArgs e)
+	{
+		PIAdapter.Instance.EnableGatewayMode(gatewayModeAction.Active);
+	}
+
+	protected void OnDeleteEvent(object sender, DeleteEventArgs a)
+	{
+		Die();
+		a.RetVal = true;
+	}
+
+	void Die()
+	{
+		StopIVScatTimer();
+		if (_fr_toggle_timer != null) {
+			_fr_toggle_timer.Stop();
+		}
+		StopPulsingGDButtons();
+		KillPoppedOutWindows();
+		if (_measurement_writer != null) {
+			_measurement_writer.Close();
+			_measurement_writer = null;
+		}
+		PIAdapter.Disconnect();
+		VELMENEX.TJEvalBoard.Instance.Disconnect();
+		Gtk.Application.Quit();
+	}
+
+	/// <summary>
+	/// Events come from the workers' threads, so each is handed on to the GTK thread.
+	/// </summary>
+	void OnInsightEvent(Insight.Event.Values ev, string info)
+	{
+		Gtk.Application.Invoke(delegate { HandleEvent(ev, info); });
+	}
+
+	/// <summary>
+	/// "pct,text" as the workers send it: the bar shows pct, the label the text.
+	/// </summary>
+	void ShowProgress(string info, Action<double> bar)
+	{
+		string[] parts = (info ?? "").Split(new char[] { ',' }, 2);
+		if (parts.Length == 2 && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double pct)) {
+			bar(pct / 100.0);
+			InfoLabel.Text = parts[1].Trim();
+		} else {
+			InfoLabel.Text = info;
+		}
+	}
+
+	void ShowMessage(MessageType type, string text)
+	{
+		MessageDialog md = new MessageDialog(this, DialogFlags.DestroyWithParent, type, ButtonsType.Ok, "{0}", text);
+		md.Run();
+		md.Destroy();
+	}
+
+	void ClearDevices()
+	{
+		StopIVScatTimer();
+		StopPulsingGDButtons();
+		DeviceButtonBox.RemoveAllButtons(vbuttonbox1);
+		_gd = null;
+		_gd_infos.Clear();
+		gdConfigNotebook.Visible = false;
+		taskLabel.Visible = false;
+		spinnerImage.Visible = false;
+		connectAction.Sensitive = true;
+		disconnectAction.Sensitive = false;
+		preferencesAction.Sensitive = true;
+	}
+
+	void HandleEvent(Insight.Event.Values ev, string info)
+	{
+		Adapter adapter = PIAdapter.Instance;
+		switch (ev) {
+		case Insight.Event.Values.Connect_INFO:
+		case Insight.Event.Values.AdapterConfig_INFO:
+		case Insight.Event.Values.EvalBoardConfig_INFO:
+		case Insight.Event.Values.Scan_INFO:
+		case Insight.Event.Values.CfgWrite_INFO:
+		case Insight.Event.Values.FNWrite_INFO:
+		case Insight.Event.Values.NTCLUTWrite_INFO:
+		case Insight.Event.Values.EventReset_INFO:
+		case Insight.Event.Values.SyncADCHold_INFO:
+		case Insight.Event.Values.PulseCfg_INFO:
+		case Insight.Event.Values.DeviceInfo_INFO:
+		case Insight.Event.Values.GDUFMDump_INFO:
+		case Insight.Event.Values.GDUFMWriteDump_INFO:
+			ShowProgress(info, SetInfoProgressBar);
+			break;
+		case Insight.Event.Values.Connect_OK:
+			disconnectAction.Sensitive = true;
+			break;
+		case Insight.Event.Values.Connect_FAIL:
+			ClearDevices();
+			ShowMessage(MessageType.Error, "Unable to connect: " + info);
+			break;
+		case Insight.Event.Values.Disconnect_OK:
+		case Insight.Event.Values.Disconnect_FAIL:
+			ClearDevices();
+			InfoLabel.Text = (ev == Insight.Event.Values.Disconnect_OK) ? "Disconnected" : info;
+			break;
+		case Insight.Event.Values.AdapterComms_RESET:
+		case Insight.Event.Values.EvalBoardComms_RESET:
+			ClearDevices();
+			ShowMessage(MessageType.Warning, "The connection was lost: " + info);
+			break;
+		case Insight.Event.Values.AdapterConfig_OK:
+			spinnerImage.Visible = false;
+			taskLabel.Visible = false;
+			SetInfoProgressBar(1.0);
+			DeviceButtonBox.AddAdapterButton(vbuttonbox1, adapter, _bbox_images, OnDeviceButtonToggled);
+			_pwm_pulses = new List<Pulse>(adapter.Pulses);
+			BuildPulseGenGUI();
+			PopulateNetInfo();
+			compatibilityModeAction.Active = adapter.CompatibilityMode;
+			gatewayModeAction.Active = adapter.GatewayMode;
+			DeviceButtonBox.GetFirstButton(vbuttonbox1).Active = true;
+			adapter.AutoScan(adapter.SCPIVersion >= 0.8 && adapter.SCPIInstances == 1);
+			PIAdapter.ScanDevicesRequest();
+			break;
+		case Insight.Event.Values.Scan_OK:
+			if (!_inhibit_scan_result) {
+				BuildStructures(adapter);
+				DeviceButtonBox.RemoveStaleGDButtons(vbuttonbox1, adapter);
+				DeviceButtonBox.AddGDButtons(vbuttonbox1, adapter, _gd_infos, _gd, _bbox_images, OnDeviceButtonToggled);
+				if (_active_toggle_button != null) {
+					DeviceButtonBox.SetActiveButton(vbuttonbox1, _active_toggle_button, adapter, _bbox_images);
+				}
+				SetInfoProgressBar(1.0);
+				InfoLabel.Text = "Scan complete: " + adapter.GateDrives.Count + " gate drive(s)";
+			}
+			break;
+		case Insight.Event.Values.Scan_FAIL:
+			InfoLabel.Text = "Scan failed: " + info;
+			break;
+		case Insight.Event.Values.AdapterInfo_CHANGED:
+			PopulateAboutTV_Adapter(adapter);
+			break;
+		case Insight.Event.Values.DeviceInfo_CHANGED:
+			if (_gd != null) {
+				PopulateAboutTV_GD(_gd);
+			}
+			break;
+		case Insight.Event.Values.AdapterNetConfig_OK:
+			PopulateNetInfo();
+			InfoLabel.Text = "Network settings applied";
+			break;
+		case Insight.Event.Values.AdapterInfo_FAILED:
+		case Insight.Event.Values.DeviceInfo_FAILED:
+		case Insight.Event.Values.AdapterNetConfig_FAILED:
+		case Insight.Event.Values.AdapterInstances_WARN:
+			ShowMessage(MessageType.Warning, info);
+			break;
+		}
+	}
+}
