@@ -92,6 +92,7 @@ public partial class MainWindow : Gtk.Window
 	public MainWindow() : base(Gtk.WindowType.Toplevel)
 	{
 		Build();
+		ConnectionSetup.UseSavedConnection();
 
 		_gd_infos = new Dictionary<string, GdInfo>();
 		_bbox_images = new ButtonBoxImages(StockImage("gtk-network", true), StockImage("gtk-network", false),
@@ -288,6 +289,7 @@ public partial class MainWindow : Gtk.Window
 		spinnerImage.Visible = false;
 		connectAction.Sensitive = true;
 		disconnectAction.Sensitive = false;
+		scanAction.Sensitive = false;
 		preferencesAction.Sensitive = true;
 	}
 
@@ -339,9 +341,13 @@ public partial class MainWindow : Gtk.Window
 			gatewayModeAction.Active = adapter.GatewayMode;
 			DeviceButtonBox.GetFirstButton(vbuttonbox1).Active = true;
 			adapter.AutoScan(adapter.SCPIVersion >= 0.8 && adapter.SCPIInstances == 1);
+			scanAction.VisibleHorizontal = !adapter.AutoScanActive();
 			PIAdapter.ScanDevicesRequest();
 			break;
 		case Insight.Event.Values.Scan_OK:
+			scanAction.Sensitive = true;
+			vbuttonbox1.Sensitive = true;
+			gdConfigNotebook.Sensitive = true;
 			if (!_inhibit_scan_result) {
 				BuildStructures(adapter);
 				DeviceButtonBox.RemoveStaleGDButtons(vbuttonbox1, adapter);
@@ -354,7 +360,22 @@ public partial class MainWindow : Gtk.Window
 			}
 			break;
 		case Insight.Event.Values.Scan_FAIL:
+			scanAction.Sensitive = true;
+			vbuttonbox1.Sensitive = true;
+			gdConfigNotebook.Sensitive = true;
 			InfoLabel.Text = "Scan failed: " + info;
+			break;
+		case Insight.Event.Values.Scan_NOCFG:
+			InfoLabel.Text = "Gate drive without a configuration: " + info;
+			break;
+		case Insight.Event.Values.Scan_CorruptUFM:
+			InfoLabel.Text = "Gate drive with a corrupt file system: " + info;
+			break;
+		case Insight.Event.Values.Scan_BLD:
+			InfoLabel.Text = "Gate drive in its bootloader: " + info;
+			break;
+		case Insight.Event.Values.Scan_UNSUPPORTED:
+			InfoLabel.Text = "Unsupported gate drive: " + info;
 			break;
 		case Insight.Event.Values.AdapterInfo_CHANGED:
 			PopulateAboutTV_Adapter(adapter);
@@ -368,6 +389,19 @@ public partial class MainWindow : Gtk.Window
 			PopulateNetInfo();
 			InfoLabel.Text = "Network settings applied";
 			break;
+		case Insight.Event.Values.Measurements_UPDATED:
+			if (_gd != null) {
+				UpdateMeasurements(_gd);
+			}
+			break;
+		case Insight.Event.Values.CfgData_UPDATED:
+			InfoLabel.Text = info;
+			if (_gd != null && !_gd.InBootloader && _gd_infos.ContainsKey(_gd.IPv6Address)) {
+				_gd_infos[_gd.IPv6Address].UpdateCfgModel(_gd);
+				CfgTreeView.Populate(treeview1, _gd_infos[_gd.IPv6Address].CfgModel, _curr_changes, TreeViewEditStartHndlr, TreeViewEditEndHndlr);
+			}
+			break;
+		case Insight.Event.Values.CfgData_FAILED:
 		case Insight.Event.Values.AdapterInfo_FAILED:
 		case Insight.Event.Values.DeviceInfo_FAILED:
 		case Insight.Event.Values.AdapterNetConfig_FAILED:

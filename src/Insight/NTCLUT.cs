@@ -169,7 +169,7 @@ namespace Insight
 		  double x;
 
 			if (T == T25) {				
-				r = (int) (R25 + 0.5);
+				r = (int) (R25 * 32 + 0.5);
 				return true;
 			}
 			

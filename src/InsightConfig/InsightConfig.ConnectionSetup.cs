@@ -51,7 +51,7 @@ namespace InsightConfig
 			this.Title = "Connection Setup";
 			this.Icon = global::Gdk.Pixbuf.LoadFromResource ("InsightConfig.caldatrologoicon.png");
 			this.TypeHint = global::Gdk.WindowTypeHint.Dialog;
-			this.WindowPosition = global::Gtk.WindowPosition.CenterOnParent;
+			this.WindowPosition = global::Gtk.WindowPosition.Center;
 			this.Modal = true;
 			// Container child InsightConfig.ConnectionSetup.Gtk.Container+ContainerChild
 			this.vbox1 = new global::Gtk.VBox ();

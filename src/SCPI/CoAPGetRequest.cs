@@ -84,7 +84,7 @@ namespace SCPI
 
             int rem_retries = _retries;
           
-            if (this._req_st == RequestState.InProgress || this._req_st == RequestState.Initialised)
+            if (this._req_st == RequestState.InProgress || this._req_st == RequestState.Uninitialised)
                 return null;
 
             this._req_st = RequestState.InProgress;

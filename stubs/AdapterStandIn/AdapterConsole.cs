@@ -43,21 +43,22 @@ namespace AdapterStandIn
         }
 
         /// <summary>
-        /// Serves one link (socat's pty link or the FTDI stand-in) until it closes. The newest link
-        /// gets the output.
+        /// Serves one link (socat's pty link or the FTDI stand-in) until it closes. The output goes
+        /// to the link that sent last.
         /// </summary>
         public void Serve(Stream link)
         {
             byte[] buf = new byte[4096];
             int n;
-            lock (_lock)
-                _link = link;
             try
             {
                 while ((n = link.Read(buf, 0, buf.Length)) > 0)
                     lock (_lock)
+                    {
+                        _link = link;
                         for (int i = 0; i < n; i++)
                             Feed(buf[i]);
+                    }
             }
             catch (IOException) { }
             lock (_lock)
@@ -228,15 +229,13 @@ namespace AdapterStandIn
             {
                 case "updateb": what = "U-Boot"; break;
                 case "updatek": what = "kernel"; break;
-                case "updatep": what = "FPGA"; break;
                 case "updatej": what = "jffs2"; break;
+                case "updatep": what = null; break;
                 default: return false;
             }
-            if (script == "updatep")
-                Write("resetting fpga\r\n");
-            Write("Device 0: spi flash is now current device\r\nErasing " + what + " partition ... OK\r\nWriting " + what + " image ... OK\r\n");
-            if (script == "updatep")
-                Write("releasing fpga reset\r\n");
+            // The FPGA script's three lines come one after the other.
+            Write(what == null ? "resetting fpga\r\nDevice 0: spi flash is now current device\r\nreleasing fpga reset\r\n"
+                : "Device 0: spi flash is now current device\r\nErasing " + what + " partition ... OK\r\nWriting " + what + " image ... OK\r\n");
             _programmed = true;
             return true;
         }
