@@ -218,11 +218,26 @@ public partial class MainWindow : Gtk.Window
 	protected void OnCompatibilityModeActionToggled(object sender, EventArgs e)
 	{
 		PIAdapter.Instance.EnableCompatiblityMode(compatibilityModeAction.Active);
+		ShowAdapterView();
 	}
 
 	protected void OnGatewayModeActionToggled(object sender, EventArgs e)
 	{
 		PIAdapter.Instance.EnableGatewayMode(gatewayModeAction.Active);
+		ShowAdapterView();
+	}
+
+	/// <summary>
+	/// While the adapter is selected its pages and About rows follow its modes.
+	/// </summary>
+	void ShowAdapterView()
+	{
+		if (PIAdapter.IsConnected() && (_curr_nbview == _adapter_nbview || _curr_nbview == _adapter_gw_nbview)) {
+			_curr_nbview.SaveCurrentPage();
+			_curr_nbview = PIAdapter.Instance.GatewayMode ? _adapter_gw_nbview : _adapter_nbview;
+			_curr_nbview.Show();
+			PopulateAboutTV_Adapter(PIAdapter.Instance);
+		}
 	}
 
 	protected void OnDeleteEvent(object sender, DeleteEventArgs a)
@@ -293,6 +308,115 @@ public partial class MainWindow : Gtk.Window
 		preferencesAction.Sensitive = true;
 	}
 
+	/// <summary>
+	/// While the selected drive's tree differs from the drive, its button is red and Apply and Revert are offered.
+	/// </summary>
+	void ShowCfgChanges()
+	{
+		if (_gd == null || _gd.InBootloader) {
+			return;
+		}
+		bool changed = CfgTreeView.IsChanged(treeview1);
+		if (changed) {
+			DeviceButtonBox.SetGDButtonChanged(vbuttonbox1, _gd);
+		} else {
+			DeviceButtonBox.SetGDButtonUnchanged(vbuttonbox1, _gd);
+		}
+		_revert_button.Sensitive = changed;
+		_apply_button.Sensitive = changed || _gd.HasNoPhysicalConfig;
+		Adapter adapter = PIAdapter.Instance;
+		// A scan rebuilds the trees from the drives, so auto-scan waits while an edit is pending.
+		if (adapter.SCPIVersion >= 0.8 && adapter.SCPIInstances == 1) {
+			adapter.AutoScan(!AreAnyConfigsChanged());
+		}
+	}
+
+	/// <summary>
+	/// A scan gives every drive a new tree model, and a drive read anew (after a UFM import or a
+	/// firmware update) is a new object with nothing to undo: the selected drive's view follows.
+	/// </summary>
+	void ReselectGD(Adapter adapter)
+	{
+		if (_gd == null) {
+			return;
+		}
+		if (!adapter.GateDrives.Contains(_gd)) {
+			ToggleButton button = DeviceButtonBox.GetButtonFromGateDrive(vbuttonbox1, _gd);
+			if (button == null) {
+				DeviceButtonBox.GetFirstButton(vbuttonbox1).Active = true;
+				return;
+			}
+			if (_gd_infos[_gd.IPv6Address].Changes != null) {
+				_gd_infos[_gd.IPv6Address].Changes.Clear();
+			}
+			OnDeviceButtonToggled(button, EventArgs.Empty);
+		} else if (!_gd.InBootloader && !_gd.Unsupported) {
+			CfgTreeView.Populate(treeview1, _gd_infos[_gd.IPv6Address].CfgModel, _curr_changes, TreeViewEditStartHndlr, TreeViewEditEndHndlr);
+		}
+	}
+
+	/// <summary>
+	/// The selected drive's report is redrawn and its new faults flash the Fault Report tab until
+	/// that page is seen; any other drive with new faults flashes its button until it is selected.
+	/// </summary>
+	void ShowEventSummaries(Adapter adapter)
+	{
+		foreach (GateDrive g in adapter.GateDrives) {
+			if (!g.HasEventSummary || !_gd_infos.ContainsKey(g.IPv6Address)) {
+				continue;
+			}
+			GdInfo inf = _gd_infos[g.IPv6Address];
+			if (g == _gd) {
+				g.EventSummaryTextReport(evsumm_tv.Buffer);
+				bool seen = gdConfigNotebook.Page == 1;
+				if (g.EventSummary.NewEventOccurred && !seen && _fr_toggle_timer == null) {
+					System.Timers.Timer t = new System.Timers.Timer(500.0);
+					// A tick still queued when the timer is stopped is dropped.
+					t.Elapsed += delegate { Gtk.Application.Invoke(delegate { if (_fr_toggle_timer == t) PulseFaultReportLabel(); }); };
+					_fr_toggle_timer = t;
+					t.Start();
+				} else if (_fr_toggle_timer != null && (!g.EventSummary.NewEventOccurred || seen)) {
+					_fr_toggle_timer.Stop();
+					_fr_toggle_timer = null;
+					faultrepLabel.LabelProp = "<span>Fault Report</span>";
+					g.EventSummary.ClearNewEventFlag();
+				} else if (seen) {
+					g.EventSummary.ClearNewEventFlag();
+				}
+			} else if (g.EventSummary.NewEventOccurred && inf.ToggleTimer == null) {
+				System.Timers.Timer t = new System.Timers.Timer(500.0);
+				t.Elapsed += delegate { Gtk.Application.Invoke(delegate { if (inf.ToggleTimer == t) PulseGD(g); }); };
+				inf.ToggleTimer = t;
+				t.Start();
+			}
+		}
+	}
+
+	/// <summary>
+	/// After any pulse edit: slaves start where their master's first pulse ends, Go needs a valid
+	/// pulse, the set is sent to the adapter and the diagrams are redrawn.
+	/// </summary>
+	void PulsesChanged()
+	{
+		foreach (int master in _pulse_masters) {
+			foreach (int slave in _master_slaves[master]) {
+				_pwm_pulses[slave].Set(Pulse.Param.StartOffset, _pwm_pulses[master].pulse1_finish_time_us);
+			}
+		}
+		_pwm_longest_pulse_us = 0;
+		foreach (Pulse p in _pwm_pulses) {
+			_pwm_longest_pulse_us = Math.Max(_pwm_longest_pulse_us, p.finish_time_us);
+		}
+		SetPulseControlsValid(_pwm_pulses.Exists(p => p.Valid()));
+		PIAdapter.Instance.ConfigurePulsesRequest();
+		if (!_pwm_using_custom_view) {
+			SetPulseView();
+		}
+		foreach (DrawingArea da in _pwm_das) {
+			da.QueueDraw();
+		}
+	}
+
 	void HandleEvent(Insight.Event.Values ev, string info)
 	{
 		Adapter adapter = PIAdapter.Instance;
@@ -352,6 +476,7 @@ public partial class MainWindow : Gtk.Window
 				BuildStructures(adapter);
 				DeviceButtonBox.RemoveStaleGDButtons(vbuttonbox1, adapter);
 				DeviceButtonBox.AddGDButtons(vbuttonbox1, adapter, _gd_infos, _gd, _bbox_images, OnDeviceButtonToggled);
+				ReselectGD(adapter);
 				if (_active_toggle_button != null) {
 					DeviceButtonBox.SetActiveButton(vbuttonbox1, _active_toggle_button, adapter, _bbox_images);
 				}
@@ -378,21 +503,190 @@ public partial class MainWindow : Gtk.Window
 			InfoLabel.Text = "Unsupported gate drive: " + info;
 			break;
 		case Insight.Event.Values.AdapterInfo_CHANGED:
-			PopulateAboutTV_Adapter(adapter);
+			aboutToolbar.Sensitive = true;
+			SetInfoProgressBar(1.0);
+			InfoLabel.Text = "Adapter information refreshed";
+			if (_curr_nbview == _adapter_nbview || _curr_nbview == _adapter_gw_nbview) {
+				PopulateAboutTV_Adapter(adapter);
+			}
 			break;
 		case Insight.Event.Values.DeviceInfo_CHANGED:
+			aboutToolbar.Sensitive = true;
 			if (_gd != null) {
 				PopulateAboutTV_GD(_gd);
 			}
 			break;
 		case Insight.Event.Values.AdapterNetConfig_OK:
 			PopulateNetInfo();
+			netCombo.Sensitive = true;
+			SetInfoProgressBar(1.0);
 			InfoLabel.Text = "Network settings applied";
 			break;
-		case Insight.Event.Values.Measurements_UPDATED:
-			if (_gd != null) {
-				UpdateMeasurements(_gd);
+		case Insight.Event.Values.AdapterNetConfig_FAILED:
+			PopulateNetInfo();
+			netCombo.Sensitive = true;
+			ShowMessage(MessageType.Error, "Setting the network settings failed!\nPlease try again.");
+			break;
+		case Insight.Event.Values.AdapterInfo_FAILED:
+		case Insight.Event.Values.DeviceInfo_FAILED:
+			aboutToolbar.Sensitive = true;
+			ShowMessage(MessageType.Error, "Refreshing the information failed.");
+			break;
+		case Insight.Event.Values.AdapterInstances_WARN:
+			ShowMessage(MessageType.Warning, info);
+			break;
+		case Insight.Event.Values.Offer_DfltFirmware:
+			if (OfferUpgrade(info)) {
+				ProgramDefaultPackage();
 			}
+			break;
+		case Insight.Event.Values.Require_DfltFirmware:
+			ProgramDefaultPackage();
+			break;
+		case Insight.Event.Values.Measurements_UPDATED:
+			foreach (GateDrive g in adapter.GateDrives) {
+				UpdateMeasurements(g);
+			}
+			break;
+		case Insight.Event.Values.EventSummaries_UPDATED:
+			ShowEventSummaries(adapter);
+			break;
+		case Insight.Event.Values.EventReset_OK:
+		case Insight.Event.Values.EventReset_FAILED:
+			SetInfoProgressBar(1.0);
+			InfoLabel.Text = info;
+			evsumm_clearAction1.Sensitive = _gd != null && _gd.HasEventSummary;
+			break;
+		case Insight.Event.Values.SyncADCHold_OK:
+		case Insight.Event.Values.SyncADCHold_FAILED:
+			SetInfoProgressBar(1.0);
+			InfoLabel.Text = (ev == Insight.Event.Values.SyncADCHold_OK) ? "Measurement sample point set" : "Setting the measurement sample point failed";
+			break;
+		case Insight.Event.Values.Pulse_Cfg_CHANGED:
+			PulsesChanged();
+			break;
+		case Insight.Event.Values.Pulse_Period_Valid:
+			// Pulse_Cfg_CHANGED follows and checks the pulses at the new period.
+			break;
+		case Insight.Event.Values.Pulse_Period_Invalid:
+			SetPulseControlsValid(false);
+			break;
+		case Insight.Event.Values.PulseCfg_OK:
+		case Insight.Event.Values.PulseCfg_FAIL:
+			SetInfoProgressBar(1.0);
+			EnablePulseControls(true, _pulses_running);
+			if (ev == Insight.Event.Values.PulseCfg_FAIL) {
+				ShowMessage(MessageType.Error, "Configuring the pulses failed.");
+			}
+			break;
+		case Insight.Event.Values.Pulse_tv0_ROWACTIVE:
+		case Insight.Event.Values.Pulse_tv0_ROWSELECTED:
+		case Insight.Event.Values.Pulse_tv1_ROWACTIVE:
+		case Insight.Event.Values.Pulse_tv1_ROWSELECTED:
+		case Insight.Event.Values.Pulse_tv2_ROWACTIVE:
+		case Insight.Event.Values.Pulse_tv2_ROWSELECTED:
+		case Insight.Event.Values.Pulse_tv3_ROWACTIVE:
+		case Insight.Event.Values.Pulse_tv3_ROWSELECTED:
+			// The values are declared in pairs per channel, tv0 first.
+			PulseCfgTreeView.StartEditing(_pwm_tvs[(ev - Insight.Event.Values.Pulse_tv0_ROWACTIVE) / 2], "Value");
+			break;
+		case Insight.Event.Values.ScatPlotPopped_END:
+			scatPopOutAction.Active = false;
+			break;
+		case Insight.Event.Values.ScopePlotPopped_END:
+			scopePopOutAction.Active = false;
+			break;
+		case Insight.Event.Values.LTPlotPopped_END:
+			ltPopOutAction.Active = false;
+			break;
+		case Insight.Event.Values.IRDisplayPopped_END:
+			IRPopOutAction.Active = false;
+			break;
+		case Insight.Event.Values.ScatPlotConfig_CHANGED:
+			ScatOptionsUpdated();
+			break;
+		case Insight.Event.Values.Cfg_CHANGED:
+		case Insight.Event.Values.Cfg_REVERTED:
+			ShowCfgChanges();
+			break;
+		case Insight.Event.Values.CfgChanges_DO:
+		case Insight.Event.Values.CfgChanges_UNDO:
+		case Insight.Event.Values.CfgChanges_REDO:
+			InfoLabel.Text = info;
+			if (_doing_config_write || _reverting_config_write) {
+				// A write (or its undo or redo) is under way: the window waits for CfgWrite_OK/FAILED.
+				Sensitive = false;
+			} else {
+				SetUndoRedoButtons(_curr_changes);
+				ShowCfgChanges();
+			}
+			break;
+		case Insight.Event.Values.CfgWrite_OK:
+		case Insight.Event.Values.CfgWrite_FAILED:
+			Sensitive = true;
+			_doing_config_write = false;
+			_reverting_config_write = false;
+			SetInfoProgressBar(1.0);
+			InfoLabel.Text = info;
+			SetUndoRedoButtons(_curr_changes);
+			ShowCfgChanges();
+			if (ev == Insight.Event.Values.CfgWrite_FAILED) {
+				ShowMessage(MessageType.Error, "Writing the configuration failed. " + info);
+			}
+			break;
+		case Insight.Event.Values.CfgIncorrect_EDIT:
+		case Insight.Event.Values.CfgFatal_Err:
+			ShowMessage(MessageType.Error, info);
+			break;
+		case Insight.Event.Values.Treeview_ROWACTIVE:
+			CfgTreeView.StartEditing(treeview1, "Value");
+			break;
+		case Insight.Event.Values.Treeview_ROWSELECTED:
+			// Selecting a row starts no edit; activating it does.
+			break;
+		case Insight.Event.Values.Treeview_COMBOSTART:
+			TreeViewEditStartHndlr(null, null);
+			break;
+		case Insight.Event.Values.Treeview_COMBOSTOP:
+			TreeViewEditEndHndlr(null, null);
+			break;
+		case Insight.Event.Values.FNWrite_OK:
+			SetInfoProgressBar(1.0);
+			InfoLabel.Text = info;
+			// The buttons and About show the new name.
+			DeviceButtonBox.AddGDButtons(vbuttonbox1, adapter, _gd_infos, _gd, _bbox_images, OnDeviceButtonToggled);
+			if (_gd != null) {
+				PopulateAboutTV_GD(_gd);
+			}
+			break;
+		case Insight.Event.Values.NTCLUTWrite_OK:
+			SetInfoProgressBar(1.0);
+			InfoLabel.Text = info;
+			if (_gd != null) {
+				PopulateAboutTV_GD(_gd);
+			}
+			break;
+		case Insight.Event.Values.GDUFMDump_OK:
+			SetInfoProgressBar(1.0);
+			InfoLabel.Text = "UFM exported to " + info;
+			break;
+		case Insight.Event.Values.GDUFMWriteDump_OK:
+			SetInfoProgressBar(1.0);
+			InfoLabel.Text = "UFM imported from " + info;
+			// The worker marked the drive for a full read, which a scan does.
+			PIAdapter.ScanDevicesRequest();
+			break;
+		case Insight.Event.Values.FNWrite_FAILED:
+			ShowMessage(MessageType.Error, "Writing the gate drive name failed. " + info);
+			break;
+		case Insight.Event.Values.NTCLUTWrite_FAILED:
+			ShowMessage(MessageType.Error, "Writing the NTC table failed. " + info);
+			break;
+		case Insight.Event.Values.GDUFMDump_FAIL:
+			ShowMessage(MessageType.Error, "The UFM could not be exported to " + info);
+			break;
+		case Insight.Event.Values.GDUFMWriteDump_FAIL:
+			ShowMessage(MessageType.Error, "The UFM could not be imported from " + info);
 			break;
 		case Insight.Event.Values.CfgData_UPDATED:
 			InfoLabel.Text = info;
@@ -402,11 +696,7 @@ public partial class MainWindow : Gtk.Window
 			}
 			break;
 		case Insight.Event.Values.CfgData_FAILED:
-		case Insight.Event.Values.AdapterInfo_FAILED:
-		case Insight.Event.Values.DeviceInfo_FAILED:
-		case Insight.Event.Values.AdapterNetConfig_FAILED:
-		case Insight.Event.Values.AdapterInstances_WARN:
-			ShowMessage(MessageType.Warning, info);
+			ShowMessage(MessageType.Error, info);
 			break;
 		}
 	}

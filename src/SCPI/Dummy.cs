@@ -52,7 +52,7 @@ namespace SCPI
         /// </summary>
         private static readonly List<KeyValuePair<Regex, Func<Match, string>>> _commands = new List<KeyValuePair<Regex, Func<Match, string>>>
         {
-            Cmd(@"\*IDN\?", m => "Demo,Virtual Adapter,PIA0000001,v1.0"),
+            Cmd(@"\*IDN\?", m => "Demo,Virtual Adapter,PIA0000001,v" + Version),
             Cmd(@"\*RST", m => { _pulse_on = false; return null; }),
             Cmd(@"\*OPC\?", m => "1"),
             Cmd(@"PIA:INFO:PARTNUMBER\?", m => "PIA1-DEMO"),
@@ -85,6 +85,11 @@ namespace SCPI
             Cmd(@"SOURce:PULSe:(ON|OFF)", PulseOnOff),
             Cmd(@"SOURce:PULSe(\d+):(DOUBle:)?(WIDTh|DELay)(\?| (\S+))", PulseTime),
         };
+
+        /// <summary>
+        /// The SCPI version *IDN? reports; the adapter stand-in sets it.
+        /// </summary>
+        public static string Version = "1.0";
 
         public Dummy()
         {

@@ -106,11 +106,13 @@ namespace AdapterStandIn
                 string cmd = _line.ToString();
                 _line.Clear();
                 Write(cmd + "\r\n");
-                if (_mode != Mode.Scpi)
-                    Console.WriteLine("console " + _mode + "> " + cmd);
                 if (_mode == Mode.Scpi)
+                {
                     Scpi(cmd);
-                else if (_mode == Mode.UBoot)
+                    return;
+                }
+                Console.WriteLine("console " + _mode + "> " + cmd);
+                if (_mode == Mode.UBoot)
                     UBoot(cmd);
                 else
                     Shell(cmd);

@@ -21,7 +21,7 @@ import sys
 import time
 import xml.etree.ElementTree as ET
 
-RATE = 250              # samples a second while streaming
+RATE = 256              # samples a second while streaming (not a multiple of 50 Hz: the phase moves)
 CAL_POINTS = 1000       # points a model calibration collects, 125 a second
 ERROR = '**ERROR: -113, "Undefined header"'
 DEVICES = ('IGBT lower', 'diode lower', 'IGBT upper', 'diode upper')
@@ -35,6 +35,7 @@ class Board:
         self.file_no = 0
         self.fit = [1.0] * 4        # how far each device's model is from factory (0) to fitted (1)
         self.cal = None             # (start time, fit at start) while calibrating
+        self.points = 0             # points the last calibration collected
         self.tj = [40.0] * 4        # junction temperatures: upper IGBT, upper diode, lower IGBT, lower diode
         self.tref = 35.0
         self.boot()
@@ -91,6 +92,8 @@ class Board:
             return '"ECHO",' + arg
         if head == 'TJB:APP:SYNC':
             return 'SYNC OK'
+        if head != 'TJB:APP:HEARTBEAT':
+            print(cmd, flush=True)
         if head in ('*RST', 'DATA:STREAM:STOP'):
             self.streaming = False
         elif head == 'DATA:STREAM:START':
@@ -127,14 +130,12 @@ class Board:
 
     def cal_progress(self):
         """Points collected so far; the calibration ends when the buffer is full."""
-        if self.cal is None:
-            return 0
-        points = min(CAL_POINTS, int((time.time() - self.cal[0]) * 125))
-        done = points / CAL_POINTS
-        self.fit = [f + (1 - f) * done for f in self.cal[1]]
-        if points == CAL_POINTS:
-            self.cal = None
-        return points
+        if self.cal is not None:
+            self.points = min(CAL_POINTS, int((time.time() - self.cal[0]) * 125))
+            self.fit = [f + (1 - f) * self.points / CAL_POINTS for f in self.cal[1]]
+            if self.points == CAL_POINTS:
+                self.cal = None
+        return self.points
 
     def model_stats_line(self):
         points = self.cal_progress()

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -15,28 +16,94 @@ namespace InsightConfig.Tests
 			return Gui.Field<Gtk.ButtonBox>(win, "vbuttonbox1").Children.Count(b => b.Name.Contains("gatedrive"));
 		}
 
-		[Fact]
-		public void ConnectScanSelectAndDisconnect()
+		/// <summary>Starts the window on the demo adapter, connects and scans, runs body, disconnects.</summary>
+		public static void Connected(Action<MainWindow> body)
 		{
 			Insight.Registry.WriteKey("Connection Link", "Virtual");
-			MainWindow win = new MainWindow();
+			MainWindow win = Gui.Win;
 			try {
 				Gui.Call(win, "OnConnectActionActivated", null, EventArgs.Empty);
 				Assert.True(Gui.Pump(() => GateDriveButtons(win) == 3), "three demo drives get buttons");
-				Gtk.ButtonBox box = Gui.Field<Gtk.ButtonBox>(win, "vbuttonbox1");
-				Assert.Contains(box.Children, b => b.Name.Contains("adapter"));
+				body(win);
+			} finally {
+				Gui.Call(win, "OnDisconnectActionActivated", null, EventArgs.Empty);
+				Gui.Pump(() => !Insight.PIAdapter.IsConnected());
+			}
+		}
 
+		static string AboutRow(MainWindow win, string name)
+		{
+			Gtk.TreeModel m = Gui.Field<Gtk.TreeView>(win, "aboutTV").Model;
+			string found = null;
+			m.Foreach((model, path, iter) => {
+				if ((string)model.GetValue(iter, 0) == name) {
+					found = model.GetValue(iter, 1).ToString();
+				}
+				return found != null;
+			});
+			return found;
+		}
+
+		[Fact]
+		public void ConnectScanSelectAndDisconnect()
+		{
+			Gtk.ButtonBox box = null;
+			Connected(win => {
+				box = Gui.Field<Gtk.ButtonBox>(win, "vbuttonbox1");
+				Assert.Equal("PIA1-DEMO", AboutRow(win, "Part Number"));
 				Gtk.ToggleButton gd = (Gtk.ToggleButton)box.Children.First(b => b.Name.Contains("gatedrive"));
 				gd.Active = true;
 				Assert.True(Gui.Pump(() => Gui.Field<Insight.GateDrive>(win, "_gd") != null));
-				Gtk.TreeModel about = Gui.Field<Gtk.TreeView>(win, "aboutTV").Model;
-				Assert.True(about.IterNChildren() > 3);
+				Assert.Equal("GD0000001", AboutRow(win, "Serial Number"));
+			});
+			Assert.Empty(box.Children);
+		}
 
-				Gui.Call(win, "OnDisconnectActionActivated", null, EventArgs.Empty);
-				Assert.True(Gui.Pump(() => box.Children.Length == 0), "disconnect removes the buttons");
-			} finally {
-				win.Destroy();
-			}
+		[Fact]
+		public void RefreshAndSaveAbout()
+		{
+			Connected(win => {
+				Gui.Call(win, "OnAboutRefreshActionActivated", null, EventArgs.Empty);
+				Assert.False(Gui.Field<Gtk.Toolbar>(win, "aboutToolbar").Sensitive);
+				Assert.True(Gui.Pump(() => Gui.Field<Gtk.Toolbar>(win, "aboutToolbar").Sensitive), "refresh ends");
+
+				string fn = Path.Combine(Path.GetTempPath(), "about" + Guid.NewGuid().ToString("N") + ".txt");
+				Gui.ChooseFile(fn);
+				Gui.Call(win, "OnAboutSaveActionActivated", null, EventArgs.Empty);
+				Assert.Contains("PIA1-DEMO", File.ReadAllText(fn));
+				File.Delete(fn);
+			});
+		}
+
+		[Fact]
+		public void NetworkSettingsCheckedAppliedAndKept()
+		{
+			Connected(win => {
+				Gtk.Entry ip = Gui.Field<Gtk.Entry>(win, "netEntryIP");
+				Gtk.Action apply = Gui.Field<Gtk.Action>(win, "applyNetSettings");
+				ip.Text = "127.0.x.2";
+				Assert.False(apply.Sensitive);
+				ip.Text = "127.0.0.2";
+				Assert.True(apply.Sensitive);
+				apply.Activate();
+				Assert.True(Gui.Pump(() => Gui.Field<Gtk.ComboBox>(win, "netCombo").Sensitive), "settings applied");
+			});
+			Connected(win => Assert.Equal("127.0.0.2", Gui.Field<Gtk.Entry>(win, "netEntryIP").Text));
+		}
+
+		[Fact]
+		public void CompatibilityAndGatewayModes()
+		{
+			Connected(win => {
+				Gui.Field<Gtk.ToggleAction>(win, "compatibilityModeAction").Active = true;
+				Assert.Equal("Enabled", AboutRow(win, "Compatibility Mode"));
+				Gui.Field<Gtk.ToggleAction>(win, "gatewayModeAction").Active = true;
+				Assert.Equal("Enabled", AboutRow(win, "Gateway Mode"));
+				Assert.False(Gui.Field<Gtk.Widget>(win, "pulsePage").Visible);
+				Gui.Field<Gtk.ToggleAction>(win, "compatibilityModeAction").Active = false;
+				Gui.Field<Gtk.ToggleAction>(win, "gatewayModeAction").Active = false;
+				Assert.True(Gui.Field<Gtk.Widget>(win, "pulsePage").Visible);
+			});
 		}
 	}
 }

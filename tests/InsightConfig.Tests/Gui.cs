@@ -21,6 +21,21 @@ namespace InsightConfig.Tests
 
 	public static class Gui
 	{
+		static MainWindow _win;
+
+		/// <summary>
+		/// The program's one main window: like the program, the tests make it once, since each
+		/// window stays registered for the workers' events.
+		/// </summary>
+		public static MainWindow Win {
+			get {
+				if (_win == null) {
+					_win = new MainWindow();
+				}
+				return _win;
+			}
+		}
+
 		/// <summary>Runs the GTK main loop until cond holds or the time is up.</summary>
 		public static bool Pump(Func<bool> cond, int timeout_ms = 20000)
 		{
@@ -35,6 +50,37 @@ namespace InsightConfig.Tests
 				System.Threading.Thread.Sleep(20);
 			}
 			return cond();
+		}
+
+		/// <summary>
+		/// Answers the next dialog of type T that opens (the program runs it modally): act gets it.
+		/// </summary>
+		public static void OnDialog<T>(Action<T> act) where T : Gtk.Dialog
+		{
+			GLib.Timeout.Add(50, () => {
+				foreach (Gtk.Window w in Gtk.Window.ListToplevels()) {
+					if (w is T d && d.Visible) {
+						act(d);
+						return false;
+					}
+				}
+				return true;
+			});
+		}
+
+		/// <summary>Picks path in the next file chooser the program opens.</summary>
+		public static void ChooseFile(string path)
+		{
+			OnDialog<Gtk.FileChooserDialog>(d => {
+				if (d.Action == Gtk.FileChooserAction.Save) {
+					d.SetCurrentFolder(System.IO.Path.GetDirectoryName(path));
+					d.CurrentName = System.IO.Path.GetFileName(path);
+				} else {
+					d.SetFilename(path);
+				}
+				Pump(() => false, 300);
+				d.Respond(Gtk.ResponseType.Accept);
+			});
 		}
 
 		public static T Field<T>(object o, string name)
