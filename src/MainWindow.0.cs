@@ -61,6 +61,8 @@ public partial class MainWindow : Gtk.Window
 	private double _pwm_longest_pulse_us;
 	private double _scat_i_range;
 	private int _last_nb_page;
+	private int _update_start;
+	private int _update_end;
 	private List<int>[] _master_slaves;
 	private List<int> _pulse_masters;
 	private System.IO.StreamWriter _measurement_writer;
@@ -155,6 +157,10 @@ public partial class MainWindow : Gtk.Window
 		InitGUILongTerm();
 		_iv_longterm.Start();
 		_iv_irdisplay.Start();
+		// The scatter starts in its overview, which has no temperature scale, and the scope has no
+		// trace to save until one is captured.
+		tjDrawScatTemp.Visible = false;
+		ivScopeSaveToPNG.Sensitive = false;
 
 		compatibilityModeAction.Toggled += OnCompatibilityModeActionToggled;
 		gatewayModeAction.Toggled += OnGatewayModeActionToggled;
@@ -299,6 +305,8 @@ public partial class MainWindow : Gtk.Window
 		DeviceButtonBox.RemoveAllButtons(vbuttonbox1);
 		_gd = null;
 		_gd_infos.Clear();
+		// The live rows belong to the drives just dropped: a new connection finds new drives.
+		((ListStore)measurementTreeView.Model).Clear();
 		gdConfigNotebook.Visible = false;
 		taskLabel.Visible = false;
 		spinnerImage.Visible = false;
@@ -324,11 +332,6 @@ public partial class MainWindow : Gtk.Window
 		}
 		_revert_button.Sensitive = changed;
 		_apply_button.Sensitive = changed || _gd.HasNoPhysicalConfig;
-		Adapter adapter = PIAdapter.Instance;
-		// A scan rebuilds the trees from the drives, so auto-scan waits while an edit is pending.
-		if (adapter.SCPIVersion >= 0.8 && adapter.SCPIInstances == 1) {
-			adapter.AutoScan(!AreAnyConfigsChanged());
-		}
 	}
 
 	/// <summary>
@@ -420,10 +423,10 @@ public partial class MainWindow : Gtk.Window
 	void HandleEvent(Insight.Event.Values ev, string info)
 	{
 		Adapter adapter = PIAdapter.Instance;
+		VELMENEX.EvalBoard board = VELMENEX.TJEvalBoard.Instance;
 		switch (ev) {
 		case Insight.Event.Values.Connect_INFO:
 		case Insight.Event.Values.AdapterConfig_INFO:
-		case Insight.Event.Values.EvalBoardConfig_INFO:
 		case Insight.Event.Values.Scan_INFO:
 		case Insight.Event.Values.CfgWrite_INFO:
 		case Insight.Event.Values.FNWrite_INFO:
@@ -472,7 +475,8 @@ public partial class MainWindow : Gtk.Window
 			scanAction.Sensitive = true;
 			vbuttonbox1.Sensitive = true;
 			gdConfigNotebook.Sensitive = true;
-			if (!_inhibit_scan_result) {
+			// Rebuilding the trees from the drives would drop unapplied edits: an auto-scan's result waits.
+			if (!_inhibit_scan_result && !(adapter.AutoScanActive() && AreAnyConfigsChanged())) {
 				BuildStructures(adapter);
 				DeviceButtonBox.RemoveStaleGDButtons(vbuttonbox1, adapter);
 				DeviceButtonBox.AddGDButtons(vbuttonbox1, adapter, _gd_infos, _gd, _bbox_images, OnDeviceButtonToggled);
@@ -535,6 +539,60 @@ public partial class MainWindow : Gtk.Window
 		case Insight.Event.Values.AdapterInstances_WARN:
 			ShowMessage(MessageType.Warning, info);
 			break;
+		case Insight.Event.Values.EvalBoardConfig_INFO:
+			// The board's idle ID checks raise it too: shown only while connecting.
+			if (spinnerImage.Visible) {
+				ShowProgress(info, SetInfoProgressBar);
+			}
+			break;
+		case Insight.Event.Values.EvalBoardConfig_OK:
+			spinnerImage.Visible = false;
+			taskLabel.Visible = false;
+			SetInfoProgressBar(1.0);
+			InfoLabel.Text = info;
+			DeviceButtonBox.RemoveEvalBoardButton(vbuttonbox1);
+			DeviceButtonBox.AddEvalBoardButton(vbuttonbox1, board, _bbox_images, OnDeviceButtonToggled);
+			DeviceButtonBox.GetFirstButton(vbuttonbox1).Active = true;
+			board.StartDataStreamingRequest(TJDataCallback, TJIRDataCallback);
+			board.EnableModelStatsRequest(true);
+			break;
+		case Insight.Event.Values.EvalBoardStats_UPDATED:
+			DeviceButtonBox.TJButtonUpdate(DeviceButtonBox.GetFirstButton(vbuttonbox1), board);
+			if (_curr_nbview == _evalboard_nbview) {
+				PopulateAboutTV_EvalBoard(board);
+			}
+			break;
+		case Insight.Event.Values.EvalBoardModelStats_UPDATED:
+			PopulateModelStatsTV_EvalBoard(board);
+			SetModelCalProgressBar(board.CalDone ? 1.0 : board.CalBufCount / 1000.0);
+			if (!board.CalDone) {
+				calInfoLabel.LabelProp = "Calibrating: " + board.CalBufCount + " points, " + board.CalIterCount + " iterations";
+				caltrigButton.Sensitive = calfacButton.Sensitive = calbootButton.Sensitive = false;
+			} else if (calInfoLabel.LabelProp.StartsWith("Calibrating")) {
+				calInfoLabel.LabelProp = "Calibration complete";
+				caltrigButton.Sensitive = calfacButton.Sensitive = calbootButton.Sensitive = true;
+			}
+			break;
+		case Insight.Event.Values.EvalBoardUSB_STATUS:
+			InfoLabel.Text = "Evaluation board: " + info;
+			break;
+		case Insight.Event.Values.EvalBoardRescan_POLL:
+			InfoLabel.Text = info;
+			break;
+		case Insight.Event.Values.EvalBoardRescan_OK:
+			SetInfoProgressBar(1.0);
+			InfoLabel.Text = "Evaluation board restarted";
+			board.EnableModelStatsRequest(true);
+			break;
+		case Insight.Event.Values.EvalBoardRescan_FAIL:
+			ShowMessage(MessageType.Error, "The evaluation board did not come back: " + info);
+			break;
+		case Insight.Event.Values.EvalBoardSetup_CLOSED:
+			_tj_board_setup_dialog = null;
+			break;
+		case Insight.Event.Values.VceCompWindow_CLOSED:
+			_vce_comp_window = null;
+			break;
 		case Insight.Event.Values.Offer_DfltFirmware:
 			if (OfferUpgrade(info)) {
 				ProgramDefaultPackage();
@@ -542,6 +600,76 @@ public partial class MainWindow : Gtk.Window
 			break;
 		case Insight.Event.Values.Require_DfltFirmware:
 			ProgramDefaultPackage();
+			break;
+		case Insight.Event.Values.AdapterUpdate_START:
+		case Insight.Event.Values.GDUpdate_START:
+			// Nothing else can be done while an update runs; the visible progress bars tell which update it is.
+			Sensitive = false;
+			SetGDUpdateScreenActive(ev == Insight.Event.Values.GDUpdate_START);
+			SetUpdateProgressBar(0.0);
+			SetUpdateOverallProgressBar(0.0);
+			SetGDUpdateProgressBar(0.0);
+			_update_start = 0;
+			_update_end = 100;
+			InfoLabel.Text = info;
+			break;
+		case Insight.Event.Values.Update_INFO:
+			// An adapter file comes as "start%, end%, text": the overall bar covers that range as the file goes.
+			string[] range = info.Split(new char[] { ',' }, 3);
+			if (range.Length == 3 && int.TryParse(range[0], out _update_start) && int.TryParse(range[1], out _update_end)) {
+				info = range[0] + "," + range[2];
+			}
+			ShowProgress(info, gdfuProgBar.Visible ? (Action<double>)SetInfoProgressBar : SetUpdateOverallProgressBar);
+			break;
+		case Insight.Event.Values.AdapterUpdate_INFO:
+			ShowProgress(info, f => {
+				SetUpdateProgressBar(f);
+				SetUpdateOverallProgressBar((_update_start + (_update_end - _update_start) * f) / 100.0);
+			});
+			break;
+		case Insight.Event.Values.UpdateBootup_START:
+			InfoLabel.Text = "Restarting the adapter..";
+			break;
+		case Insight.Event.Values.UpdateBootup_INFO:
+			ShowProgress(info, SetUpdateProgressBar);
+			break;
+		case Insight.Event.Values.UpdateBootup_OK:
+			// AdapterUpdate_OK follows.
+			break;
+		case Insight.Event.Values.UpdateBootup_FAIL:
+			InfoLabel.Text = "The adapter did not boot up: " + info;
+			break;
+		case Insight.Event.Values.AdapterUpdate_OK:
+			Sensitive = true;
+			InfoLabel.Text = info;
+			// The updated adapter is left at its shell, where only a new connection starts SCPI again.
+			DoDisconnect();
+			Gtk.Application.Invoke(delegate { DoConnect(); });
+			break;
+		case Insight.Event.Values.AdapterUpdate_FAIL:
+			Sensitive = true;
+			InfoLabel.Text = info;
+			ShowMessage(MessageType.Error, info + "\n\nPlease try again. Contact Caldatro support for assistance if errors persist.");
+			break;
+		case Insight.Event.Values.DeviceUpdate_INFO:
+			ShowProgress(info, SetGDUpdateProgressBar);
+			break;
+		case Insight.Event.Values.GDUpdate_RECOVERY_OK:
+			InfoLabel.Text = "The gate drive is running its application again";
+			break;
+		case Insight.Event.Values.GDUpdate_RECOVERY_FAIL:
+			ShowMessage(MessageType.Error, "The gate drive's original application could not be restored.");
+			break;
+		case Insight.Event.Values.GDUpdate_OK:
+		case Insight.Event.Values.GDUpdate_FAIL:
+			Sensitive = true;
+			SetGDUpdateScreenActive(false);
+			InfoLabel.Text = info;
+			if (ev == Insight.Event.Values.GDUpdate_FAIL) {
+				ShowMessage(MessageType.Error, "The gate drive's firmware update has failed.");
+			}
+			// The worker marked an updated drive for a full read, which a scan does.
+			PIAdapter.ScanDevicesRequest();
 			break;
 		case Insight.Event.Values.Measurements_UPDATED:
 			foreach (GateDrive g in adapter.GateDrives) {
@@ -604,6 +732,21 @@ public partial class MainWindow : Gtk.Window
 			break;
 		case Insight.Event.Values.ScatPlotConfig_CHANGED:
 			ScatOptionsUpdated();
+			break;
+		case Insight.Event.Values.ScatPlotDevice_ENTERED:
+		case Insight.Event.Values.ScatPlotDevicePlot_END:
+			// The temperature scale goes with one device's plot, not with the overview.
+			if (_iv_scat.PoppedOut) {
+				_popped_out_scat_window.ShowTemp(!_iv_scat.DisplayingOverview());
+			} else {
+				tjDrawScatTemp.Visible = !_iv_scat.DisplayingOverview();
+			}
+			break;
+		case Insight.Event.Values.ScopePlot_SINGLESHOT:
+			ivScopeSaveToPNG.Sensitive = true;
+			break;
+		case Insight.Event.Values.ScopePlot_RESIZED:
+			// The scope and the long-term plot rebuild and repaint their surfaces themselves.
 			break;
 		case Insight.Event.Values.Cfg_CHANGED:
 		case Insight.Event.Values.Cfg_REVERTED:

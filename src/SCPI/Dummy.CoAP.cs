@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using Google.Protobuf;
 using LanviVel;
@@ -34,7 +35,7 @@ namespace SCPI
         {
             public int Port;
             public string Hdlc, IPv6, Serial;
-            public string AppPart = "APP-2001-B", BldPart = "BLD-3001-A", PldPart = "PLD-1001-A", Product = "DEMO-GATEDRIVE";
+            public string BldPart = "BLD-3001-A", PldPart = "PLD-1001-A", Product = "DEMO-GATEDRIVE";
             public mode.Types.Mode Mode = mode.Types.Mode.Normal;
             public boot_cause.Types.Cause Cause = boot_cause.Types.Cause.None;
             public bool Unlocked;
@@ -54,7 +55,8 @@ namespace SCPI
             // NTC table as written, and the copy the last refresh applied.
             public int NtcN, LutN;
             public int[] NtcR = new int[0], NtcT = new int[0], LutR = new int[0], LutT = new int[0];
-            public byte[] App = Enumerable.Range(0, AppSize).Select(i => (byte)(i * 7)).ToArray();
+            // The application starts with its part number (NUL-terminated), which it reports.
+            public byte[] App = Encoding.ASCII.GetBytes("APP-2001-B\0").Concat(Enumerable.Range(11, AppSize - 11).Select(i => (byte)(i * 7))).ToArray();
             public bool AppValid = true;
             public HashSet<int> AppWritten = new HashSet<int>();
             // The UFM starts erased: the program finds no file system there and writes its own.
@@ -136,7 +138,7 @@ namespace SCPI
             { "/sys/boot_cause", (d, b) => Content(new boot_cause { Cause = d.Cause }) },
             { "/sys/rtc_time", (d, b) => Content(new timer { Timestamp = CoAP.DateTimetoNTP(DateTime.Now + d.RtcOffset) }) },
             { "/sys/up_time", (d, b) => Content(new timer { Timestamp = CoAP.DateTimetoNTP(new DateTime(1900, 1, 1) + (DateTime.Now - d.Booted)) }) },
-            { "/sys/app_part_number", (d, b) => Text(d.AppPart) },
+            { "/sys/app_part_number", (d, b) => Text(Encoding.ASCII.GetString(d.App, 0, Math.Max(0, Array.IndexOf(d.App, (byte)0)))) },
             { "/sys/bld_part_number", (d, b) => Text(d.BldPart) },
             { "/sys/pld_part_number", (d, b) => Text(d.PldPart) },
             { "/sys/platform", (d, b) => Text(d.Product) },

@@ -21,7 +21,7 @@ import sys
 import time
 import xml.etree.ElementTree as ET
 
-RATE = 256              # samples a second while streaming (not a multiple of 50 Hz: the phase moves)
+RATE = 1000             # samples a second while streaming: the program takes one sample a millisecond
 CAL_POINTS = 1000       # points a model calibration collects, 125 a second
 ERROR = '**ERROR: -113, "Undefined header"'
 DEVICES = ('IGBT lower', 'diode lower', 'IGBT upper', 'diode upper')
@@ -89,10 +89,14 @@ class Board:
         if head == 'TJB:INFO:FTPROOT?':
             return '"/run/media/%s"' % os.path.basename(os.path.normpath(self.drive))
         if head == 'TJB:APP:ECHO':
+            # The program reads a line only when new bytes reach its socket, so an echo sharing a
+            # packet with stream lines sent before a STOP would stay unread in its buffer: let the
+            # program take those first.
+            time.sleep(0.5)
             return '"ECHO",' + arg
         if head == 'TJB:APP:SYNC':
             return 'SYNC OK'
-        if head != 'TJB:APP:HEARTBEAT':
+        if head != 'TJB:APP:HEARTBEAT':     # logged: every command but the queries and the heartbeat
             print(cmd, flush=True)
         if head in ('*RST', 'DATA:STREAM:STOP'):
             self.streaming = False
