@@ -691,9 +691,9 @@ public partial class MainWindow
 		this.marklogAction = new global::Gtk.Action ("marklogAction", "_Mark Log File", "Put a mark in the log file", "gtk-index");
 		w1.Add (this.marklogAction, null);
 		this.openAction1 = new global::Gtk.Action ("openAction1", "_Open Workspace...", "Load the plot settings from a file", "gtk-open");
-		w1.Add (this.openAction1, null);
+		w1.Add (this.openAction1, "");
 		this.saveAction = new global::Gtk.Action ("saveAction", "Save _Workspace...", "Save the plot settings to a file", "gtk-save");
-		w1.Add (this.saveAction, null);
+		w1.Add (this.saveAction, "");
 		this.HelpAction = new global::Gtk.Action ("HelpAction", "_Help", null, null);
 		w1.Add (this.HelpAction, null);
 		this.aboutAction = new global::Gtk.Action ("aboutAction", "_About", null, "gtk-about");
