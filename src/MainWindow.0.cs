@@ -102,6 +102,9 @@ public partial class MainWindow : Gtk.Window
 			StockImage("gtk-execute", true), StockImage("gtk-execute", false),
 			StockImage("gtk-dialog-warning", true), StockImage("gtk-dialog-warning", false));
 		BuildApplyButtons();
+		// They act on the selected drive: none is selected yet.
+		_apply_button.Sensitive = _applytoall_button.Sensitive = _revert_button.Sensitive = false;
+		SetGDActionsSensitive();
 
 		_gd_nb_pages = DeviceNotebook.GateDrivePages;
 		_gd_bld_nb_pages = DeviceNotebook.BootloaderPages;
@@ -304,6 +307,7 @@ public partial class MainWindow : Gtk.Window
 		StopPulsingGDButtons();
 		DeviceButtonBox.RemoveAllButtons(vbuttonbox1);
 		_gd = null;
+		SetGDActionsSensitive();
 		_gd_infos.Clear();
 		// The live rows belong to the drives just dropped: a new connection finds new drives.
 		((ListStore)measurementTreeView.Model).Clear();
@@ -314,6 +318,16 @@ public partial class MainWindow : Gtk.Window
 		disconnectAction.Sensitive = false;
 		scanAction.Sensitive = false;
 		preferencesAction.Sensitive = true;
+	}
+
+	/// <summary>
+	/// The configuration files and the Gate Drive menu act on the selected drive.
+	/// </summary>
+	void SetGDActionsSensitive()
+	{
+		cfgopenAction.Sensitive = _gd != null && !_gd.InBootloader;
+		cfgsaveAction.Sensitive = cfgopenAction.Sensitive;
+		GateDriveAction.Sensitive = _gd != null;
 	}
 
 	/// <summary>

@@ -875,6 +875,7 @@ public partial class MainWindow : Gtk.Window
 
 			_active_toggle_button = button;
 			DeviceButtonBox.SetActiveButton(vbuttonbox1, button, PIAdapter.Instance, _bbox_images);
+			SetGDActionsSensitive();
 		}
 
 		void DoConnect()
