@@ -4,4 +4,4 @@
 set -e
 export DEBIAN_FRONTEND=noninteractive
 apt-get update -q
-apt-get install -y -q mono-complete gtk-sharp2 libgtk2.0-cil-dev xvfb xauth socat python3-pyftpdlib zip
+apt-get install -y -q mono-complete gtk-sharp2 libgtk2.0-cil-dev xvfb xauth socat python3-pyftpdlib zip gcc

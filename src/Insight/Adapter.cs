@@ -383,8 +383,14 @@ namespace Insight {
             }
             if (CommsWorkerThread != null && CommsWorkerThread.IsAlive)
             {
-                CommsWorkerThread.Abort();
+                // Mono can lose an abort that lands in a blocking read, so the worker is let go
+                // first to end at its next pass, and aborted only if it is still busy after that.
+                Thread worker = CommsWorkerThread;
                 CommsWorkerThread = null;
+                if (!worker.Join(2000))
+                {
+                    worker.Abort();
+                }
             }
             if (!_con.IsDisconnected())
             {
@@ -833,6 +839,11 @@ namespace Insight {
                     // connect needs another Connect() call before it is tried again.
                     while (!_attempt_connection)
                     {
+                        // A worker that Disconnect has let go ends here.
+                        if (Thread.CurrentThread != CommsWorkerThread)
+                        {
+                            return;
+                        }
                         Thread.Sleep(100);
                     }
                     Console.WriteLine("CommsWorker: awoken");
@@ -916,7 +927,7 @@ namespace Insight {
                         _sync_rtcs_sw.Start();
                     }
                 }
-                while (adapter_usable)
+                while (adapter_usable && Thread.CurrentThread == CommsWorkerThread)
                 {
                     // Upgrades are served before the bootloader check, so a connection that stays
                     // in the bootloader can still be upgraded. After Upgrade() the connection may
@@ -1145,6 +1156,10 @@ namespace Insight {
                     // Idle back-off, so that an empty pass does not spin.
                     Thread.Sleep(10);
 
+                }
+                if (Thread.CurrentThread != CommsWorkerThread)
+                {
+                    return;
                 }
                 Console.WriteLine("CommsWorker: Failed, resetting");
                 Event.RaiseEvent(Event.Values.AdapterComms_RESET, "Reset");
