@@ -16,5 +16,17 @@ namespace InsightConfig.Tests
 			Assert.NotNull(Gui.Field<Gtk.ButtonBox>(win, "vbuttonbox1"));
 			Assert.Equal(3, Gui.Field<Gtk.ButtonBox>(win, "applybuttonbox").Children.Length);
 		}
+
+		[Fact]
+		public void AboutShowsVersionAndBuildTime()
+		{
+			string comments = null;
+			Gui.OnDialog<Gtk.AboutDialog>(d => {
+				comments = d.Comments;
+				d.Respond(Gtk.ResponseType.Cancel);
+			});
+			Gui.Call(Gui.Win, "OnAboutActionActivated", null, System.EventArgs.Empty);
+			Assert.Contains("(Built: 20", comments);
+		}
 	}
 }
