@@ -31,27 +31,6 @@ namespace InsightConfig.Tests
 			return Gui.Field<Gtk.ButtonBox>(win, "vbuttonbox1").Children.Count(b => b.Name.Contains("gatedrive"));
 		}
 
-		static bool Listening(int port)
-		{
-			try {
-				using (TcpClient c = new TcpClient()) {
-					c.Connect(IPAddress.Loopback, port);
-					return true;
-				}
-			} catch (SocketException) {
-				return false;
-			}
-		}
-
-		static int FreePort()
-		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
-		}
-
 		static Process Start(string file, string args)
 		{
 			Process p = Process.Start(new ProcessStartInfo(file, args) {
@@ -102,12 +81,12 @@ namespace InsightConfig.Tests
 			MainWindow win = Gui.Win;
 			Process standin = null, socat = null;
 			Images = Path.Combine(Path.GetTempPath(), "adapter" + Guid.NewGuid().ToString("N"));
-			_scpi_port = FreePort();
-			_console_port = FreePort();
+			_scpi_port = Gui.FreePort();
+			_console_port = Gui.FreePort();
 			try {
 				standin = Start("mono", string.Join(" ", Path.Combine(AppContext.BaseDirectory, "AdapterStandIn.exe"),
 				                                    _scpi_port, _console_port, Images, version));
-				Assert.True(Gui.Pump(() => Listening(_scpi_port) && Listening(_console_port), 10000), "the stand-in listens");
+				Assert.True(Gui.Pump(() => Gui.Listening(_scpi_port) && Gui.Listening(_console_port), 10000), "the stand-in listens");
 				socat = Start("socat", "pty,raw,echo=0,link=" + Serial + " tcp:127.0.0.1:" + _console_port);
 				Assert.True(Gui.Pump(() => File.Exists(Serial), 5000), "socat links the pty");
 				Environment.SetEnvironmentVariable("FTDI_STANDIN_PORT", _console_port.ToString());

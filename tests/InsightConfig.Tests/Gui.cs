@@ -83,6 +83,27 @@ namespace InsightConfig.Tests
 			});
 		}
 
+		public static bool Listening(int port)
+		{
+			try {
+				using (System.Net.Sockets.TcpClient c = new System.Net.Sockets.TcpClient()) {
+					c.Connect(System.Net.IPAddress.Loopback, port);
+					return true;
+				}
+			} catch (System.Net.Sockets.SocketException) {
+				return false;
+			}
+		}
+
+		public static int FreePort()
+		{
+			System.Net.Sockets.TcpListener l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return port;
+		}
+
 		public static T Field<T>(object o, string name)
 		{
 			return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);

@@ -56,27 +56,6 @@ namespace InsightConfig.Tests
 			return dir;
 		}
 
-		static bool Listening(int port)
-		{
-			try {
-				using (TcpClient c = new TcpClient()) {
-					c.Connect(IPAddress.Loopback, port);
-					return true;
-				}
-			} catch (SocketException) {
-				return false;
-			}
-		}
-
-		static int FreePort()
-		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
-		}
-
 		static Process Start(string args)
 		{
 			Process p = Process.Start(new ProcessStartInfo(Python, args) {
@@ -116,11 +95,11 @@ namespace InsightConfig.Tests
 		{
 			Process ftp = null;
 			string served = SharedFtpFolder;
-			if (!Listening(21)) {
+			if (!Gui.Listening(21)) {
 				served = Path.Combine(Path.GetTempPath(), "tjftp" + Guid.NewGuid().ToString("N"));
 				Directory.CreateDirectory(served);
 				ftp = Start("-m pyftpdlib -i 127.0.0.1 -p 21 -d " + served + " -w");
-				Assert.True(Gui.Pump(() => Listening(21), 10000), "the FTP server listens on 127.0.0.1:21");
+				Assert.True(Gui.Pump(() => Gui.Listening(21), 10000), "the FTP server listens on 127.0.0.1:21");
 			}
 			Drive = Path.Combine(served, "tj" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Drive);
@@ -149,7 +128,7 @@ namespace InsightConfig.Tests
 					_received.Clear();
 				}
 				try {
-					int port = FreePort();
+					int port = Gui.FreePort();
 					board = Start(Path.Combine(Root(), "stubs", "TjBoardStandIn", "tjboard.py") + " " + port + " " + Drive);
 					Assert.True(Gui.Pump(() => Received("TJ board stand-in on"), 10000), "the board stand-in starts");
 
