@@ -42,13 +42,6 @@ namespace InsightConfig.Tests
 			return p;
 		}
 
-		static void Stop(Process p)
-		{
-			if (p != null && !p.HasExited) {
-				p.Kill();
-				p.WaitForExit(5000);
-			}
-		}
 
 		/// <summary>
 		/// Picks link ("network", "serial" or "usb") to the stand-in in Connection Setup and presses OK,
@@ -97,8 +90,8 @@ namespace InsightConfig.Tests
 				Insight.Registry.WriteKey("Connection Device", "Adapter");
 				ConnectionSetup.UseSavedConnection();
 				Environment.SetEnvironmentVariable("FTDI_STANDIN_PORT", null);
-				Stop(socat);
-				Stop(standin);
+				Gui.Stop(socat);
+				Gui.Stop(standin);
 				File.Delete(Serial);
 				if (Directory.Exists(Images)) {
 					Directory.Delete(Images, true);

@@ -104,6 +104,14 @@ namespace InsightConfig.Tests
 			return port;
 		}
 
+		public static void Stop(System.Diagnostics.Process p)
+		{
+			if (p != null && !p.HasExited) {
+				p.Kill();
+				p.WaitForExit(5000);
+			}
+		}
+
 		public static T Field<T>(object o, string name)
 		{
 			return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);

@@ -73,13 +73,6 @@ namespace InsightConfig.Tests
 			return p;
 		}
 
-		static void Stop(Process p)
-		{
-			if (p != null && !p.HasExited) {
-				p.Kill();
-				p.WaitForExit(5000);
-			}
-		}
 
 		/// <summary>The text the eval-board button shows.</summary>
 		public static string ButtonText(MainWindow win)
@@ -109,7 +102,7 @@ namespace InsightConfig.Tests
 			try {
 				body(Path.GetFileName(Drive));
 			} finally {
-				Stop(ftp);
+				Gui.Stop(ftp);
 				Directory.Delete(ftp != null ? served : Drive, true);
 			}
 		}
@@ -146,7 +139,7 @@ namespace InsightConfig.Tests
 					Insight.Registry.WriteKey("Connection Link", "Virtual");
 					Insight.Registry.WriteKey("Connection Device", "Adapter");
 					ConnectionSetup.UseSavedConnection();
-					Stop(board);
+					Gui.Stop(board);
 				}
 			});
 		}
