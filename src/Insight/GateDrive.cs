@@ -621,6 +621,8 @@ namespace Insight
                     p.ValueTrend = CoAPCapParams.Trend.Up;
             }
 
+            // A reset asked for while this sample was being read still waits for the worker.
+            p.Reset = Params != null && Params.Reset;
             Params = p;
         }
 
