@@ -305,6 +305,13 @@ public partial class MainWindow : Gtk.Window
 	{
 		StopIVScatTimer();
 		StopPulsingGDButtons();
+		// The flash and the undo history belong to the drive dropped here.
+		if (_fr_toggle_timer != null) {
+			_fr_toggle_timer.Stop();
+			_fr_toggle_timer = null;
+			faultrepLabel.LabelProp = "<span>Fault Report</span>";
+		}
+		DefaultUndoRedoButtons();
 		DeviceButtonBox.RemoveAllButtons(vbuttonbox1);
 		_gd = null;
 		SetGDActionsSensitive();
@@ -467,7 +474,10 @@ public partial class MainWindow : Gtk.Window
 			break;
 		case Insight.Event.Values.AdapterComms_RESET:
 		case Insight.Event.Values.EvalBoardComms_RESET:
+			// The worker waits for a new Connect, which opens only a closed link.
+			DoDisconnect();
 			ClearDevices();
+			InfoLabel.Text = "The connection was lost";
 			ShowMessage(MessageType.Warning, "The connection was lost: " + info);
 			break;
 		case Insight.Event.Values.AdapterConfig_OK:
@@ -613,6 +623,13 @@ public partial class MainWindow : Gtk.Window
 			}
 			break;
 		case Insight.Event.Values.Require_DfltFirmware:
+			// The adapter stays connected only to be upgraded: the connect has ended.
+			spinnerImage.Visible = false;
+			taskLabel.Visible = false;
+			disconnectAction.Sensitive = true;
+			ShowMessage(MessageType.Warning, info);
+			SetInfoProgressBar(1.0);
+			InfoLabel.Text = "The adapter firmware needs to be upgraded";
 			ProgramDefaultPackage();
 			break;
 		case Insight.Event.Values.AdapterUpdate_START:

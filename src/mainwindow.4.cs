@@ -341,7 +341,7 @@ public partial class MainWindow: Gtk.Window
 
 	protected void OnIvirPrefsActivated (object sender, System.EventArgs e)
 	{
-		IROptionsDialog dlg = new IROptionsDialog (_ir_sensor_options);
+		IROptionsDialog dlg = new IROptionsDialog (_ir_sensor_options, _iv_irdisplay);
 		dlg.Activate ();
 	}
 
@@ -753,7 +753,7 @@ public partial class MainWindow: Gtk.Window
 				xs.Serialize(tw, _vis_options);
 				tw.Close();
 				saved = true;
-			} catch (FileAccessException fae) {
+			} catch (Exception fae) when (fae is IOException || fae is UnauthorizedAccessException) {
 				InfoLabel.Text = "Save workspace failed";
 				MessageDialog md = new MessageDialog(this, 
 				                                     DialogFlags.DestroyWithParent,
@@ -772,7 +772,7 @@ public partial class MainWindow: Gtk.Window
 		}
 		SetInfoProgressBar(1.0);
 		
-		// This returns true only when serialization finished without a FileAccessException.
+		// This returns true only when serialization finished without a file error.
 		return saved;
 	}
 

@@ -84,7 +84,7 @@ public partial class MainWindow : Gtk.Window
 				try {
 					File.WriteAllText (fname, text);
 					success = true;
-				} catch (FileAccessException fae) {
+				} catch (Exception fae) when (fae is IOException || fae is UnauthorizedAccessException) {
 					InfoLabel.Text = "Information save to file failed";
 					var dialog = new MessageDialog (
 						this, DialogFlags.DestroyWithParent, MessageType.Error, ButtonsType.Ok,
@@ -568,10 +568,13 @@ public partial class MainWindow : Gtk.Window
             if (MeasurementTreeView.RemoveActiveParam (measurementTreeView, out param, out gd)) {
                 var parammodel = (Gtk.ListStore)measparamTreeview.Model;
 
-                if (!_gd.RemoveLiveMeasurement (param))
+                if (!gd.RemoveLiveMeasurement (param))
                     Console.WriteLine ("Error removing measurement!");
 
-                parammodel.AppendValues (param);
+                // Only want to add to this list if this is our currently selected drive
+                if (gd == _gd) {
+                    parammodel.AppendValues (param);
+                }
             }
         }
         SetMeasControls ();

@@ -544,7 +544,11 @@ namespace Insight
 				// Open and read failures surface as an exception, not as a false return.
 				throw new FileAccessException(e.Message);
 			}
-			ufmfile.SetContent(file_contents, false);
+			// A file that is not a whole image is refused (SetContent says why).
+			if (!ufmfile.SetContent(file_contents, false))
+			{
+				goto bail;
+			}
 			Action<string> update_fn = (x) => Event.RaiseEvent(
 			Event.Values.GDUFMWriteDump_INFO, x);
 			if (!Write(ufmfile, false, coap_retries, coap_tmout_ms,

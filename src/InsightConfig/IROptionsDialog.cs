@@ -4,16 +4,16 @@ using LanviVel.IV;
 namespace InsightConfig
 {
 	/// <summary>
-	/// Edits the temperature range of the IR display options it is given, in place. The display
-	/// reads the range on its next draw.
+	/// Edits the temperature range of the IR display options it is given: OK hands it to the
+	/// display, which refuses an empty or inverted range and reads the range on its next draw.
 	/// </summary>
 	public partial class IROptionsDialog : Gtk.Dialog
 	{
-		IRSensorOptions _options;
+		IRSensorDisplay _display;
 
-		public IROptionsDialog (IRSensorOptions options)
+		public IROptionsDialog (IRSensorOptions options, IRSensorDisplay display)
 		{
-			_options = options;
+			_display = display;
 			Build ();
 			tMinSpin.Value = options.TRange.Min;
 			tMaxSpin.Value = options.TRange.Max;
@@ -21,7 +21,7 @@ namespace InsightConfig
 
 		protected void OnButtonOkClicked (object sender, EventArgs e)
 		{
-			_options.TRange.Set (tMinSpin.Value, tMaxSpin.Value);
+			_display.SetTRange (tMinSpin.Value, tMaxSpin.Value);
 			Destroy ();
 		}
 

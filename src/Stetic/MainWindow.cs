@@ -715,6 +715,7 @@ public partial class MainWindow
 		this.scatZoomAction = new global::Gtk.ToggleAction ("scatZoomAction", "_Zoom", "Zoom with the mouse", "gtk-zoom-in");
 		w1.Add (this.scatZoomAction, null);
 		this.scatSaveAction = new global::Gtk.Action ("scatSaveAction", "Save _PNG...", "Save the plot as a PNG file", "gtk-save");
+		this.scatSaveAction.Sensitive = false;
 		w1.Add (this.scatSaveAction, null);
 		this.scatPreferencesAction = new global::Gtk.Action ("scatPreferencesAction", "_Options...", "Scatter plot options", "gtk-preferences");
 		w1.Add (this.scatPreferencesAction, null);

@@ -72,6 +72,13 @@ namespace InsightConfig.Tests
 				Gui.Call(win, "OnAboutSaveActionActivated", null, EventArgs.Empty);
 				Assert.Contains("PIA1-DEMO", File.ReadAllText(fn));
 				File.Delete(fn);
+
+				// a path that can't be written, even by root, is refused with a message
+				string msg = null;
+				Gui.OnDialog<Gtk.MessageDialog>(d => { msg = d.Text; d.Respond(Gtk.ResponseType.Ok); });
+				Gui.ChooseFile("/proc/about.txt");
+				Gui.Call(win, "OnAboutSaveActionActivated", null, EventArgs.Empty);
+				Assert.StartsWith("The file /proc/about.txt could not be written.", msg);
 			});
 		}
 

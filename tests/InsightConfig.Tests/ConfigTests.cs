@@ -207,8 +207,11 @@ namespace InsightConfig.Tests
 				Assert.Equal(old, Value(gd, Desat));
 				Gui.Call(win, "OnRedoActionActivated", null, EventArgs.Empty);
 				AwaitWrite(win, ++writes);
+				Assert.True(Sensitive(win, "undoAction"));
 
 				Reconnect(win);
+				// the dropped drive's history is gone
+				Assert.False(Sensitive(win, "undoAction") || Sensitive(win, "redoAction"));
 				Select(win, 0);
 				Assert.Equal("8.7", Shown(win, Desat));
 			});
@@ -343,6 +346,20 @@ namespace InsightConfig.Tests
 				gd.FriendlyName = "Changed";
 				gd.FriendlyNameUpdated = true;
 				Await(Insight.Event.Values.FNWrite_OK, names);
+
+				// a file that is not a whole UFM image is refused, and the worker starts its session anew ...
+				string part = TempFile(".ufm");
+				File.WriteAllBytes(part, before.Take(57).ToArray());
+				List<string> said = FirmwareTests.Answering(d => ResponseType.Ok, s => {
+					Gui.ChooseFile(part);
+					Gui.Call(win, "OnImportFSActionActivated", null, EventArgs.Empty);
+					Assert.True(Gui.Pump(() => s.Count == 2 && GDButtons(win).Count == 0));
+				});
+				Assert.Contains("The UFM could not be imported from " + part, said);
+				File.Delete(part);
+				Gui.Call(win, "OnConnectActionActivated", null, EventArgs.Empty);
+				Assert.True(Gui.Pump(() => GDButtons(win).Count == 3));
+				Select(win, 2);
 
 				// ... and the import restores it
 				Gui.ChooseFile(dump);

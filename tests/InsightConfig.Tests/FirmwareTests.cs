@@ -24,7 +24,7 @@ namespace InsightConfig.Tests
 		/// Runs act while every message dialog (and upgrade offer) the program opens gets answer(d);
 		/// act and the caller see what each said, in order.
 		/// </summary>
-		static List<string> Answering(Func<Dialog, ResponseType> answer, Action<List<string>> act)
+		internal static List<string> Answering(Func<Dialog, ResponseType> answer, Action<List<string>> act)
 		{
 			List<string> said = new List<string>();
 			HashSet<Dialog> answered = new HashSet<Dialog>();
@@ -151,10 +151,23 @@ namespace InsightConfig.Tests
 		public void AdapterBelowSCPI07GetsBuiltInFirmwareOverUsb()
 		{
 			AdapterStandIn.Running("0.6", win => {
-				List<string> said = Answering(d => ResponseType.Ok, s => {
+				// The first offer of the update is cancelled; the user then programs it from the Adapter menu.
+				bool cancelled = false;
+				List<string> said = Answering(d => {
+					if (!cancelled && d is MessageDialog m && m.Text.Contains("will be upgraded")) {
+						cancelled = true;
+						return ResponseType.Cancel;
+					}
+					return ResponseType.Ok;
+				}, s => {
 					AdapterStandIn.Connect(win, "usb");
+					Assert.True(Gui.Pump(() => cancelled, 30000), "the update is offered");
+					Assert.True(Gui.Pump(() => !Gui.Field<Label>(win, "taskLabel").Visible && Gui.Field<Gtk.Action>(win, "disconnectAction").Sensitive));
+					Assert.Equal("The adapter firmware needs to be upgraded", Gui.Field<Label>(win, "InfoLabel").Text);
+					Gui.Call(win, "OnPuDfltPkgActivated", null, EventArgs.Empty);
 					Assert.True(Gui.Pump(() => AdapterStandIn.Drives(win) == 3, 90000), "the required update runs and the adapter is reconnected");
 				});
+				Assert.Contains("is older than that required (v0.7)", said[0]);
 				Assert.Contains(said, t => t.Contains("upgraded to release \"R4.0_RC1\""));
 				Assert.Equal(1.0, Insight.PIAdapter.Instance.SCPIVersion);
 				const string name = "pia_pkg_R4.0_RC1.pkg";

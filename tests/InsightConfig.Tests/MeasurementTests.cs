@@ -82,7 +82,13 @@ namespace InsightConfig.Tests
 				Gui.Call(win, "OnEvsummClearAction1Activated", null, EventArgs.Empty);
 				Assert.False(Gui.Field<Gtk.Action>(win, "evsumm_clearAction1").Sensitive);
 				Assert.True(Gui.Pump(() => Count(buf, "Clamps") == 0 && Gui.Field<Gtk.Action>(win, "evsumm_clearAction1").Sensitive), "the drive's counters read back zero");
+
+				ClampsDue(0, 121);
+				Assert.True(Gui.Pump(() => Gui.Field<System.Timers.Timer>(win, "_fr_toggle_timer") != null), "a new fault flashes again");
 			});
+			// the disconnect ends the flash of the dropped drive
+			Assert.Null(Gui.Field<System.Timers.Timer>(Gui.Win, "_fr_toggle_timer"));
+			Assert.Equal("<span>Fault Report</span>", Gui.Field<Label>(Gui.Win, "faultrepLabel").LabelProp);
 		}
 
 		[Fact]
@@ -257,6 +263,14 @@ namespace InsightConfig.Tests
 				Assert.True(values.Count >= 6, "a line per value for each of three polls");
 				Assert.Equal(values.Count / 2, values.Count(v => v == "0, " + gd0.Name + ", Board Temperature"));
 				Assert.Equal(values.Count / 2, values.Count(v => v == "1, " + gd1.Name + ", Vce(Off)"));
+
+				// Remove takes the selected row off its own drive, though another drive is shown
+				live.Selection.SelectPath(new TreePath(new[] { 0 }));
+				Gui.Call(win, "OnRmMeasButtonClicked", null, EventArgs.Empty);
+				Assert.Equal(new[] { "1 Vce(Off)" }, Rows(live));
+				Assert.Empty(gd0.LiveMeasurements);
+				Assert.Single(gd1.LiveMeasurements);
+				Assert.Single(Rows(Gui.Field<TreeView>(win, "measparamTreeview")), "Board Temperature");
 
 				Gui.Field<Gtk.Action>(win, "clearmeasAction").Activate();
 				Directory.Delete(dir, true);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Xml.Linq;
 using Gtk;
 using DeviceNotebook = LanviVel.GUI.DeviceNotebook;
 using LanviVel.IV;
@@ -69,6 +68,8 @@ namespace InsightConfig.Tests
 				DrawingArea area = Gui.Field<DrawingArea>(win, "TjDrawScat");
 				DrawingArea scale = Gui.Field<DrawingArea>(win, "tjDrawScatTemp");
 				Scatter scat = Gui.Field<Scatter>(win, "_iv_scat");
+				// nothing can be saved before the scatter has run
+				Assert.False(Gui.Field<Gtk.Action>(win, "scatSaveAction").Sensitive && !Gui.Field<bool>(scat, "_started"));
 				Gui.Call(win, "OnScatPlayActionActivated", null, EventArgs.Empty);
 				Assert.False(Gui.Field<Gtk.Action>(win, "scatPlayAction").Sensitive);
 
@@ -168,12 +169,7 @@ namespace InsightConfig.Tests
 		public void IRDisplayShowsItsTwelvePositionsAndTakesItsRange()
 		{
 			TjBoard.Connected(win => {
-				// IR logging on, as Board Setup writes it; the board reads it when it restarts.
-				string fn = Path.Combine(TjBoard.Drive, "logging.xml");
-				XDocument doc = XDocument.Load(fn);
-				doc.Descendants("parameter").Single(p => (string)p.Element("name") == "Log IR Board Inputs").SetElementValue("value", "Enabled");
-				doc.Save(fn);
-				TjBoard.Board.ReScan();
+				// The stand-in's board logs IR as it starts.
 				ShowPage(win, DeviceNotebook.IVNotebookPage, 2);
 
 				IRSensorDisplay ir = Gui.Field<IRSensorDisplay>(win, "_iv_irdisplay");
@@ -189,6 +185,15 @@ namespace InsightConfig.Tests
 				Gui.Field<SpinButton>(dlg, "tMaxSpin").Value = 60;
 				Gui.Field<Button>(dlg, "buttonOk").Click();
 				LanviVel.IV.Range r = Gui.Field<IRSensorOptions>(win, "_ir_sensor_options").TRange;
+				Assert.Equal(30, r.Min);
+				Assert.Equal(60, r.Max);
+
+				// an inverted range is refused
+				Gui.Call(win, "OnIvirPrefsActivated", null, EventArgs.Empty);
+				dlg = OpenDialog<IROptionsDialog>();
+				Gui.Field<SpinButton>(dlg, "tMinSpin").Value = 70;
+				Gui.Field<SpinButton>(dlg, "tMaxSpin").Value = 40;
+				Gui.Field<Button>(dlg, "buttonOk").Click();
 				Assert.Equal(30, r.Min);
 				Assert.Equal(60, r.Max);
 			});
@@ -296,6 +301,13 @@ namespace InsightConfig.Tests
 			Assert.True(peak.Active);
 			Assert.Equal(IModeValues.MaxPositive, lt.IMode);
 			Assert.True(ntc2.Active && lt.Options.DrawTref2);
+
+			// a path that can't be written, even by root, is refused with a message
+			string msg = null;
+			Gui.OnDialog<MessageDialog>(d => { msg = d.Text; d.Respond(ResponseType.Ok); });
+			Gui.ChooseFile("/proc/workspace.wsp");
+			Gui.Call(win, "OnSaveActionActivated", null, EventArgs.Empty);
+			Assert.StartsWith("The file /proc/workspace.wsp could not be written.", msg);
 		}
 
 		[Fact]
