@@ -147,15 +147,16 @@ namespace LanviVel
                     if (m.Groups["paths"].Success) {
                         // Split string into components
                         string[] paths = m.Groups["paths"].Value.Split('/');
-                        foreach (string path in paths) {
+                        for (int i = 0; i < paths.Length; i++) {
+                            string path = paths[i];
                             // The leading '/' makes the first element empty. It is skipped, and
                             // the walk starts at the root.
                             if (path == "") {
-                                if (paths.First() != path) {
+                                if (i != 0) {
                                     Console.WriteLine($"Unexpected empty element in entry \"{ str }\"");
                                 }
                             }
-                            else if (paths.Last() == path) {
+                            else if (i == paths.Length - 1) {
                                 if (!parent.ChildExists(path)) {
                                     // Last component => this is a resource
 

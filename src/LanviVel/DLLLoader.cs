@@ -59,6 +59,8 @@ namespace LanviVel
       // derived constructor body. Overrides must not rely on fields that the derived constructor
       // sets, such as _name.
       _handle = OpenLibrary(filename);
+      if (_handle == IntPtr.Zero)
+        throw new DllNotFoundException(filename);
     }
     
     /// <summary>
@@ -66,7 +68,8 @@ namespace LanviVel
     /// GetProcAddress must not be called after that.
     /// </summary>
     ~DLLLoader() {
-      FreeLibrary();
+      if (_handle != IntPtr.Zero)
+        FreeLibrary();
     }
     
     public String Name {

@@ -32,7 +32,9 @@ namespace LanviVel
 		
 		public static Gtk.FileFilter MakeAllFilesFilter()
 		{
-			return MakeFileFilter ("All files", "*");
+			Gtk.FileFilter f = MakeFileFilter ("All files", "*");
+			f.AddPattern ("*");
+			return f;
 		}
 		
 		public static Gtk.FileFilter MakePulFileFilter()

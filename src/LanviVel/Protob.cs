@@ -97,7 +97,7 @@ namespace LanviVel
         void Evt(int progress, string info)
         {
             if (_evt != Insight.Event.Values.None)
-                Insight.Event.RaiseEvent(_evt, String.Format("{0}, " + info, progress));
+                Insight.Event.RaiseEvent(_evt, String.Format("{0}, {1}", progress, info));
         }
 
         void ReadFile()

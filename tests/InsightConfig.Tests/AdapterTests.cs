@@ -55,6 +55,12 @@ namespace InsightConfig.Tests
 				gd.Active = true;
 				Assert.True(Gui.Pump(() => Gui.Field<Insight.GateDrive>(win, "_gd") != null));
 				Assert.Equal("GD0000001", AboutRow(win, "Serial Number"));
+
+				// A drive with no entry in the infos gets no button; the others are still placed.
+				var infos = new System.Collections.Generic.Dictionary<string, GdInfo>(Gui.Field<System.Collections.Generic.Dictionary<string, GdInfo>>(win, "_gd_infos"));
+				infos.Remove(Insight.PIAdapter.Instance.GateDrives.First().IPv6Address);
+				LanviVel.GUI.DeviceButtonBox.AddGDButtons(box, Insight.PIAdapter.Instance, infos, Gui.Field<Insight.GateDrive>(win, "_gd"), Gui.Field<LanviVel.GUI.ButtonBoxImages>(win, "_bbox_images"), null);
+				Assert.Equal(3, GateDriveButtons(win));
 			});
 			Assert.Empty(box.Children);
 		}

@@ -217,6 +217,9 @@ namespace InsightConfig.Tests
 				Gui.Field<Gtk.Action>(win, "clearmeasAction").Activate();
 				Assert.Empty(Rows(live));
 				Assert.Empty(gd.LiveMeasurements);
+
+				// A leaf named like a folder above it is still the leaf.
+				Assert.Equal("/m/t/t", Assert.Single(new CoAPResourceDB("</m/t/t>;if=\"cap_param\"", gd).Measurements).FullPath);
 			});
 		}
 

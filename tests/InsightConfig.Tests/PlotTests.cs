@@ -100,6 +100,10 @@ namespace InsightConfig.Tests
 		{
 			TjBoard.Connected(win => {
 				ShowPage(win, DeviceNotebook.IVNotebookPage);
+				// A range changed once started but before the first draw waits for that draw.
+				Scope fresh = new Scope(Gui.Field<DrawingArea>(win, "TjDrawScope"), new ScopeOptions());
+				fresh.Start();
+				fresh.SetVceRange(-5, 5);
 				Scope scope = Gui.Field<Scope>(win, "_iv_scope");
 				Gtk.Action save = Gui.Field<Gtk.Action>(win, "ivScopeSaveToPNG");
 				ComboBox src = Gui.Field<ComboBox>(win, "ivscopeTrigSrcDrop");
@@ -141,6 +145,11 @@ namespace InsightConfig.Tests
 			TjBoard.Connected(win => {
 				ShowPage(win, DeviceNotebook.IVNotebookPage, 1);
 				LongtermData lt = Gui.Field<LongtermData>(win, "_iv_longterm");
+				// A range changed once started but before the first draw waits for that draw.
+				LongtermData fresh = new LongtermData(Gui.Field<DrawingArea>(win, "TjDrawLT"), new LongTermOptions());
+				fresh.Start();
+				fresh.SetTRange(20, 90);
+				fresh.SetIRange(500);
 				Gui.Field<CheckButton>(win, "ltLowerICheck").Active = false;
 				Assert.False(lt.Options.Lower.DrawI);
 				HScale range = Gui.Field<HScale>(win, "ltRangeScale");
@@ -178,6 +187,11 @@ namespace InsightConfig.Tests
 				int height = Gui.Field<DrawingArea>(win, "TjDrawIR").Allocation.Height;
 				List<DrawnDevice> devices = Gui.Field<List<DrawnDevice>>(ir, "_devices");
 				Assert.All(devices, d => Assert.InRange(d.OriginY + d.Height, 1, height));
+				// A reading is corrected for its emissivity against thermocouple 1: 60 °C at 20 °C
+				// and 0.84 is about 66.2 °C, of which the filter's first step takes a twentieth.
+				IRSensorDisplay fresh = new IRSensorDisplay(Gui.Field<DrawingArea>(win, "TjDrawIR"), new IRSensorOptions());
+				fresh.QueueData(new SCPI.TJBIRTempsRequestResult { LowerDiode1DegC = 60, Thermocouple1DegC = 20 });
+				Assert.InRange(Gui.Field<double[]>(fresh, "_last_temps")[0] * 20, 66.1, 66.3);
 
 				Gui.Call(win, "OnIvirPrefsActivated", null, EventArgs.Empty);
 				IROptionsDialog dlg = OpenDialog<IROptionsDialog>();
@@ -334,6 +348,9 @@ namespace InsightConfig.Tests
 			// The first value only starts the history; the level counts as high; NaN is skipped.
 			Assert.Equal(new[] { false, false, true, false, false, false, true }, values.Select(rising.NextValue).ToArray());
 			Assert.Equal(new[] { false, true, false, false, true, false, false }, values.Select(falling.NextValue).ToArray());
+			// A scope's detectors take the edge of the options it is built with.
+			Scope scope = new Scope(new DrawingArea(), new ScopeOptions { TrigEdge = TriggerDetect.EdgeType.Falling });
+			Assert.Equal(new[] { false, true }, new[] { 1.0, -1.0 }.Select(Gui.Field<TriggerDetect>(scope, "_upper_trigger").NextValue).ToArray());
 		}
 	}
 }

@@ -117,6 +117,11 @@ namespace InsightConfig.Tests
 				Assert.True(Gui.Pump(() => refused != null));
 				Assert.Contains("outside of allowed range", refused);
 				Assert.Equal(16, PIAdapter.Instance.Pulses[1].Get(Pulse.Param.OnTime1));
+
+				// A combo with no active entry names no port.
+				Gtk.ComboBox none = Gtk.ComboBox.NewText();
+				Assert.False(LanviVel.PWM.ComboBox.GetPort(none, out int port) || LanviVel.PWM.ComboBox.GetSlaveMaster(none, out _, out _));
+				Assert.Equal(-1, port);
 			});
 		}
 

@@ -114,9 +114,11 @@ namespace LanviVel.GUI
             /* Execute after all buttons are added. Flipping order in enumeration will cause N^2 operation. */
             var i = 1;
             // Positions start at 1, so whatever child is already first keeps slot 0 ahead of the
-            // drives.
+            // drives. A drive that got no button above is skipped.
             foreach (var gd in gate_drives)
             {
+                if (!buttons.ContainsKey(gd.IPv6Address))
+                    continue;
                 box.ReorderChild(buttons[gd.IPv6Address], i);
                 i++;
             }
@@ -156,8 +158,8 @@ namespace LanviVel.GUI
 
             // These lines must match the markup in SetGDButtonChanged, which shows the same text
             // in bold red.
-            return "\n Port " + gd.PortNumber.ToString() + ": " + display_name2 + "\n " + display_name
-                           + "\n " + serial_number;
+            return "\n Port " + gd.PortNumber.ToString() + ": " + GLib.Markup.EscapeText(display_name2) + "\n " + GLib.Markup.EscapeText(display_name)
+                           + "\n " + GLib.Markup.EscapeText(serial_number);
         }
 
         /// <summary>
@@ -361,9 +363,9 @@ namespace LanviVel.GUI
             var display_name2 = ((gd.Unsupported) ? gd.PldPartNumber + "?" : "GATE DRIVE");
             // Red bold text marks a drive whose settings have unsaved changes.
             var markup = "<span foreground=\"red\"><b>"
-                       + "\n Port " + gd.PortNumber.ToString() + ": " + display_name2
-                       + "\n " + display_name
-                       + "\n " + serial_number
+                       + "\n Port " + gd.PortNumber.ToString() + ": " + GLib.Markup.EscapeText(display_name2)
+                       + "\n " + GLib.Markup.EscapeText(display_name)
+                       + "\n " + GLib.Markup.EscapeText(serial_number)
                        + "</b></span>";
 
             ChangeToggleButtonLabel(button, markup);

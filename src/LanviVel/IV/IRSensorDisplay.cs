@@ -365,25 +365,25 @@ namespace LanviVel.IV
         /// </summary>
         double _last_thermo0_kelv;
         /// <summary>
-        /// Each raw reading passes through its device's filter, and the smoothed value is what gets
-        /// drawn. Smoothing is per call, not per unit of time, so the display lag depends on how
+        /// Each raw reading is corrected for its device's emissivity against thermocouple 1, then
+        /// passes through its device's filter, and the smoothed value is what gets drawn. Smoothing is per call, not per unit of time, so the display lag depends on how
         /// often this is called.
         /// </summary>
         public void QueueData(SCPI.TJBIRTempsRequestResult rr)
         {
             _last_thermo0_kelv = rr.Thermocouple1DegC + 273.15;
-            _last_temps[0] = _devices[0].Filter.Update(rr.LowerDiode1DegC);
-            _last_temps[1] = _devices[1].Filter.Update(rr.LowerDiode2DegC);
-            _last_temps[2] = _devices[2].Filter.Update(rr.LowerDiode3DegC);
-            _last_temps[3] = _devices[3].Filter.Update(rr.LowerIGBT1DegC);
-            _last_temps[4] = _devices[4].Filter.Update(rr.LowerIGBT2DegC);
-            _last_temps[5] = _devices[5].Filter.Update(rr.LowerIGBT3DegC);
-            _last_temps[6] = _devices[6].Filter.Update(rr.UpperDiode1DegC);
-            _last_temps[7] = _devices[7].Filter.Update(rr.UpperDiode2DegC);
-            _last_temps[8] = _devices[8].Filter.Update(rr.UpperDiode3DegC);
-            _last_temps[9] = _devices[9].Filter.Update(rr.UpperIGBT1DegC);
-            _last_temps[10] = _devices[10].Filter.Update(rr.UpperIGBT2DegC);
-            _last_temps[11] = _devices[11].Filter.Update(rr.UpperIGBT3DegC);
+            _last_temps[0] = _devices[0].Filter.Update(CorrectTemp(rr.LowerDiode1DegC, _last_thermo0_kelv, _devices[0].Emissivity));
+            _last_temps[1] = _devices[1].Filter.Update(CorrectTemp(rr.LowerDiode2DegC, _last_thermo0_kelv, _devices[1].Emissivity));
+            _last_temps[2] = _devices[2].Filter.Update(CorrectTemp(rr.LowerDiode3DegC, _last_thermo0_kelv, _devices[2].Emissivity));
+            _last_temps[3] = _devices[3].Filter.Update(CorrectTemp(rr.LowerIGBT1DegC, _last_thermo0_kelv, _devices[3].Emissivity));
+            _last_temps[4] = _devices[4].Filter.Update(CorrectTemp(rr.LowerIGBT2DegC, _last_thermo0_kelv, _devices[4].Emissivity));
+            _last_temps[5] = _devices[5].Filter.Update(CorrectTemp(rr.LowerIGBT3DegC, _last_thermo0_kelv, _devices[5].Emissivity));
+            _last_temps[6] = _devices[6].Filter.Update(CorrectTemp(rr.UpperDiode1DegC, _last_thermo0_kelv, _devices[6].Emissivity));
+            _last_temps[7] = _devices[7].Filter.Update(CorrectTemp(rr.UpperDiode2DegC, _last_thermo0_kelv, _devices[7].Emissivity));
+            _last_temps[8] = _devices[8].Filter.Update(CorrectTemp(rr.UpperDiode3DegC, _last_thermo0_kelv, _devices[8].Emissivity));
+            _last_temps[9] = _devices[9].Filter.Update(CorrectTemp(rr.UpperIGBT1DegC, _last_thermo0_kelv, _devices[9].Emissivity));
+            _last_temps[10] = _devices[10].Filter.Update(CorrectTemp(rr.UpperIGBT2DegC, _last_thermo0_kelv, _devices[10].Emissivity));
+            _last_temps[11] = _devices[11].Filter.Update(CorrectTemp(rr.UpperIGBT3DegC, _last_thermo0_kelv, _devices[11].Emissivity));
         }
 
         private Surface CreateSurface(int width, int height)

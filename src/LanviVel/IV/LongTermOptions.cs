@@ -84,15 +84,13 @@ namespace LanviVel.IV
         }
 
 		/// <summary>
-		/// Reading clears the flag. Because || short-circuits, a set _changed skips
-		/// Upper.HasChanged and Lower.HasChanged, so their flags survive and the next read returns
-		/// true again.
+		/// Reading clears the flag and the device flags, all of which are read every time.
 		/// </summary>
 		public bool HasChanged
 		{
 			get
 			{
-				if (_changed || Upper.HasChanged || Lower.HasChanged)
+				if (_changed | Upper.HasChanged | Lower.HasChanged)
                 {
 					_changed = false;
 					return true;

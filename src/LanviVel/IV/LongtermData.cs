@@ -485,7 +485,7 @@ namespace LanviVel.IV
 
 		private void DrawPoints()
 		{
-			if (!(PoppedOut ? _popped_area : _area).IsDrawable)
+			if (!(PoppedOut ? _popped_area : _area).IsDrawable || _fg_surface == null)
 				return;
 			// Painting transparent black with Operator.Source replaces the pixels. The default
 			// Over operator with alpha 0 would leave the old lines in place.
@@ -497,15 +497,15 @@ namespace LanviVel.IV
 			// asks for 1200 points, which exceeds the 600 kept, so the whole history is used.
 			int points_count = (int)(Options.XMs / _samples_per_point);
 			List<LongTermDataPoint> relevant_points;
-			if (points_count < _points_to_draw.Count)
-				relevant_points = _points_to_draw.GetRange(_points_to_draw.Count - points_count, points_count);
-			else
-				relevant_points = _points_to_draw;
 			List<double> i_low, tjd_act_low, tjd_est_low, tji_act_low, tji_est_low;
 			List<double> i_up, tjd_act_up, tjd_est_up, tji_act_up, tji_est_up;
 			List<double> tref1, tref2, tref3, irth1, irth2;
 			lock (_points_lock)
 			{
+				if (points_count < _points_to_draw.Count)
+					relevant_points = _points_to_draw.GetRange(_points_to_draw.Count - points_count, points_count);
+				else
+					relevant_points = _points_to_draw;
 				i_low = relevant_points.Select(p =>
 					Options.IMode == IModeValues.MaxPositive ? p.Lower.IPeakAvg : p.Lower.IRMSAvg).ToList();
 				tji_act_low = relevant_points.Select(p => p.Lower.TjiActAvg).ToList();
@@ -706,7 +706,7 @@ namespace LanviVel.IV
 		private void DrawBG()
 		{
 			DrawingArea area = PoppedOut ? _popped_area : _area;
-			if (!_started || !area.IsDrawable)
+			if (!_started || !area.IsDrawable || _bg_surface == null)
 				return;
 			var c = new Context(_bg_surface);
 			c.SetSourceRGBA(0, 0, 0, 1);
@@ -806,7 +806,7 @@ namespace LanviVel.IV
 			// range 0..200 gives 200, 180, ..., 0.
 			double val = range.Max;
 			for (double y = PlotOriginY;
-			     y <= PlotOriginY + PlotHeight + (range.Extent / 20);
+			     y <= PlotOriginY + PlotHeight + (PlotHeight / 20);
 			     y += PlotHeight / 10)
 			{
 				c.MoveTo(axis_x + 0, y);

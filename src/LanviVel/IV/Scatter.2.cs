@@ -1189,6 +1189,13 @@ namespace LanviVel.IV
                 // plot.
                 if (clear || _upper_igbt == null)
                 {
+                    if (_upper_igbt != null)
+                    {
+                        _upper_igbt.Dispose();
+                        _lower_igbt.Dispose();
+                        _upper_diode.Dispose();
+                        _lower_diode.Dispose();
+                    }
                     // The displays are given the original area even when popped out, and PopOut
                     // moves them afterwards.
                     _upper_igbt = new ScatterDisplay(_area,

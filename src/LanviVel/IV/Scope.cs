@@ -148,8 +148,8 @@ namespace LanviVel.IV
     
             var level = _options.TrigSource == TriggerSource.I ? _options.ITrigLevel : _options.VceTrigLevel;
 
-            _lower_trigger = new TriggerDetect(TriggerDetect.EdgeType.Rising, level);
-            _upper_trigger = new TriggerDetect(TriggerDetect.EdgeType.Rising, level);
+            _lower_trigger = new TriggerDetect(_options.TrigEdge, level);
+            _upper_trigger = new TriggerDetect(_options.TrigEdge, level);
 
             _colour_i = new Colour(244.0 / 255, 209.0 / 255, 66.0 / 255);
             _colour_vce = new Colour(144.0 / 255, 223.0 / 255, 237.0 / 255);
@@ -602,13 +602,15 @@ namespace LanviVel.IV
                     td_values = dutPoints.Select(p => p.TjdEstDegC).ToList();
                 }
 
-                // Only Draw passes true, and there samples is _samples_to_draw. Redraws pass false
-                // and leave both fields alone.
+                // Only Draw passes true, and there samples is the _samples_to_draw it read. A newer
+                // capture queued since then stays for the next Draw. Redraws pass false and leave
+                // both fields alone.
                 if (clear_samples)
                 {
                     // Keep a reference to the last drawn samples so they can be redrawn later
-                    _last_drawn_samples = _samples_to_draw;
-                    _samples_to_draw = null;
+                    _last_drawn_samples = samples;
+                    if (_samples_to_draw == samples)
+                        _samples_to_draw = null;
                 }
             }
 
@@ -744,7 +746,7 @@ namespace LanviVel.IV
         /// </summary>
         private void DrawBG()
         {
-            if (!_started)
+            if (!_started || _bg_surface == null)
             {
                 return;
             }
@@ -936,7 +938,7 @@ namespace LanviVel.IV
 
             double value = range.Max;
 
-            for (double y = PlotOriginY; y <= (PlotOriginY + PlotHeight + range.Extent / 20); /* To show the text at 0, extending the bounds by half a division */ y += PlotHeight / 10)
+            for (double y = PlotOriginY; y <= (PlotOriginY + PlotHeight + PlotHeight / 20); /* To show the text at 0, extending the bounds by half a division */ y += PlotHeight / 10)
             {
                 c.MoveTo(text_x, y);
                 c.LineTo(text_x + size, y);

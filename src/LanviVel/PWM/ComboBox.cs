@@ -35,11 +35,11 @@ namespace LanviVel.PWM
 
 	    /// <summary>
 	    /// Takes the number after the first "Port " that is followed by a space. port is -1 when
-	    /// there is no match.
+	    /// there is no match or no active entry.
 	    /// </summary>
 	    public static bool GetPort(Gtk.ComboBox box, out int port)
 	    {
-            Match match = Regex.Match(box.ActiveText, @"Port (\d+) ");
+            Match match = Regex.Match(box.ActiveText ?? "", @"Port (\d+) ");
             if (match.Success && int.TryParse(match.Groups[1].Value, out port))
             {
                 return true;
@@ -50,7 +50,7 @@ namespace LanviVel.PWM
 
 	    public static bool GetSlaveMaster(Gtk.ComboBox box, out int my_idx, out int master_idx)
 	    {
-            Match match = Regex.Match(box.ActiveText, @"Port (\d+) Slave Pulse \(Port (\d+)\)");
+            Match match = Regex.Match(box.ActiveText ?? "", @"Port (\d+) Slave Pulse \(Port (\d+)\)");
             if (match.Success && int.TryParse(match.Groups[1].Value, out my_idx) && int.TryParse(match.Groups[2].Value, out master_idx))
             {
                 return true;
