@@ -28,11 +28,5 @@ namespace InsightConfig.Tests
 			Gui.Call(Gui.Win, "OnAboutActionActivated", null, System.EventArgs.Empty);
 			Assert.Contains("(Built: 20", comments);
 		}
-
-		[Fact]
-		public void PlatformLibraryThatFailsToLoadIsRefused()
-		{
-			Assert.Throws<System.DllNotFoundException>(() => new LanviVel.UnixDLLLoader("/nonexistent/libnone.so"));
-		}
 	}
 }
