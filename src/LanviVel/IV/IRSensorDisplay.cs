@@ -366,8 +366,9 @@ namespace LanviVel.IV
         double _last_thermo0_kelv;
         /// <summary>
         /// Each raw reading is corrected for its device's emissivity against thermocouple 1, then
-        /// passes through its device's filter, and the smoothed value is what gets drawn. Smoothing is per call, not per unit of time, so the display lag depends on how
-        /// often this is called.
+        /// passes through its device's filter, and the smoothed value is what gets drawn.
+        /// Smoothing is per call, not per unit of time, so the display lag depends on how often
+        /// this is called.
         /// </summary>
         public void QueueData(SCPI.TJBIRTempsRequestResult rr)
         {
