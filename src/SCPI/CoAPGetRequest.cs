@@ -25,7 +25,7 @@ namespace SCPI
             _accept = accept;
         }
 
-        public CoAPGetRequest(Connection conn, int port_id, String resource, Accept accept, int retries) : base(conn, 10000, retries)
+        public CoAPGetRequest(Connection conn, int port_id, String resource, Accept accept, int retries) : base(conn, retries, 10000)
         {
             _req = String.Format("COAP:REQ:GET {0},{1},{2}", port_id, resource, (int)accept);
             _req_st = RequestState.Initialised;
@@ -60,7 +60,7 @@ namespace SCPI
             _explicit_block_req = true;
         }
 
-        public CoAPGetRequest(Connection conn, int port_id, int block_idx, String resource, Accept accept, int retries) : base(conn, 2000, retries)
+        public CoAPGetRequest(Connection conn, int port_id, int block_idx, String resource, Accept accept, int retries) : base(conn, retries, 2000)
         {
             _req = String.Format("COAP:REQ:GET:BLOCK {0},{1},{2}, {3}", port_id, block_idx, resource, (int)accept);       
             _req_st = RequestState.Initialised;
@@ -91,6 +91,7 @@ namespace SCPI
             // The buffer starts with a single "#h". Decode appends each block's payload with its
             // first two characters dropped, so only this one prefix remains.
             _block = "#h";
+            String block_before = _block;
 
             do
             { 
@@ -119,6 +120,7 @@ namespace SCPI
                             // Each new block gets the full retry allowance again, so retries count
                             // per block rather than per transfer.
                             rem_retries = _retries;
+                            block_before = _block;
                             // Asks for the block after the one just reported, using the index
                             // Decode parsed from the reply.
                             _req = String.Format("COAP:REQ:GET:BLOCK {0},{1},{2}, {3}", _port_id, _block_idx + 1, _resource, (int)_accept);
@@ -137,6 +139,8 @@ namespace SCPI
                 if ((rem_retries > 0) && (this._req_st != RequestState.Failed_NoRetry))
                 {
                     Console.WriteLine("Retrying!");
+                    // The same block is asked for again, so a payload already kept is dropped.
+                    _block = block_before;
                     rem_retries -= 1;
                 }
                 else

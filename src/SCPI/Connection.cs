@@ -294,6 +294,7 @@ namespace SCPI
         public override Boolean Connect()
         {
             String err = null;
+            Boolean refused = false, opened = false;
             // The lock covers only the state check and the move to Connecting_SCPI. That is enough
             // to stop a second caller from starting the handshake.
             lock (_connect_lock)
@@ -301,7 +302,9 @@ namespace SCPI
                 if (_state != State.Disconnected)
                 {
                     // If the state is already Connected_SCPI, this path reports Connect_OK. From
-                    // any other state it resets to Disconnected and reports Connect_FAIL.
+                    // any other state it reports Connect_FAIL and leaves the state to the call
+                    // that holds it.
+                    refused = true;
                     goto error_close;
                 }
                 _state = State.Connecting_SCPI;       // prevent further connect attempts
@@ -311,6 +314,7 @@ namespace SCPI
             {
 
                 OpenDevice();
+                opened = true;
 
             }
             catch (Exception e)
@@ -436,7 +440,10 @@ namespace SCPI
             }
             else
             {
-                _state = State.Disconnected;
+                if (opened)
+                    CloseDevice();
+                if (!refused)
+                    _state = State.Disconnected;
                 if (err == null)
                     err = "\nCommunication with Adapter failed\n\nPlease reset your adapter and try again";
                 DoEvent(Event.Values.Connect_FAIL, err);
@@ -476,6 +483,7 @@ namespace SCPI
             // Connected_Console may start the sequence.
             String s;
             Byte[] ctrlc = new Byte[] { 3 };
+            State prev_state = _state;
 
             if (_state == State.Connected_BLD)
             {
@@ -586,6 +594,9 @@ namespace SCPI
             return true;
 
             err:
+            // A failed attempt goes back to the state it started from, so Disconnect can still
+            // close the device.
+            _state = prev_state;
             RestoreReceiveTimeout();
             return false;
         }
@@ -621,7 +632,8 @@ namespace SCPI
             DeviceWriteLine("reset");
             // Each line of loader output may take up to 10 s.
             OverrideReceiveTimeout(10000);
-            while ((s = DeviceReadLine()) != null)
+            // ReceiveLine gives null when a read times out or fails.
+            while ((s = ReceiveLine(true)) != null)
             {
                 if (s.Contains("Starting kernel ..."))
                 {

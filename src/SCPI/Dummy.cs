@@ -82,7 +82,7 @@ namespace SCPI
             Cmd(@"SOURce:PULSe:COUNt\?", m => _count == "INF" ? "9.9e+37" : _count),
             Cmd(@"SOURce:PULSe:COUNt (0|1|INF)", m => { _count = m.Groups[1].Value.ToUpper(); return null; }),
             Cmd(@"SOURce:PULSe\?", m => _pulse_on ? "ON" : "OFF"),
-            Cmd(@"SOURce:PULSe:(ON|OFF)", PulseOnOff),
+            Cmd(@"SOURce:PULSe (ON|OFF)", PulseOnOff),
             Cmd(@"SOURce:PULSe(\d+):(DOUBle:)?(WIDTh|DELay)(\?| (\S+))", PulseTime),
         };
 

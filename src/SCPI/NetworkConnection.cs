@@ -50,6 +50,7 @@ namespace SCPI
             // First step is to establish connection at network level:
             string failmessage = null;
             bool connect_failed = false;
+            bool refused = false;
 
             // Make sure we're not in the middle of connecting or disconnecting
 
@@ -58,6 +59,7 @@ namespace SCPI
                 if (_state != State.Disconnected)
                 {
                     connect_failed = true;
+                    refused = true;
                 }
                 else
                 {
@@ -75,8 +77,10 @@ namespace SCPI
                 {
                     _client_socket.Connect(_addr, _port);
                     ns = _client_socket.GetStream();
-                    sw = new StreamWriter(ns, Encoding.ASCII);
-                    sr = new StreamReader(ns, Encoding.ASCII);
+                    // Latin-1 maps each byte to the char of the same value, so raw bytes pass both
+                    // ways unchanged.
+                    sw = new StreamWriter(ns, Encoding.GetEncoding("ISO-8859-1"));
+                    sr = new StreamReader(ns, Encoding.GetEncoding("ISO-8859-1"));
                     // AutoFlush sends each line at once. NewLine "\n" makes commands end in a bare
                     // LF, as on the USB link.
                     sw.AutoFlush = true;
@@ -138,10 +142,14 @@ namespace SCPI
             }
             else
             {
-                // Every failure path closes the socket and resets the state to Disconnected, so
-                // Connect can be retried.
-                _client_socket.Close();
-                _state = State.Disconnected;
+                // Every failure path but a refused call closes the socket and resets the state to
+                // Disconnected, so Connect can be retried. A refused call leaves the link to the
+                // call that holds it.
+                if (!refused)
+                {
+                    _client_socket.Close();
+                    _state = State.Disconnected;
+                }
 
                 // Send generic failure reason if nothing else to say
                 if (failmessage == null)
@@ -212,6 +220,10 @@ namespace SCPI
             try
             {
                 result = ReadLine();
+                if (result == null)
+                {
+                    throw new TimeoutException("Socket read timed out");
+                }
                 if (!InhibitEvents)
                 {
                     DoEvent(Event.Values.Receive_OK, "<" + result.TrimEnd('\r', '\n'));
@@ -320,7 +332,14 @@ namespace SCPI
             int tmout = (_override_tmout_ms == -1) ? _read_timeout_ms : _override_tmout_ms;
             try
             {
-                if (_client_socket.Client.Poll(tmout * 1000, SelectMode.SelectRead))
+                // The reader may already hold the next line, which a Poll of the socket does not
+                // see. It is peeked at without blocking: with nothing held it gives -1 or throws,
+                // and the Poll waits as before.
+                bool held = false;
+                _client_socket.Client.Blocking = false;
+                try { held = sr.Peek() >= 0; } catch (IOException) { }
+                _client_socket.Client.Blocking = true;
+                if (held || _client_socket.Client.Poll(tmout * 1000, SelectMode.SelectRead))
                 {
                     if (_client_socket.Connected)
                     {

@@ -70,6 +70,7 @@ namespace SCPI
             if (_rsp != null)
             {
                 string[] rsp_fields = _rsp.Split(',');
+                Int32.TryParse(rsp_fields[0].Trim(), out rc);
                 if (rsp_fields.Length == 6)
                 {
                     PutCoAPRequestResult res = new PutCoAPRequestResult();

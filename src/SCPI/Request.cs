@@ -123,9 +123,9 @@ namespace SCPI
         }
 
         /// <summary>
-        /// A failed send, or a Decode that does not set Completed, uses one of _retries. Returns
-        /// Decode's result only on Completed; otherwise it returns null and leaves the state
-        /// Failed.
+        /// A failed send, an error or missing reply, or a Decode that does not set Completed, uses
+        /// one of _retries. Returns Decode's result only on Completed; otherwise it returns null
+        /// and leaves the state Failed.
         /// </summary>
         public virtual RequestResult Do()
         {
@@ -175,7 +175,7 @@ namespace SCPI
                                 Console.WriteLine("Received error response:" + _rsp + "in response to: " + _req);
 
                                 /* probably retry our send here */
-                                continue;
+                                goto retry;
                             }
 
                             if (_norsp)
@@ -186,7 +186,7 @@ namespace SCPI
                         else if (!_norsp)
                         {
                             /* bad response, so keep looping*/
-                            continue;
+                            goto retry;
                         }
                     }
 
@@ -197,6 +197,7 @@ namespace SCPI
                     }
                 }
                 // if we get this far, its a comms error, so retry
+                retry:
                 if ((retries <= 0) || (_req_st == RequestState.Failed_NoRetry))
                 {
                     break;

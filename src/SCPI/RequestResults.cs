@@ -197,9 +197,8 @@ namespace SCPI
         public byte[] UnlockCode { get; set; }
         public override void Print()
         {
-            // A null UnlockCode prints the label with nothing after it, because the
-            // null-conditional yields null and concatenation treats null as empty.
-            Console.WriteLine("Code : " + UnlockCode?.ToString());
+            // A null UnlockCode prints the label with nothing after it.
+            Console.WriteLine("Code : " + BitConverter.ToString(UnlockCode ?? new byte[0]));
         }
     }
     public class GetCoapUinteger64RequestResult : RequestResult
@@ -232,7 +231,7 @@ namespace SCPI
         public override void Print()
         {
             // A null Values prints the label with nothing after it, as for the unlock code.
-            Console.WriteLine("Values :" + Values?.ToString());
+            Console.WriteLine("Values :" + String.Join(",", Values ?? new int[0]));
         }
     }
     public class GetImageDataRequestResult : RequestResult

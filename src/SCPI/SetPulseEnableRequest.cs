@@ -7,9 +7,9 @@ namespace SCPI
     {
         public SetPulseEnableRequest(Connection conn, bool enable): base(conn, true)
         {
-            // Sends "SOURce:PULSe:ON" or "SOURce:PULSe:OFF"; the state word is part of the command
-            // path.
-            _req = "SOURce:PULSe:"+ (enable ? "ON":"OFF");
+            // Sends "SOURce:PULSe ON" or "SOURce:PULSe OFF"; the state word is the command's
+            // parameter.
+            _req = "SOURce:PULSe "+ (enable ? "ON":"OFF");
 
             _req_st = RequestState.Initialised;
         }

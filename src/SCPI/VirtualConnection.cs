@@ -22,8 +22,6 @@ namespace SCPI
 
         public override bool Connect()
         {
-            // Created before the state check, so every Connect call replaces the current Dummy.
-            _dummy = new Dummy();
             // non-blocking attempt to connect if there is no existing connection attempt in progress
 
             lock (_connect_lock)
@@ -37,6 +35,8 @@ namespace SCPI
 
                 _state = State.Connecting_SCPI;
             }
+            // Created after the state check, so a refused call keeps the current Dummy.
+            _dummy = new Dummy();
 
             DoEvent(Event.Values.Connect_INFO, "5,Opening connection..");
             // A fixed 200 ms pause separates the progress events, and after it Connect always

@@ -89,10 +89,6 @@ class Board:
         if head == 'TJB:INFO:FTPROOT?':
             return '"/run/media/%s"' % os.path.basename(os.path.normpath(self.drive))
         if head == 'TJB:APP:ECHO':
-            # The program reads a line only when new bytes reach its socket, so an echo sharing a
-            # packet with stream lines sent before a STOP would stay unread in its buffer: let the
-            # program take those first.
-            time.sleep(0.5)
             return '"ECHO",' + arg
         if head == 'TJB:APP:SYNC':
             return 'SYNC OK'

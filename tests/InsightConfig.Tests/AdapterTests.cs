@@ -47,6 +47,14 @@ namespace InsightConfig.Tests
 		[Fact]
 		public void ConnectScanSelectAndDisconnect()
 		{
+			// a query the adapter keeps refusing fails after its retries
+			SCPI.VirtualConnection con = new SCPI.VirtualConnection(1000);
+			con.Connect();
+			SCPI.Request refused = new SCPI.GetPortProtoRequest(con, 9);
+			bool ended = System.Threading.Tasks.Task.Run(() => refused.Do()).Wait(10000);
+			con.Disconnect();
+			Assert.True(ended && refused.Failed);
+
 			Gtk.ButtonBox box = null;
 			Connected(win => {
 				box = Gui.Field<Gtk.ButtonBox>(win, "vbuttonbox1");

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using Gtk;
 using Ionic.Zip;
@@ -86,6 +87,22 @@ namespace InsightConfig.Tests
 		[Fact]
 		public void ConnectOverNetworkSerialAndUsb()
 		{
+			// two lines the device sends in one packet are both read
+			var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			var peer = System.Threading.Tasks.Task.Run(() => {
+				var s = l.AcceptSocket();
+				s.Receive(new byte[64]);
+				s.Send(Encoding.ASCII.GetBytes("**ERROR: -113, \"Undefined header\"\nsecond\n"));
+				return s;
+			});
+			var con = new SCPI.NetworkConnection(IPAddress.Loopback, ((IPEndPoint)l.LocalEndpoint).Port, 1000, "adapter", "Network");
+			Assert.True(con.Connect());
+			Assert.Equal("second", con.ReceiveResp(true));
+			con.Disconnect();
+			peer.Result.Close();
+			l.Stop();
+
 			AdapterStandIn.Running("1.0", win => {
 				foreach (var link in new[] { Tuple.Create("network", "NetworkConnection"), Tuple.Create("serial", "SerialConnection"),
 				                             Tuple.Create("usb", "USBConnection") }) {
