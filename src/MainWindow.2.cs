@@ -400,7 +400,7 @@ public partial class MainWindow : Gtk.Window
 									"Unsaved changes have been made to the other Gate Drive's configurations, are you sure?");
 				response=(ResponseType)wmd.Run();
 				wmd.Destroy();
-				if((int)response==(int)ResponseType.Cancel) {
+				if((int)response!=(int)ResponseType.Ok) {
 					return;
 				}
 			}

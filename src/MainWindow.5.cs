@@ -67,7 +67,7 @@ public partial class MainWindow : Gtk.Window {
       MessageDialog dlg = new MessageDialog(this, DialogFlags.DestroyWithParent, MessageType.Warning, ButtonsType.YesNo, "WARNING! This will erase the saved calibration on this board\n\nAre you sure?");
       ResponseType result = (ResponseType)dlg.Run();
       dlg.Destroy();
-      if (result == ResponseType.No) return;
+      if (result != ResponseType.Yes) return;
       VELMENEX.TJEvalBoard.Instance.FactoryModelCalRequest();
    }
 
@@ -76,7 +76,7 @@ public partial class MainWindow : Gtk.Window {
       MessageDialog dlg = new MessageDialog(this, DialogFlags.DestroyWithParent, MessageType.Warning, ButtonsType.YesNo, "WARNING! This will erase any calibration that has been saved since the board has been powered.\n\nAre you sure?");
       ResponseType result = (ResponseType)dlg.Run();
       dlg.Destroy();
-      if (result == ResponseType.No) return;
+      if (result != ResponseType.Yes) return;
       VELMENEX.TJEvalBoard.Instance.BootModelCalRequest();
    }
 

@@ -265,6 +265,11 @@ namespace InsightConfig
             // The change callbacks are not called during construction, so the initial greyed
             // states are set here from the loaded values.
             VceCompLowerEntry.Sensitive = EnableVceCompCheck.Active;
+
+            // Set analogue output states
+            OutputADTestCheck.Sensitive = !DACPassthroughCheck.Active;
+            foreach (ComboBox ao in new[] { AO1Combo, AO2Combo, AO3Combo, AO4Combo, AO5Combo, AO6Combo, AO7Combo, AO8Combo })
+                ao.Sensitive = !OutputADTestCheck.Active && !DACPassthroughCheck.Active;
         }
 
         /// <summary>
@@ -368,13 +373,13 @@ namespace InsightConfig
                     WindowPosition = WindowPosition.Center
                 };
 
-            // The window is hidden while the confirmation runs and shown again only when the
-            // answer is No.
+            // The window is hidden while the confirmation runs and shown again when the answer is
+            // not Yes or a setting fails.
             this.Visible = false;
             var response = (ResponseType)msg.Run();
             msg.Destroy();
 
-            if(response == ResponseType.No)
+            if(response != ResponseType.Yes)
             {
                 this.Visible = true;
                 return;
@@ -392,6 +397,7 @@ namespace InsightConfig
                     dlg.Run();
                     dlg.Destroy();
 
+                    this.Visible = true;
                     return;
                 }
             }

@@ -221,9 +221,19 @@ namespace InsightConfig.Tests
 		public void ApplyToAllCompatibleDrives()
 		{
 			Connected(win => {
+				Select(win, 1);
+				Edit(win, "Dead time", "2.5");
 				Select(win, 0);
 				Edit(win, "Dead time", "3.5");
 				Assert.True(Sensitive(win, "_applytoall_button"));
+				// closing the warning of another drive's unsaved edit writes nothing
+				FirmwareTests.Answering(d => ((MessageDialog)d).Text.StartsWith("Unsaved") ? ResponseType.DeleteEvent : ResponseType.Ok,
+					s => Gui.Call(win, "applytoallButtonPressed", null, EventArgs.Empty));
+				Assert.True(win.Sensitive);
+				Select(win, 1);
+				Assert.Equal("2.5", Shown(win, "Dead time"));
+				Gui.Call(win, "revertButtonPressed", null, EventArgs.Empty);
+				Select(win, 0);
 				int writes = Seen(Insight.Event.Values.CfgWrite_OK);
 				Gui.OnDialog<MessageDialog>(d => d.Respond(ResponseType.Ok));
 				Gui.Call(win, "applytoallButtonPressed", null, EventArgs.Empty);

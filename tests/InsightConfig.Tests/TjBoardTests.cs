@@ -82,6 +82,10 @@ namespace InsightConfig.Tests
 				Gui.Field<Button>(setup, "buttLIIVColAdd").Click();
 				Assert.True(apply.Sensitive);
 
+				// closing the warning uploads nothing and shows the setup again
+				Answering(ResponseType.DeleteEvent, () => apply.Click());
+				Assert.True(setup.Visible);
+				Assert.Contains("<value>tj</value>", File.ReadAllText(Path.Combine(TjBoard.Drive, "logging.xml")));
 				Answering(ResponseType.Yes, () => apply.Click());
 				Assert.Contains("<value>run</value>", File.ReadAllText(Path.Combine(TjBoard.Drive, "logging.xml")));
 				Assert.True(Gui.Pump(() => Gui.Field<Label>(win, "InfoLabel").Text == "Evaluation board restarted"), "the board comes back");
@@ -123,6 +127,12 @@ namespace InsightConfig.Tests
 			TjBoard.Connected(win => {
 				Label info = Gui.Field<Label>(win, "calInfoLabel");
 				Button trig = Gui.Field<Button>(win, "caltrigButton");
+				// closing the warnings erases no calibration
+				Answering(ResponseType.DeleteEvent, () => {
+					Gui.Call(win, "OnCalfacButtonPressed", null, EventArgs.Empty);
+					Gui.Call(win, "OnCalbootButtonPressed", null, EventArgs.Empty);
+				});
+				Assert.False(Gui.Pump(() => TjBoard.Received("TJB:MODEL:FACTORYCAL") || TjBoard.Received("TJB:MODEL:BOOTCAL"), 2000));
 				Answering(ResponseType.Yes, () => {
 					Gui.Call(win, "OnCaltrigButtonPressed", null, EventArgs.Empty);
 					Assert.True(Gui.Pump(() => info.Text.StartsWith("Calibrating")), "calibration progress shows");
