@@ -94,6 +94,7 @@ namespace InsightConfig
         public void SetValues(T[] values) {
             _values = (T[])values.Clone();
             SetValuesInternal(_values);
+            _tv.Model = _ls;
         }
 
         protected void PopulateLabel() {
@@ -131,7 +132,7 @@ namespace InsightConfig
 
             SetValuesInternal(_values);
             // RowAxis builds a new store in SetValuesInternal, so the view must be pointed at it
-            // again.
+            // again, here and in SetValues.
             _tv.Model = _ls;
             return true;
         }
@@ -324,7 +325,7 @@ namespace InsightConfig
                     _tv.Selection.UnselectAll();
                     _notify_fn(_refname, this);
                 }
-                catch (FormatException e) {
+                catch (Exception e) when (e is FormatException || e is OverflowException || e is InvalidCastException) {
                     Console.WriteLine("Invalid entry! \"" + new_txt + "\":" + e.ToString());
                 }
             }
@@ -441,7 +442,7 @@ namespace InsightConfig
                     _tv.Selection.UnselectAll();
                     _notify_fn(_refname, this);
                 }
-                catch (FormatException e) {
+                catch (Exception e) when (e is FormatException || e is OverflowException || e is InvalidCastException) {
                     Console.WriteLine("Invalid entry! \"" + new_txt + "\":" + e.ToString());
                 }
             }

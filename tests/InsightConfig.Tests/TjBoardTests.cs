@@ -96,6 +96,14 @@ namespace InsightConfig.Tests
 
 				setup = OpenSetup(win);
 				Assert.Equal("run", Gui.Field<Entry>(setup, "LogfilePrefixEntry").Text);
+				// a row axis given its shared values shows them, and a value too large to read is dropped
+				TreeView ic_tv = Gui.Field<TreeView>(setup, "tvLIIVRowAxis");
+				RowAxis<float> ic = Gui.Field<System.Collections.Generic.List<TjSetting>>(setup, "_settings").OfType<TableTjSetting>()
+					.Select(t => Gui.Field<RowAxis<float>>(t, "_row_axis")).First(a => Gui.Field<TreeView>(a, "_tv") == ic_tv);
+				ic.SetValues(ic.Values.Select(v => v + 1).ToArray());
+				Gui.Call(ic, "ValueEdited", null, new EditedArgs { Args = new object[] { "0", "1e40" } }, ic_tv, 1);
+				ic_tv.Model.GetIterFirst(out TreeIter it);
+				Assert.Equal(ic.Values.Take(2), new[] { (float)ic_tv.Model.GetValue(it, 0), (float)ic_tv.Model.GetValue(it, 1) });
 				Gui.Field<Button>(setup, "CancelButton").Click();
 				Assert.True(Gui.Pump(() => Gui.Field<TjBoardSetup>(win, "_tj_board_setup_dialog") == null), "the setup can open again");
 			});
