@@ -406,8 +406,8 @@ public partial class MainWindow : Gtk.Window
     }
 
     /// <summary>
-    /// Scanning and event refresh are paused here and switched back on only inside FirmwareUpdate.
-    /// If ProgramDefaultPackage throws before reaching it, both stay off.
+    /// Scanning and event refresh are paused here and switched back on inside FirmwareUpdate, or by
+    /// ProgramDefaultPackage when it fails before reaching it.
     /// </summary>
     protected void OnPuDfltPkgActivated(object sender, EventArgs e)
     {
@@ -423,8 +423,8 @@ public partial class MainWindow : Gtk.Window
     /// Removes the previous temporary directory, extracts the embedded package into a new one, then
     /// flashes it. The new directory is kept after the update and removed at the start of the next
     /// call. The resource name is "InsightConfig." followed by GetDftlUpdateFileName(), so both
-    /// must stay in step. Any exception, including a missing resource, is only logged to the
-    /// console.
+    /// must stay in step. Any exception, including a missing resource, is logged and shown, and
+    /// scanning and event refresh come back as FirmwareUpdate brings them back.
     /// </summary>
     private void ProgramDefaultPackage()
     {
@@ -457,6 +457,9 @@ public partial class MainWindow : Gtk.Window
         {
             System.Console.WriteLine("Error in ProgramDefaultPackage:");
             System.Console.WriteLine(ex);
+            ShowMessage(Gtk.MessageType.Error, "The default package could not be programmed.\n" + ex.Message);
+            Insight.PIAdapter.Instance.AutoScan(Insight.PIAdapter.Instance.SCPIVersion >= 0.8 && Insight.PIAdapter.Instance.SCPIInstances == 1);
+            Insight.PIAdapter.Instance.AutoRefreshEvents(true);
         }
     }
 

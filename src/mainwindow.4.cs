@@ -749,9 +749,10 @@ public partial class MainWindow: Gtk.Window
 			
 			try {
 				System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(typeof(VisualisationOptions));
-				System.IO.TextWriter tw = new System.IO.StreamWriter(fname);
-				xs.Serialize(tw, _vis_options);
-				tw.Close();
+				using (System.IO.TextWriter tw = new System.IO.StreamWriter(fname)) {
+					xs.Serialize(tw, _vis_options);
+					tw.Close();
+				}
 				saved = true;
 			} catch (Exception fae) when (fae is IOException || fae is UnauthorizedAccessException) {
 				InfoLabel.Text = "Save workspace failed";
@@ -798,9 +799,10 @@ public partial class MainWindow: Gtk.Window
 		if (fname != null) {
 			try {
 				System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(typeof(VisualisationOptions));
-				System.IO.TextReader tr = new System.IO.StreamReader(fname);
-				vis_opts = (VisualisationOptions)xs.Deserialize(tr);
-				tr.Close();
+				using (System.IO.TextReader tr = new System.IO.StreamReader(fname)) {
+					vis_opts = (VisualisationOptions)xs.Deserialize(tr);
+					tr.Close();
+				}
 				loaded = true;
 
 				

@@ -474,7 +474,7 @@ public partial class MainWindow : Gtk.Window
 
 		protected void OnEvsummClearNewActionActivated(object sender, EventArgs e)
 		{
-			_gd.EventSummary.ClearOccurrances ();
+			_gd?.EventSummary.ClearOccurrances ();
 			if (_gd != null) {
 				_gd.EventSummaryTextReport (evsumm_tv.Buffer);
 			}
@@ -714,8 +714,7 @@ public partial class MainWindow : Gtk.Window
         );
 
         if (fname != null) {
-            LoadActiveMeasurementsFromFile (fname);
-            InfoLabel.Text = "Measurements loaded from file" + System.IO.Path.GetFileName (fname);
+            InfoLabel.Text = LoadActiveMeasurementsFromFile (fname) ? "Measurements loaded from file" + System.IO.Path.GetFileName (fname) : "Measurements load from file failed";
             SetInfoProgressBar (1.0);
         }
         SetMeasControls ();
@@ -733,8 +732,7 @@ public partial class MainWindow : Gtk.Window
         );
 
         if (fname != null) {
-            SaveActiveMeasurementsToFile (fname);
-            InfoLabel.Text = "Measurements written to file " + System.IO.Path.GetFileName (fname);
+            InfoLabel.Text = SaveActiveMeasurementsToFile (fname) ? "Measurements written to file " + System.IO.Path.GetFileName (fname) : "Measurements save to file failed";
             SetInfoProgressBar (1.0);
         }
     }
@@ -754,7 +752,12 @@ public partial class MainWindow : Gtk.Window
             );
 
             if (fname != null) {
-                _measurement_writer = new StreamWriter (fname);
+                try {
+                    _measurement_writer = new StreamWriter (fname);
+                } catch (Exception fae) when (fae is IOException || fae is UnauthorizedAccessException) {
+                    InfoLabel.Text = "Opening log file failed: " + fae.Message;
+                    return;
+                }
                 // This is a comma-separated header, and each logged line is expected to follow
                 // this column order.
                 _measurement_writer.WriteLine ("Timestamp, Port, Gate drive, Name, Value, Units");

@@ -89,6 +89,8 @@ namespace InsightConfig.Tests
 			// the disconnect ends the flash of the dropped drive
 			Assert.Null(Gui.Field<System.Timers.Timer>(Gui.Win, "_fr_toggle_timer"));
 			Assert.Equal("<span>Fault Report</span>", Gui.Field<Label>(Gui.Win, "faultrepLabel").LabelProp);
+			// with no drive selected Clear New has nothing to clear
+			Gui.Call(Gui.Win, "OnEvsummClearNewActionActivated", null, EventArgs.Empty);
 		}
 
 		[Fact]
@@ -245,7 +247,19 @@ namespace InsightConfig.Tests
 				Gui.Field<Gtk.Action>(win, "loadmeasAction").Activate();
 				Assert.Equal(chosen, Rows(live));
 				Assert.DoesNotContain("Vce(Off)", Rows(Gui.Field<TreeView>(win, "measparamTreeview")));
+				// a save or load that fails says so
+				Gui.ChooseFile("/proc/sel.mes");
+				Gui.Field<Gtk.Action>(win, "savemeasAction").Activate();
+				Assert.Equal("Measurements save to file failed", Gui.Field<Label>(win, "InfoLabel").Text);
+				File.WriteAllText(mes, "x");
+				Gui.ChooseFile(mes);
+				Gui.Field<Gtk.Action>(win, "loadmeasAction").Activate();
+				Assert.Equal("Measurements load from file failed", Gui.Field<Label>(win, "InfoLabel").Text);
 
+				// so does a log that can't be opened
+				Gui.ChooseFile("/proc/m.log");
+				Gui.Call(win, "OnStartMeasLogActionActivated", null, EventArgs.Empty);
+				Assert.StartsWith("Opening log file failed", Gui.Field<Label>(win, "InfoLabel").Text);
 				string log = Path.Combine(dir, "m.log");
 				Gui.ChooseFile(log);
 				Gui.Field<Gtk.Action>(win, "startMeasLogAction").Activate();
