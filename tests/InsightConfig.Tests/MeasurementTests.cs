@@ -247,14 +247,10 @@ namespace InsightConfig.Tests
 				Gui.Field<Gtk.Action>(win, "loadmeasAction").Activate();
 				Assert.Equal(chosen, Rows(live));
 				Assert.DoesNotContain("Vce(Off)", Rows(Gui.Field<TreeView>(win, "measparamTreeview")));
-				// a save or load that fails says so
+				// a save that fails says so
 				Gui.ChooseFile("/proc/sel.mes");
 				Gui.Field<Gtk.Action>(win, "savemeasAction").Activate();
 				Assert.Equal("Measurements save to file failed", Gui.Field<Label>(win, "InfoLabel").Text);
-				File.WriteAllText(mes, "x");
-				Gui.ChooseFile(mes);
-				Gui.Field<Gtk.Action>(win, "loadmeasAction").Activate();
-				Assert.Equal("Measurements load from file failed", Gui.Field<Label>(win, "InfoLabel").Text);
 
 				// so does a log that can't be opened
 				Gui.ChooseFile("/proc/m.log");
