@@ -82,6 +82,10 @@ namespace InsightConfig.Tests
 				Gui.Field<Button>(setup, "buttLIIVColAdd").Click();
 				Assert.True(apply.Sensitive);
 
+				// closing the warning uploads nothing and shows the setup again
+				Answering(ResponseType.DeleteEvent, () => apply.Click());
+				Assert.True(setup.Visible);
+				Assert.Contains("<value>tj</value>", File.ReadAllText(Path.Combine(TjBoard.Drive, "logging.xml")));
 				Answering(ResponseType.Yes, () => apply.Click());
 				Assert.Contains("<value>run</value>", File.ReadAllText(Path.Combine(TjBoard.Drive, "logging.xml")));
 				Assert.True(Gui.Pump(() => Gui.Field<Label>(win, "InfoLabel").Text == "Evaluation board restarted"), "the board comes back");
@@ -92,6 +96,14 @@ namespace InsightConfig.Tests
 
 				setup = OpenSetup(win);
 				Assert.Equal("run", Gui.Field<Entry>(setup, "LogfilePrefixEntry").Text);
+				// a row axis given its shared values shows them, and a value too large to read is dropped
+				TreeView ic_tv = Gui.Field<TreeView>(setup, "tvLIIVRowAxis");
+				RowAxis<float> ic = Gui.Field<System.Collections.Generic.List<TjSetting>>(setup, "_settings").OfType<TableTjSetting>()
+					.Select(t => Gui.Field<RowAxis<float>>(t, "_row_axis")).First(a => Gui.Field<TreeView>(a, "_tv") == ic_tv);
+				ic.SetValues(ic.Values.Select(v => v + 1).ToArray());
+				Gui.Call(ic, "ValueEdited", null, new EditedArgs { Args = new object[] { "0", "1e40" } }, ic_tv, 1);
+				ic_tv.Model.GetIterFirst(out TreeIter it);
+				Assert.Equal(ic.Values.Take(2), new[] { (float)ic_tv.Model.GetValue(it, 0), (float)ic_tv.Model.GetValue(it, 1) });
 				Gui.Field<Button>(setup, "CancelButton").Click();
 				Assert.True(Gui.Pump(() => Gui.Field<TjBoardSetup>(win, "_tj_board_setup_dialog") == null), "the setup can open again");
 			});
@@ -123,6 +135,12 @@ namespace InsightConfig.Tests
 			TjBoard.Connected(win => {
 				Label info = Gui.Field<Label>(win, "calInfoLabel");
 				Button trig = Gui.Field<Button>(win, "caltrigButton");
+				// closing the warnings erases no calibration
+				Answering(ResponseType.DeleteEvent, () => {
+					Gui.Call(win, "OnCalfacButtonPressed", null, EventArgs.Empty);
+					Gui.Call(win, "OnCalbootButtonPressed", null, EventArgs.Empty);
+				});
+				Assert.False(Gui.Pump(() => TjBoard.Received("TJB:MODEL:FACTORYCAL") || TjBoard.Received("TJB:MODEL:BOOTCAL"), 2000));
 				Answering(ResponseType.Yes, () => {
 					Gui.Call(win, "OnCaltrigButtonPressed", null, EventArgs.Empty);
 					Assert.True(Gui.Pump(() => info.Text.StartsWith("Calibrating")), "calibration progress shows");
