@@ -94,9 +94,10 @@ namespace VELMENEX
             {
 				if (PuRefParam == null) return null;
 
-				T[] nonpu = new T[_values.Length];
-				for (int i = 0; i < _values.Length; i++)
-					nonpu[i] = (T)((dynamic)_values[i] * (PuRefParam as ConfigParam<float>).Value[0]);
+				T[] values = Values;
+				T[] nonpu = new T[values.Length];
+				for (int i = 0; i < values.Length; i++)
+					nonpu[i] = (T)((dynamic)values[i] * (PuRefParam as ConfigParam<float>).Value[0]);
 
 				return nonpu;
             }

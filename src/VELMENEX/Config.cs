@@ -150,7 +150,7 @@ namespace VELMENEX
                 if (!GetParamValueString(short_name + " R25C", nodes, out r25c))
                 {
                     Console.WriteLine("Using default value for r25c (" + name + ")");
-                    beta = p.BetaAsString;
+                    r25c = p.R25CAsString;
                 }
 
                 return p.SetValueNTC(beta, r25c);
@@ -388,7 +388,7 @@ namespace VELMENEX
                                 descr = new AxisDescr<float>(name, type, units, dims_ref, mutable_values, mutable_dims, dim_size, puref);
                             }
                         }
-                        return true;
+                        return descr != null;
                     }
                 }
             }
@@ -458,8 +458,7 @@ namespace VELMENEX
                 return false;
             }
 
-            p.SetValue(display_table, default_table);
-            return true;
+            return p.SetValue(display_table, default_table);
         }
 
         bool GetTableRows(XmlNode node, int ncols, int nrows, int npages, out List<float[]> output_elems)
