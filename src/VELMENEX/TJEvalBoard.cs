@@ -554,14 +554,24 @@ namespace VELMENEX
                                 // reconnect so we don't need to worry about that
                                 _ausb_present = false;
          
-                                while (!_ausb_present)
+                                // A lost link or a failed heartbeat ends the wait as a comms
+                                // failure, a kill request as an exit.
+                                while (!_ausb_present && !_kill_comms_worker)
                                 {
                                     Console.WriteLine("polling board...");
 
                                     Insight.Event.RaiseEvent(Insight.Event.Values.EvalBoardRescan_POLL, "Waiting for configuration to be re-scanned...");
-                                    ConfigEvalBoard(false);
+                                    if (!ConfigEvalBoard(false) || (_do_heartbeat && !SendHeartbeat()))
+                                    {
+                                        comms_fail = !_kill_comms_worker;
+                                        break;
+                                    }
                                   
                                     Thread.Sleep(250);
+                                }
+                                if (comms_fail || _kill_comms_worker)
+                                {
+                                    break;
                                 }
 
                                 // Restart streaming
@@ -873,7 +883,7 @@ namespace VELMENEX
         {
             SCPI.FileSyncRequest req = new SCPI.FileSyncRequest(this._con);
             SCPI.FileSyncRequestResult rr = req.Do() as SCPI.FileSyncRequestResult;
-            Console.WriteLine($"File sync response was {rr.Response}");
+            Console.WriteLine($"File sync response was {rr?.Response}");
 
             return req.Succeeded;
         }

@@ -160,7 +160,8 @@ namespace VELMENEX
 		private void TransferDisplayTable()
 		{
 			// Rows are stored page-major, at index row + pg * NRows. For example, with NRows = 4,
-			// page 2 row 1 is Rows[9]. The default rows are overwritten in place.
+			// page 2 row 1 is Rows[9]. The default rows are overwritten in place, but a cell outside
+			// the display table's axis ranges keeps its value.
 			for(int pg = 0; pg < _dflt_table.NPages; pg++)
 			{
 				for (int row = 0; row < _dflt_table.NRows; row++)
@@ -171,7 +172,7 @@ namespace VELMENEX
 						modrow[col] = Lookup2D((TableDescr2D<TAxis, TData>)_display_table, 
 							_dflt_table.RowAxis.RealValues[col], 
 							_dflt_table.ColAxis.RealValues[row], 
-							pg);
+							pg, modrow[col]);
 					}
 				}
 			}
@@ -184,20 +185,20 @@ namespace VELMENEX
 		}
 
 		/* Interpolation lookup for rows of 1D tables */
-		private TData Lookup1DRow(TableDescr1D<TAxis, TData> table, dynamic row_axis_val, int row_idx, int page_idx)
+		private TData Lookup1DRow(TableDescr1D<TAxis, TData> table, dynamic row_axis_val, int row_idx, int page_idx, TData outside = default(TData))
 		{
 			TAxis[] ax = table.RowAxis.RealValues;
 			TData[] rowvals = table.Rows[row_idx + page_idx * table.NRows];
 			Console.WriteLine("table.Ncols is " + table.NCols);
-			// A point below the first axis value or above the last one yields zero rather than the
-			// edge value.
+			// A point below the first axis value or above the last one yields outside (zero unless
+			// given) rather than the edge value.
 			if (row_axis_val < ax[0])
 			{
-				return (TData)(dynamic)0;
+				return outside;
 			}
 			if (row_axis_val > ax[table.NCols - 1])
 			{
-				return (TData)(dynamic)0;
+				return outside;
 			}
 			int i = 1;
 			while (row_axis_val > ax[i] && i < table.RowAxis.NElems)
@@ -211,16 +212,16 @@ namespace VELMENEX
 
 
 		/* Interpolation lookup for 2D tables */
-		private TData Lookup2D(TableDescr2D<TAxis, TData> table, dynamic row_axis_val, dynamic col_axis_val, int page_idx)
+		private TData Lookup2D(TableDescr2D<TAxis, TData> table, dynamic row_axis_val, dynamic col_axis_val, int page_idx, TData outside)
 		{
 			TAxis[] axy = table.ColAxis.RealValues;
 			if (col_axis_val < axy[0])
 			{
-				return (TData)(dynamic)0;
+				return outside;
 			}
 			if (col_axis_val > axy[table.NRows - 1])
 			{
-				return (TData)(dynamic)0;
+				return outside;
 			}
 			int j = 1;
 			while (col_axis_val > axy[j] && j < table.ColAxis.NElems)
@@ -229,8 +230,8 @@ namespace VELMENEX
 			}
 			// Bilinear interpolation: interpolate along the row axis in the two bracketing rows
 			// j-1 and j, then blend the two results along the column axis.
-			dynamic row_interp_lo = Lookup1DRow(table, row_axis_val, j - 1, page_idx);
-			dynamic row_interp_hi = Lookup1DRow(table, row_axis_val, j, page_idx);
+			dynamic row_interp_lo = Lookup1DRow(table, row_axis_val, j - 1, page_idx, outside);
+			dynamic row_interp_hi = Lookup1DRow(table, row_axis_val, j, page_idx, outside);
 			return row_interp_lo + (col_axis_val - axy[j - 1]) / ((dynamic)axy[j] - axy[j - 1]) * (row_interp_hi - row_interp_lo);
 		}
 

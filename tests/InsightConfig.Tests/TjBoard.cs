@@ -38,6 +38,9 @@ namespace InsightConfig.Tests
 			}
 		}
 
+		/// <summary>The running board stand-in's process.</summary>
+		public static Process BoardProcess { get; private set; }
+
 		public static VELMENEX.EvalBoard Board {
 			get { return VELMENEX.TJEvalBoard.Instance; }
 		}
@@ -116,13 +119,12 @@ namespace InsightConfig.Tests
 		{
 			Served(root => {
 				MainWindow win = Gui.Win;
-				Process board = null;
 				lock (_received) {
 					_received.Clear();
 				}
 				try {
 					int port = Gui.FreePort();
-					board = Start(Path.Combine(Root(), "stubs", "TjBoardStandIn", "tjboard.py") + " " + port + " " + Drive);
+					BoardProcess = Start(Path.Combine(Root(), "stubs", "TjBoardStandIn", "tjboard.py") + " " + port + " " + Drive);
 					Assert.True(Gui.Pump(() => Received("TJ board stand-in on"), 10000), "the board stand-in starts");
 
 					Insight.Registry.WriteKey("Connection Link", "Network");
@@ -139,7 +141,7 @@ namespace InsightConfig.Tests
 					Insight.Registry.WriteKey("Connection Link", "Virtual");
 					Insight.Registry.WriteKey("Connection Device", "Adapter");
 					ConnectionSetup.UseSavedConnection();
-					Gui.Stop(board);
+					Gui.Stop(BoardProcess);
 				}
 			});
 		}

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using Gtk;
 using VELMENEX;
 using Xunit;
@@ -80,6 +81,7 @@ namespace InsightConfig.Tests
 				Assert.False(apply.Sensitive);
 				prefix.Text = "run";
 				Gui.Field<Button>(setup, "buttLIIVColAdd").Click();
+				Gui.Field<Button>(setup, "buttLITurnOnEDissColRm").Click();
 				Assert.True(apply.Sensitive);
 
 				Answering(ResponseType.Yes, () => apply.Click());
@@ -89,11 +91,23 @@ namespace InsightConfig.Tests
 				Assert.True(Gui.Pump(() => TjBoard.Board.LogfileName == "run_00002.csv"), "the board logs with the new prefix");
 				TjBoard.Board.Configs.GetConfig("Model", out Config model);
 				Assert.Equal(8, ((TableConfigParam<float, float>)model.GetParam("IV LUT- Lower IGBT")).DisplayTable.RowAxis.NElems);
+				// The default's cells past the narrowed display keep their values.
+				Assert.Equal(32.15f, ((TableConfigParam<float, float>)model.GetParam("Switching Energy LUT - Lower IGBT Turn On")).DefaultTable.Rows[0][7]);
 
 				setup = OpenSetup(win);
 				Assert.Equal("run", Gui.Field<Entry>(setup, "LogfilePrefixEntry").Text);
 				Gui.Field<Button>(setup, "CancelButton").Click();
 				Assert.True(Gui.Pump(() => Gui.Field<TjBoardSetup>(win, "_tj_board_setup_dialog") == null), "the setup can open again");
+
+				// The board lost while it restarts ends the connection.
+				setup = OpenSetup(win);
+				Gui.Field<Entry>(setup, "LogfilePrefixEntry").Text = "lost";
+				Answering(ResponseType.Yes, () => {
+					Gui.Field<Button>(setup, "ApplyButton").Click();
+					Assert.True(Gui.Pump(() => Gui.Field<Label>(win, "InfoLabel").Text.StartsWith("Waiting")), "the board restarts");
+					Gui.Stop(TjBoard.BoardProcess);
+					Assert.True(Gui.Pump(() => Gui.Field<Label>(win, "InfoLabel").Text == "The connection was lost"), "the lost board is reported");
+				});
 			});
 		}
 
@@ -150,11 +164,18 @@ namespace InsightConfig.Tests
 		public void ConfigsReadAndWrittenBackOverFtp()
 		{
 			TjBoard.Served(root => {
+				// A thermistor without its R25C entry, and an axis that takes its values from a parameter, in per unit of another
+				string pl_file = Path.Combine(TjBoard.Drive, "programmable_logic.xml"), model_file = Path.Combine(TjBoard.Drive, "model.xml");
+				File.WriteAllText(pl_file, Regex.Replace(File.ReadAllText(pl_file), @"<parameter>\s*<name>Tref1 R25C</name>.*?</parameter>", "", RegexOptions.Singleline));
+				File.WriteAllText(model_file, File.ReadAllText(model_file).Replace("<ref>IV LUT Temperatures</ref>", "<ref>IV LUT Temperatures</ref><puref>Device rated current</puref>"));
 				Configs sent = new Configs(IPAddress.Loopback, root);
 				sent.GetConfig("Programmable Logic", out Config pl);
 				Assert.StartsWith("PTC,0,1000,", pl.GetParam("Tref3 Type").ValueAsString());
+				Assert.Equal("NTC,3435,10000", pl.GetParam("Tref1 Type").ValueAsString());
 				sent.GetConfig("Model", out Config model);
 				Assert.Equal(7, ((TableConfigParam<float, float>)model.GetParam("IV LUT- Lower IGBT")).DisplayTable.RowAxis.NElems);
+				TjBoard.Board.Configs = sent;
+				Assert.Equal(125 * 450f, ((TableConfigParam<float, float>)model.GetParam("IV LUT- Lower IGBT")).DisplayTable.ColAxis.RealValues[1]);
 				Assert.True(pl.GetParam("Vce Compensation Lower").SetValue("40"));
 				Assert.True(sent.ToFTP());
 
