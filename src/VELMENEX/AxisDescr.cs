@@ -125,10 +125,10 @@ namespace VELMENEX
 
 			string[] strings = new string[values.Length];
 			for (int i = 0; i < values.Length; i++)
-				strings[i] = values[i].ToString();
+				strings[i] = Convert.ToString(values[i], System.Globalization.CultureInfo.InvariantCulture);
 
 			// A referenced axis writes comma-joined text into the parameter, e.g. {1, 2.5} becomes
-			// "1,2.5"; the count changes only if the parameter accepts it.
+			// "1,2.5" whatever the user's culture; the count changes only if the parameter accepts it.
 			string str = String.Join(",", strings);
 
 			if (RefParam.SetValue(str)) {
