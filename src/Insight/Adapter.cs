@@ -506,8 +506,8 @@ namespace Insight {
             return false;
         }
         /// <summary>
-        /// Only one drive upgrade can be queued at a time; a request made while one is pending is
-        /// ignored. The return value does not show whether the request was queued.
+        /// Only one drive upgrade can be queued at a time; a request made while one is pending, or
+        /// for an index with no drive, is refused with false.
         /// </summary>
         public bool UpgradeGD(String pkg_fn, int idx)
         {
@@ -515,18 +515,19 @@ namespace Insight {
             {
                 if (_gd_upgrade_list.Count == 0)
                 {
-                    if (idx < _ports.Count)
+                    if (idx < _gatedrives.Count)
                     {
                         _gd_upgrade_pkg_fn = pkg_fn;
                         lock (_gatedrives_lock)
                         {
                             _gd_upgrade_list.Add(_gatedrives[idx]);
                         }
+                        return true;
                     }
                 }
             }
 
-            return true;
+            return false;
         }
         public bool AdapterUpgradeInfo(String pkg_fn, out string release)
         {
@@ -761,7 +762,7 @@ namespace Insight {
         /// </summary>
         public void RefreshEvSummary(int idx)
         {
-            if (idx < _ports.Count)
+            if (idx < _gatedrives.Count)
             {
                 GateDrive gd = _gatedrives[idx];
                 if (gd.HasEventSummary)
@@ -1497,7 +1498,7 @@ namespace Insight {
         }
         private bool GetDeviceInfo(int idx, bool InhibitEvents)
         {
-            return GetDeviceInfo(_gatedrives[idx], idx, InhibitEvents);
+            return idx < _gatedrives.Count && GetDeviceInfo(_gatedrives[idx], idx, InhibitEvents);
         }
         private bool GetDeviceInfo(GateDrive gd, int idx, bool InhibitEvents)
         {
@@ -2368,13 +2369,17 @@ namespace Insight {
                         UFMFS new_fs = new UFMFS(PIAdapter.Instance.GetConnection(), gd.Index);
                         gd.SetFS(new_fs);
                     }
-                    gd.FS.DumpUFM(0, 8192, 1, 900, out contents, true);
+                    if (!gd.FS.DumpUFM(0, 8192, 1, 900, out contents, true))
+                    {
+                        Event.RaiseEvent(Event.Values.GDUFMDump_FAIL, dump_fn);
+                        return false;
+                    }
                     try
                     {
                         File.WriteAllBytes(dump_fn, contents);
                         Event.RaiseEvent(Event.Values.GDUFMDump_OK, dump_fn);
                     }
-                    catch (UnauthorizedAccessException)
+                    catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
                     {
                         Event.RaiseEvent(Event.Values.GDUFMDump_FAIL, dump_fn);
                         return false;
@@ -2393,8 +2398,18 @@ namespace Insight {
                         gd.SetFS(new_fs);
                     }
                     // After writing, the PLD is refreshed, and FirmwareUpdated makes the next scan
-                    // do a full read of this drive.
-                    if (gd.FS.WriteUFMDump(load_fn, 0, 8192, 1, 900))
+                    // do a full read of this drive. A file that cannot be opened or read fails
+                    // the load like any other refused file.
+                    bool written;
+                    try
+                    {
+                        written = gd.FS.WriteUFMDump(load_fn, 0, 8192, 1, 900);
+                    }
+                    catch (FileAccessException)
+                    {
+                        written = false;
+                    }
+                    if (written)
                     {
                         SCPI.PLDRefreshRequest prr = new SCPI.PLDRefreshRequest(Insight.PIAdapter.Instance.GetConnection(), gd.Index);
                         prr.Do();

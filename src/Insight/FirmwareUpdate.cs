@@ -69,8 +69,7 @@ namespace Insight
         private string _file_path;
         private string _release;
         /// <summary>
-        /// Sum of Size over accepted update files. It is never reset, so it keeps growing on a
-        /// repeated call.
+        /// Sum of Size over accepted update files, reset with the file list by each ProcessManifest.
         /// </summary>
         public long TotalSize;
 
@@ -94,8 +93,8 @@ namespace Insight
             if (ret)
             {
                 ret = ProcessManifest();
-                CleanUp();
             }
+            CleanUp();
 
             release = _release;
             return ret;
@@ -105,7 +104,11 @@ namespace Insight
         public bool Do()
         {
             if (!ExtractPackage())
+            {
+                CleanUp();
+                Event.RaiseEvent(Event.Values.Update_INFO, "100, Firmware update failed.");
                 return false;
+            }
 
             // The number before the comma is the progress figure. Success and failure both end at
             // 100.
@@ -241,12 +244,16 @@ namespace Insight
                     File.Delete(_file_path + s);
                 }
             }
+            // A failed extraction can leave a part-written file, or no folder at all.
             Console.WriteLine("Deleting directory: \"" + _file_path + "\"");
-            Directory.Delete(_file_path);
+            if (Directory.Exists(_file_path))
+                Directory.Delete(_file_path, true);
         }
 
         private bool ProcessManifest()
         {
+            _update_files.Clear();
+            TotalSize = 0;
             // Exact, case-sensitive match, so the manifest must sit at the package root.
             if (_extracted_files.Find(x => x == "manifest.xml") == null)
             {

@@ -104,8 +104,11 @@ namespace Insight
                 progress += progress_per_file / 2;
                 Event.RaiseEvent(Event.Values.Update_INFO, String.Format("{0}, Firmware update: Restoring original application...", progress));
                 UpdateFile recovery = new UpdateFile(Format.Binary, Type.Application, target, SubTarget.STM32, cpr_backup_fn);
-                recovery_failed = !DoUpdate(recovery);
+                Updater recovery_updater;
+                recovery_failed = !DoUpdate(recovery, out recovery_updater);
                 Event.RaiseEvent(recovery_failed ? Event.Values.GDUpdate_RECOVERY_FAIL : Event.Values.GDUpdate_RECOVERY_OK, "TODO");
+                // The restore takes its own backup when the image is still valid.
+                ((GDAppUpdater)recovery_updater).CleanUp();
             }
 
             // Backup files are deleted only after the restore, which reads from them.
@@ -310,8 +313,14 @@ namespace Insight
                 _backup_fn = FirmwareUpdate.GetRandomFileName();
                 Directory.CreateDirectory(_backup_dn);
 
-                // Read existing application into temp directory
-                ReadApp(_backup_dn + _backup_fn, "Backing up existing application...");
+                // Read existing application into temp directory. Without a backup nothing is
+                // erased, and there is nothing to restore.
+                if (!ReadApp(_backup_dn + _backup_fn, "Backing up existing application..."))
+                {
+                    Directory.Delete(_backup_dn);
+                    _backup_dn = _backup_fn = null;
+                    return false;
+                }
             }
 
             if (!WriteApp(_file.Name, Descr()))
@@ -553,6 +562,10 @@ namespace Insight
             req.Do();
             if (!req.Succeeded)
             {
+                if (PIAdapter.Instance.SCPIVersion >= 0.8)
+                {
+                    new SCPI.SetCoAPTmoutRequest(_conn, tmout).Do();
+                }
                 return false;
             }
 

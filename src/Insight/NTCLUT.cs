@@ -48,7 +48,7 @@ namespace Insight
 			Temps = temps;
 			NElems = nelems;
 			
-			if ((nelems <= 0)
+			if ((nelems < 2)
 				|| (resistances.Length < nelems)
 				|| (temps.Length < nelems)) 
 			{

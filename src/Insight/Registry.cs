@@ -20,6 +20,7 @@ namespace Insight
                 k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(base_reg_key);
 
             k.SetValue(name, value);
+            k.Close();
         }
 
         /// <summary>
@@ -36,6 +37,7 @@ namespace Insight
             }
 
             value = (string)k.GetValue(name);
+            k.Close();
         }
 
         public static void DeleteKey(string name)
@@ -43,10 +45,13 @@ namespace Insight
             // A missing value is only logged, never thrown.
             Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(base_reg_key, true);
             if (k != null)
+            {
                 if (k.GetValue(name) != null)
                     k.DeleteValue(name);
                 else
                     Console.WriteLine("DeleteKey: " + name + " doesn't exist!");
+                k.Close();
+            }
         }
     }
 }

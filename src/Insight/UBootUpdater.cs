@@ -159,7 +159,7 @@ namespace Insight
                 Console.WriteLine("Based on ip address: " + ipaddr + ", defaulting gw to " + gw);
                 env_vars.Add("gatewayip", gw);
             }
-            Console.WriteLine(env_vars);
+            Console.WriteLine(String.Join(", ", env_vars));
 
             return true;
         }

@@ -264,15 +264,18 @@ namespace Insight
 				return true;
 			}
 			Console.WriteLine("Attempting to build new FS");
-			//Attempt a rebuild of fs for the sake of room temporarily
-			List<UFMFSFile> fixed_list = _files.FindAll(f => f.FixedAddress);
-			List<UFMFSFile> unfixed_list=  _files.FindAll(f => !f.FixedAddress);
+			//Attempt a rebuild of fs for the sake of room temporarily. A file not read yet keeps
+			//its address, since Sync reads it from there.
+			List<UFMFSFile> fixed_list = _files.FindAll(f => f.FixedAddress || f.Content == null);
+			List<UFMFSFile> unfixed_list=  _files.FindAll(f => !f.FixedAddress && f.Content != null);
 			if (toadd.FixedAddress)
 				fixed_list.Add(toadd);
 			else
 				unfixed_list.Add(toadd);
-			// From here on, a failure leaves _files holding only the files placed so far.
-			_files.Clear();
+			// A failure puts back the old list and addresses.
+			List<UFMFSFile> old_files = _files;
+			List<int> old_addresses = _files.ConvertAll(f => f.Address);
+			_files = new List<UFMFSFile>();
 			foreach (UFMFSFile f in fixed_list)
 			{
 				if (IsFree(f.Address, f.Length))
@@ -299,8 +302,10 @@ namespace Insight
 			}
 			Console.WriteLine("Rebuilt FS OK!");
 			return true;
-		//Most of this process has been destructive!
 		bail:
+			for (int i = 0; i < old_files.Count; i++)
+				old_files[i].Address = old_addresses[i];
+			_files = old_files;
 			return false;
 		}
 		/// <summary>
@@ -337,7 +342,7 @@ namespace Insight
 			int end = address + length - 1;
 			//Check writing in the headers/descrs
 			int maxaddr = Constants.UFM_sz - Constants.hdr_sz - ((_files.Count + 1) * Constants.descr_sz);
-			if (end > maxaddr)
+			if (end >= maxaddr)
 			{
 				Console.WriteLine("File overruns headers/descriptors!");
 				return false;
@@ -518,13 +523,6 @@ namespace Insight
 				+ ", idx " + idx + ", len " + len);
 				goto bail;
 			}
-			// Erases the whole area, not just idx..idx+len, and does so before the source file is
-			// opened.
-			if (!Format(coap_retries, coap_tmout_ms))
-			{
-				Console.WriteLine("WriteUFMDump: Format failed!");
-				goto bail;
-			}
 			UFMFSFile ufmfile = new UFMFSFile(idx, len, false,
 					FSFileType.Unknown, 0);
 			byte[] file_contents;
@@ -547,6 +545,13 @@ namespace Insight
 			// A file that is not a whole image is refused (SetContent says why).
 			if (!ufmfile.SetContent(file_contents, false))
 			{
+				goto bail;
+			}
+			// Erases the whole area, not just idx..idx+len, and only once the source file has been
+			// read and accepted.
+			if (!Format(coap_retries, coap_tmout_ms))
+			{
+				Console.WriteLine("WriteUFMDump: Format failed!");
 				goto bail;
 			}
 			Action<string> update_fn = (x) => Event.RaiseEvent(

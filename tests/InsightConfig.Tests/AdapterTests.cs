@@ -79,6 +79,15 @@ namespace InsightConfig.Tests
 				Gui.ChooseFile("/proc/about.txt");
 				Gui.Call(win, "OnAboutSaveActionActivated", null, EventArgs.Empty);
 				Assert.StartsWith("The file /proc/about.txt could not be written.", msg);
+
+				// port 3 has no drive: its upgrade is refused and its refresh fails with a message
+				Assert.False(Insight.PIAdapter.Instance.UpgradeGD("gd.pkg", 3));
+				Insight.PIAdapter.Instance.RefreshEvSummary(3);
+				System.Collections.Generic.List<string> said = FirmwareTests.Answering(d => Gtk.ResponseType.Ok, s => {
+					Insight.PIAdapter.Instance.RefreshGDInfo(3);
+					Assert.True(Gui.Pump(() => s.Count > 0));
+				});
+				Assert.Equal("Refreshing the information failed.", said[0]);
 			});
 		}
 

@@ -277,6 +277,20 @@ namespace InsightConfig.Tests
 				string ip = PIAdapter.Instance.GateDrives.First(g => g.PortNumber == 1).IPv6Address;
 				Assert.Contains("Left leg", Label(GDButtons(win).First(b => b.Name == "gatedrive" + ip)));
 			});
+
+			// where name files go: a rebuild that can't place every file keeps all where they were,
+			// a file not read yet stays where Sync reads it, and none reaches the descriptors
+			UFMFS fs = new UFMFS(null, 0);
+			Assert.True(fs.AddFile(4040, FSFileType.RgOnValues, new byte[4040]) && fs.AddFile(4040, FSFileType.FriendlyName, new byte[4040]));
+			Assert.False(fs.AddFile(0, 100, FSFileType.SwitchingConfig, new byte[100]));
+			Assert.Equal(new[] { 0, 4048 }, fs.Files.Select(f => f.GetAddress()));
+			fs = new UFMFS(null, 0);
+			Assert.True(fs.AddFile(0, 100, FSFileType.FriendlyName, null));
+			Assert.False(fs.AddFile(0, 50, FSFileType.SwitchingConfig, new byte[50]));
+			Assert.Equal(0, fs.Files.Single().GetAddress());
+			fs = new UFMFS(null, 0);
+			Assert.False(fs.AddFile(8161, FSFileType.FriendlyName, new byte[8161]));
+			Assert.True(fs.AddFile(8160, FSFileType.FriendlyName, new byte[8160]));
 		}
 
 		[Fact]
@@ -347,19 +361,27 @@ namespace InsightConfig.Tests
 				gd.FriendlyNameUpdated = true;
 				Await(Insight.Event.Values.FNWrite_OK, names);
 
-				// a file that is not a whole UFM image is refused, and the worker starts its session anew ...
+				// a file that is not a whole UFM image, or none, is refused, an export that can't be
+				// written fails, and each time the worker starts its session anew with the UFM kept ...
 				string part = TempFile(".ufm");
 				File.WriteAllBytes(part, before.Take(57).ToArray());
-				List<string> said = FirmwareTests.Answering(d => ResponseType.Ok, s => {
-					Gui.ChooseFile(part);
-					Gui.Call(win, "OnImportFSActionActivated", null, EventArgs.Empty);
-					Assert.True(Gui.Pump(() => s.Count == 2 && GDButtons(win).Count == 0));
-				});
-				Assert.Contains("The UFM could not be imported from " + part, said);
+				foreach (string fn in new[] { part, part + ".missing", "/proc/x.ufm" }) {
+					List<string> said = FirmwareTests.Answering(d => ResponseType.Ok, s => {
+						if (fn == part + ".missing") {
+							gd.FSLoadDumpFN = fn;
+						} else {
+							Gui.ChooseFile(fn);
+							Gui.Call(win, fn == part ? "OnImportFSActionActivated" : "OnExportFSActionActivated", null, EventArgs.Empty);
+						}
+						Assert.True(Gui.Pump(() => s.Count == 2 && GDButtons(win).Count == 0));
+					});
+					Assert.Contains(fn.StartsWith("/proc") ? "The UFM could not be exported to " + fn : "The UFM could not be imported from " + fn, said);
+					Gui.Call(win, "OnConnectActionActivated", null, EventArgs.Empty);
+					Assert.True(Gui.Pump(() => GDButtons(win).Count == 3));
+					gd = Select(win, 2);
+					Assert.Contains("Changed", Label(GDButtons(win).First(b => b.Active)));
+				}
 				File.Delete(part);
-				Gui.Call(win, "OnConnectActionActivated", null, EventArgs.Empty);
-				Assert.True(Gui.Pump(() => GDButtons(win).Count == 3));
-				Select(win, 2);
 
 				// ... and the import restores it
 				Gui.ChooseFile(dump);

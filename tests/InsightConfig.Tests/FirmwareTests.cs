@@ -217,6 +217,10 @@ namespace InsightConfig.Tests
 			File.WriteAllBytes(Path.Combine(dir, "half"), File.ReadAllBytes(Path.Combine(dir, "APP-2001-T")).Take(16384).ToArray());
 			string pkg = Package(dir, "gd.pkg", "R1.2", "application:AP:STM32:APP-2001-T");
 			string half = Package(dir, "half.pkg", "R1.3", "application:AP:STM32:half");
+			// the package is read afresh each time
+			Insight.GateDriveUpdate gdu = new Insight.GateDriveUpdate(null, 0, pkg);
+			string rel;
+			Assert.True(gdu.Release(out rel) && gdu.Release(out rel));
 			AdapterTests.Connected(win => {
 				Gui.Field<ButtonBox>(win, "vbuttonbox1").Children.OfType<ToggleButton>().First(b => b.Name.Contains("gatedrive")).Active = true;
 				Func<string> app = () => Gui.Field<Insight.GateDrive>(win, "_gd")?.AppPartNumber;
