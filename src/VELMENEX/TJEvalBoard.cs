@@ -99,7 +99,7 @@ namespace VELMENEX
 		public EvalBoard() 
 		{
             // GetID only accepts versions of 1.0 or more, so -1.0 always reads as "no valid ID".
-            SCPIVersion = -1.0;    // Set to invalid
+            SCPIVersion = Constants.InvalidSCPIVersion;    // Set to invalid
 
             this._data_callback = null;
             this._stream_data = false;
@@ -170,7 +170,7 @@ namespace VELMENEX
             Manufacturer = null;
             Model = null;
             Serial = null;
-            SCPIVersion = -1.0;
+            SCPIVersion = Constants.InvalidSCPIVersion;
             PartNumber = null;
             FTPRootPath = null;
 
@@ -486,7 +486,7 @@ namespace VELMENEX
                         if (!_kill_comms_worker && this._do_heartbeat)
                         {
                             // Send a heartbeat every second
-                            if (swatch.ElapsedMilliseconds > 1000)
+                            if (swatch.ElapsedMilliseconds > Constants.HeartBeatIntervalMs)
                             {
                                 swatch.Restart();
 
@@ -709,7 +709,7 @@ namespace VELMENEX
 
                                 // Measured since the last item of any type, so time spent handling
                                 // requests also counts toward the 10 s limit.
-                                if (temp.ElapsedMilliseconds > 10000)
+                                if (temp.ElapsedMilliseconds > Constants.StreamTmoutMs)
                                 {
                                     Console.WriteLine("Stream timed out!");
                                     comms_fail = true;
@@ -909,7 +909,7 @@ namespace VELMENEX
 				this.SCPIVersion 	= rr.Version;
                 // The ID fields are stored even when the version is below 1.0, but the method
                 // still returns false then.
-                if(SCPIVersion >= 1.0)
+                if(SCPIVersion >= Constants.MinSCPIVersion)
                 {
                     return true;
                 }
