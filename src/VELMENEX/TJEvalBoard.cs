@@ -116,10 +116,10 @@ namespace VELMENEX
             this._config_model_stats = false;
 
             // Check registry to enable or disable heartbeat
-            Insight.Registry.ReadKey("Disable TJ HeartBeat", out string heartbeat);
+            Insight.Registry.ReadKey(Constants.HeartBeatDisableKey, out string heartbeat);
             // Only the exact value "yes" disables the heartbeat. A missing key or any other value
             // leaves it on.
-            _do_heartbeat = heartbeat == null || heartbeat != "yes";
+            _do_heartbeat = heartbeat == null || heartbeat != Constants.HeartBeatDisableValue;
             Console.WriteLine("Heartbeat is " + (_do_heartbeat ? "enabled" : "disabled"));
         }
 
