@@ -421,7 +421,7 @@ namespace VELMENEX
             uint do_events = 0;
 
             // Time since the last streamed item. Ten seconds without one counts as a lost stream.
-            Stopwatch temp = new Stopwatch();
+            Stopwatch stream_watch = new Stopwatch();
             Stopwatch swatch = new Stopwatch();
             swatch.Restart();
 
@@ -478,7 +478,7 @@ namespace VELMENEX
                     }
 
                     // Main loop
-                    bool temp_b = _ausb_present;
+                    bool board_configured = _ausb_present;
 
                     while (!_kill_comms_worker)
                     {
@@ -513,7 +513,7 @@ namespace VELMENEX
                             Thread.Sleep(10);
                          
                             // Board has become present - configure it
-                            if (!temp_b)
+                            if (!board_configured)
                             {
                                 if (!ConfigEvalBoard(false))
                                 {
@@ -522,7 +522,7 @@ namespace VELMENEX
                                 }
 
                                 Insight.Event.RaiseEvent(Insight.Event.Values.EvalBoardConfig_OK, "Evaluation board configured");                          
-                                temp_b = true;
+                                board_configured = true;
                             }
 
                             // Deal with rescan requests
@@ -582,7 +582,7 @@ namespace VELMENEX
                                 {
                                     Console.WriteLine("restarting streaming..!");
                                     this._data_is_streaming = StartDataStreaming();
-                                    temp.Restart();
+                                    stream_watch.Restart();
                                     Console.WriteLine("streaming restart " + (this._data_is_streaming ? "success" : "FAILED") + "!");
 
                                     if (!this._data_is_streaming)
@@ -671,7 +671,7 @@ namespace VELMENEX
                                     // Check for new telemetry packages
                                     while (GetNextStreamedItem(out SCPI.RequestResult new_item))
                                     {
-                                        temp.Restart();
+                                        stream_watch.Restart();
 
                                         if (new_item is SCPI.GetTJBLiveStatsRequestResult)
                                         {
@@ -709,7 +709,7 @@ namespace VELMENEX
 
                                 // Measured since the last item of any type, so time spent handling
                                 // requests also counts toward the 10 s limit.
-                                if (temp.ElapsedMilliseconds > Constants.StreamTmoutMs)
+                                if (stream_watch.ElapsedMilliseconds > Constants.StreamTmoutMs)
                                 {
                                     Console.WriteLine("Stream timed out!");
                                     comms_fail = true;
@@ -724,7 +724,7 @@ namespace VELMENEX
                                     // is retried on each pass while a stream is requested.
                                     this._data_is_streaming = StartDataStreaming();
                                     do_events = 0;
-                                    temp.Restart();
+                                    stream_watch.Restart();
                                 }
                                 else
                                 {
@@ -766,7 +766,7 @@ namespace VELMENEX
                             Insight.Event.RaiseEvent(Insight.Event.Values.EvalBoardUSB_STATUS, this.LastUSBParseResult);
                             // Cleared so the configured event is raised again when the board
                             // returns.
-                            temp_b = false;
+                            board_configured = false;
                         }
                     }
                 }
