@@ -357,9 +357,9 @@ namespace VELMENEX
 				{
 					TData[] vs = table.Rows[i * table.NRows + j];
 					var strs = new string[vs.Length];
-					for (var qq = 0; qq < vs.Length; qq++)
+					for (var col = 0; col < vs.Length; col++)
 					{
-						strs[qq] = vs[qq].ToString();
+						strs[col] = vs[col].ToString();
 					}
 					yield return strs;
 				}
