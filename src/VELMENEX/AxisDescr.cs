@@ -27,7 +27,6 @@ namespace VELMENEX
 
 				// Looked up once on first use and cached; a missing "Model" config throws.
 				if (_ref == null) {
-					Configs configs = new Configs();
 					Config model_config;
 
 					if (!TJEvalBoard.Instance.Configs.GetConfig("Model", out model_config))
@@ -45,7 +44,6 @@ namespace VELMENEX
 					return null;
 
 				if (_puref == null) {
-					Configs configs = new Configs();
 					Config model_config;
 
 					if (!TJEvalBoard.Instance.Configs.GetConfig("Model", out model_config))
