@@ -99,7 +99,7 @@ namespace VELMENEX
 		public EvalBoard() 
 		{
             // GetID only accepts versions of 1.0 or more, so -1.0 always reads as "no valid ID".
-            SCPIVersion = -1.0;    // Set to invalid
+            SCPIVersion = Constants.InvalidSCPIVersion;    // Set to invalid
 
             this._data_callback = null;
             this._stream_data = false;
@@ -116,10 +116,10 @@ namespace VELMENEX
             this._config_model_stats = false;
 
             // Check registry to enable or disable heartbeat
-            Insight.Registry.ReadKey("Disable TJ HeartBeat", out string heartbeat);
+            Insight.Registry.ReadKey(Constants.HeartBeatDisableKey, out string heartbeat);
             // Only the exact value "yes" disables the heartbeat. A missing key or any other value
             // leaves it on.
-            _do_heartbeat = heartbeat == null || heartbeat != "yes";
+            _do_heartbeat = heartbeat == null || heartbeat != Constants.HeartBeatDisableValue;
             Console.WriteLine("Heartbeat is " + (_do_heartbeat ? "enabled" : "disabled"));
         }
 
@@ -170,7 +170,7 @@ namespace VELMENEX
             Manufacturer = null;
             Model = null;
             Serial = null;
-            SCPIVersion = -1.0;
+            SCPIVersion = Constants.InvalidSCPIVersion;
             PartNumber = null;
             FTPRootPath = null;
 
@@ -421,7 +421,7 @@ namespace VELMENEX
             uint do_events = 0;
 
             // Time since the last streamed item. Ten seconds without one counts as a lost stream.
-            Stopwatch temp = new Stopwatch();
+            Stopwatch stream_watch = new Stopwatch();
             Stopwatch swatch = new Stopwatch();
             swatch.Restart();
 
@@ -478,7 +478,7 @@ namespace VELMENEX
                     }
 
                     // Main loop
-                    bool temp_b = _ausb_present;
+                    bool board_configured = _ausb_present;
 
                     while (!_kill_comms_worker)
                     {
@@ -486,7 +486,7 @@ namespace VELMENEX
                         if (!_kill_comms_worker && this._do_heartbeat)
                         {
                             // Send a heartbeat every second
-                            if (swatch.ElapsedMilliseconds > 1000)
+                            if (swatch.ElapsedMilliseconds > Constants.HeartBeatIntervalMs)
                             {
                                 swatch.Restart();
 
@@ -513,7 +513,7 @@ namespace VELMENEX
                             Thread.Sleep(10);
                          
                             // Board has become present - configure it
-                            if (!temp_b)
+                            if (!board_configured)
                             {
                                 if (!ConfigEvalBoard(false))
                                 {
@@ -522,7 +522,7 @@ namespace VELMENEX
                                 }
 
                                 Insight.Event.RaiseEvent(Insight.Event.Values.EvalBoardConfig_OK, "Evaluation board configured");                          
-                                temp_b = true;
+                                board_configured = true;
                             }
 
                             // Deal with rescan requests
@@ -582,7 +582,7 @@ namespace VELMENEX
                                 {
                                     Console.WriteLine("restarting streaming..!");
                                     this._data_is_streaming = StartDataStreaming();
-                                    temp.Restart();
+                                    stream_watch.Restart();
                                     Console.WriteLine("streaming restart " + (this._data_is_streaming ? "success" : "FAILED") + "!");
 
                                     if (!this._data_is_streaming)
@@ -671,7 +671,7 @@ namespace VELMENEX
                                     // Check for new telemetry packages
                                     while (GetNextStreamedItem(out SCPI.RequestResult new_item))
                                     {
-                                        temp.Restart();
+                                        stream_watch.Restart();
 
                                         if (new_item is SCPI.GetTJBLiveStatsRequestResult)
                                         {
@@ -709,7 +709,7 @@ namespace VELMENEX
 
                                 // Measured since the last item of any type, so time spent handling
                                 // requests also counts toward the 10 s limit.
-                                if (temp.ElapsedMilliseconds > 10000)
+                                if (stream_watch.ElapsedMilliseconds > Constants.StreamTmoutMs)
                                 {
                                     Console.WriteLine("Stream timed out!");
                                     comms_fail = true;
@@ -724,7 +724,7 @@ namespace VELMENEX
                                     // is retried on each pass while a stream is requested.
                                     this._data_is_streaming = StartDataStreaming();
                                     do_events = 0;
-                                    temp.Restart();
+                                    stream_watch.Restart();
                                 }
                                 else
                                 {
@@ -766,7 +766,7 @@ namespace VELMENEX
                             Insight.Event.RaiseEvent(Insight.Event.Values.EvalBoardUSB_STATUS, this.LastUSBParseResult);
                             // Cleared so the configured event is raised again when the board
                             // returns.
-                            temp_b = false;
+                            board_configured = false;
                         }
                     }
                 }
@@ -909,7 +909,7 @@ namespace VELMENEX
 				this.SCPIVersion 	= rr.Version;
                 // The ID fields are stored even when the version is below 1.0, but the method
                 // still returns false then.
-                if(SCPIVersion >= 1.0)
+                if(SCPIVersion >= Constants.MinSCPIVersion)
                 {
                     return true;
                 }
