@@ -277,7 +277,7 @@ namespace Insight
             }
             catch (Exception e)
             {
-                Console.WriteLine("Exception occured: " + ((Exception)e)?.ToString());
+                Console.WriteLine("Exception occured: " + e.ToString());
                 return false;
             }
 
@@ -668,7 +668,7 @@ namespace Insight
             }
             catch (Exception e)
             {
-                Console.WriteLine("Exception occured: " + ((Exception)e)?.ToString());
+                Console.WriteLine("Exception occured: " + e.ToString());
                 return false;
             }
 
