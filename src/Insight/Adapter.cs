@@ -278,7 +278,7 @@ namespace Insight {
 
             _adapter_upgrade_pkg_fn = null;
 
-            SCPIVersion = -1;
+            SCPIVersion = Constants.InvalidSCPIVersion;
 
             _config_net = false;
 
@@ -426,7 +426,7 @@ namespace Insight {
             Manufacturer = null;
             Model = null;
             Serial = null;
-            SCPIVersion = -1;
+            SCPIVersion = Constants.InvalidSCPIVersion;
             Release = null;
             PartNumber = null;
             PortCount = 0;
@@ -865,11 +865,11 @@ namespace Insight {
                     if (ConfigAdapter() == false)
                     {
                         //firmware too old: stay connected so the adapter can be upgraded
-                        stay_in_bld = SCPIVersion != -1 && SCPIVersion < 0.7;
+                        stay_in_bld = SCPIVersion != Constants.InvalidSCPIVersion && SCPIVersion < Constants.MinSCPIVersion;
                         if (stay_in_bld)
                         {
                             Console.WriteLine("SCPI version too old!");
-                            Event.RaiseEvent(Event.Values.Require_DfltFirmware, "The adapter firmware needs to be upgraded for use with\nthis version of the Power Insight Configurator." + "\n\nThe SCPI version (v" + SCPIVersion + ") is older than that required (v" + 0.7 + ").\n");
+                            Event.RaiseEvent(Event.Values.Require_DfltFirmware, "The adapter firmware needs to be upgraded for use with\nthis version of the Power Insight Configurator." + "\n\nThe SCPI version (v" + SCPIVersion + ") is older than that required (v" + Constants.MinSCPIVersion + ").\n");
                         }
                         else
                         {
@@ -880,7 +880,7 @@ namespace Insight {
                     {
                         // Firmware from 0.7 up to but not including 0.9 works, but an upgrade is
                         // offered.
-                        if (SCPIVersion < 0.9)
+                        if (SCPIVersion < Constants.DfltSCPIVersion)
                         {
                             String msg = "There is newer firmware available for your adapter." +
                             "\n\nWhilst your adaper will continue to work, we recommend that you upgrade to the latest version to take advantage of new features and bug fixes." +
@@ -890,7 +890,7 @@ namespace Insight {
                         }
 
                         //have we been spotted?
-                        if (SCPIVersion >= 0.8 && SCPIInstances > 1)
+                        if (SCPIVersion >= Constants.MinSCPIInstancesVersion && SCPIInstances > 1)
                         {
                             Console.WriteLine("The are " + SCPIInstances + " SCPI instances!");
                             string msg;
@@ -1190,7 +1190,7 @@ namespace Insight {
             Event.RaiseEvent(Event.Values.AdapterConfig_INFO, "20, Retrieving network status");
             if (GetNetStatus())
             {
-                if(SCPIVersion < 0.8 || GetSCPIInstances())
+                if(SCPIVersion < Constants.MinSCPIInstancesVersion || GetSCPIInstances())
                 {
                     if (do_event)
                     {
@@ -1224,7 +1224,7 @@ namespace Insight {
         /// </summary>
         private bool SetCoAPTimeout(int tmout_ms)
         {
-            if (SCPIVersion >= 0.8)
+            if (SCPIVersion >= Constants.MinSCPICoapTmoutVerson)
             {
                 SCPI.SetCoAPTmoutRequest coapreq = new SCPI.SetCoAPTmoutRequest(_con, tmout_ms);
                 coapreq.Do();
@@ -1235,7 +1235,7 @@ namespace Insight {
 
         private bool GetCoAPTimeout(out int tmout_ms)
         {
-            if (SCPIVersion >= 0.8)
+            if (SCPIVersion >= Constants.MinSCPICoapTmoutVerson)
             {
                 SCPI.GetCoAPTmoutRequest coapreq = new SCPI.GetCoAPTmoutRequest(_con);
                 SCPI.GetCoAPTmoutRequestResult coapres = (SCPI.GetCoAPTmoutRequestResult)coapreq.Do();
@@ -1265,7 +1265,7 @@ namespace Insight {
                 Model = idres.Model;
                 Serial = idres.SerialNumber;
                 SCPIVersion = idres.Version;
-                return SCPIVersion >= 0.7;
+                return SCPIVersion >= Constants.MinSCPIVersion;
             }
             return false;
         }

@@ -537,7 +537,7 @@ namespace Insight
             int tmout = 1000; // default
             // From SCPI version 0.8 on, the CoAP timeout is raised to 10 s for the erase and the
             // previous value is put back afterwards. Older versions leave it unchanged.
-            if (PIAdapter.Instance.SCPIVersion >= 0.8)
+            if (PIAdapter.Instance.SCPIVersion >= Constants.MinSCPICoapTmoutVerson)
             { 
                 // Save current timeout for restore
                 req = new SCPI.GetCoAPTmoutRequest(_conn);
@@ -562,14 +562,14 @@ namespace Insight
             req.Do();
             if (!req.Succeeded)
             {
-                if (PIAdapter.Instance.SCPIVersion >= 0.8)
+                if (PIAdapter.Instance.SCPIVersion >= Constants.MinSCPICoapTmoutVerson)
                 {
                     new SCPI.SetCoAPTmoutRequest(_conn, tmout).Do();
                 }
                 return false;
             }
 
-            if (PIAdapter.Instance.SCPIVersion >= 0.8)
+            if (PIAdapter.Instance.SCPIVersion >= Constants.MinSCPICoapTmoutVerson)
             {
                 req = new SCPI.SetCoAPTmoutRequest(_conn, tmout);
                 req.Do();
