@@ -1816,10 +1816,10 @@ namespace Insight {
                         // The 200 ms fast timeout keeps polling of absent drives short. It is
                         // restored to 1000 ms at the end of the scan.
                         SetCoAPTimeout(_fast_coap_tmout_ms);
-                        // Despite its name, this value goes in the retry position of the requests
+                        // The retry count of the requests
                         // below: 0 while auto-scan is active, 1 otherwise. The auto-scan state is
                         // read from PIAdapter.Instance, not from this object.
-                        int inhibit_events = PIAdapter.Instance.AutoScanActive() ? 0 : 1;
+                        int retries = PIAdapter.Instance.AutoScanActive() ? 0 : 1;
 
                         for (int i = 0; i < DeviceCount; ++i)
                         {
@@ -1828,7 +1828,7 @@ namespace Insight {
                             // 0 reports 30 + 1*17.5 = 47.5, which N0 shows as 48. The fixed en-US
                             // culture keeps this number the same whatever the user's locale.
                             Event.RaiseEvent(Event.Values.Scan_INFO, String.Format(new System.Globalization.CultureInfo("en-US"), "{0:N0},Getting device info for gate drive {1}", 30.0 + (1 + i * 2) * (35.0 / DeviceCount), i));
-                            if (GetDeviceInfoOnly(gd, i, inhibit_events, _dflt_coap_tmout_ms))
+                            if (GetDeviceInfoOnly(gd, i, retries, _dflt_coap_tmout_ms))
                             {
                                 // Drives are matched to the previous scan by IPv6 address, so a
                                 // drive keeps its object and settings when its port or index
@@ -1888,7 +1888,7 @@ namespace Insight {
                                     Console.WriteLine("Found new gate drive");
                                 }
                                 //do a full scan on the gate drive
-                                if (GetDeviceInfo(gd, i, true, inhibit_events, _dflt_coap_tmout_ms))
+                                if (GetDeviceInfo(gd, i, true, retries, _dflt_coap_tmout_ms))
                                 {
                                     if (gd.InBootloader)
                                     {
@@ -1931,12 +1931,12 @@ namespace Insight {
                                         // The switching configuration stored in the drive's UFM
                                         // file system is preferred. The SCPI read below is the
                                         // fallback.
-                                        if (new_fs.Scan(inhibit_events, 300))
+                                        if (new_fs.Scan(retries, 300))
                                         {
                                             gd.SetFS(new_fs);
                                             //then go looking for a config file in the UFMFS..
                                             UFMFile f = new_fs.Files.FirstOrDefault(x => x.Type == FSFileType.SwitchingConfig);
-                                            if (f != null && new_fs.Read(f, inhibit_events, 300))
+                                            if (f != null && new_fs.Read(f, retries, 300))
                                             {
                                                 byte[] f_buffer;
 
@@ -1956,7 +1956,7 @@ namespace Insight {
                                             // set back to fast, so the rest of this scan runs at
                                             // the default.
                                             SetCoAPTimeout(_dflt_coap_tmout_ms);
-                                            SCPI.Request gdcfgr = new SCPI.ReadDeviceCfgRequest(_con, i, inhibit_events, 1100);
+                                            SCPI.Request gdcfgr = new SCPI.ReadDeviceCfgRequest(_con, i, retries, 1100);
                                             SCPI.RequestResult gdcfgres = gdcfgr.Do();
                                             //aggressively retried in the scpi command..
                                             if (gdcfgr.Succeeded)
@@ -2883,10 +2883,10 @@ namespace Insight {
             }
 
             // In the retry position: 0 while auto-scan is active, 3 otherwise.
-            int inhibit_events = PIAdapter.Instance.AutoScanActive() ? 0 : 3;
+            int retries = PIAdapter.Instance.AutoScanActive() ? 0 : 3;
             foreach (GateDrive g in todo)
             {
-                SCPI.GetEvSummaryRequest p = new SCPI.GetEvSummaryRequest(_con, Convert.ToInt32(g.Index), inhibit_events, 300);
+                SCPI.GetEvSummaryRequest p = new SCPI.GetEvSummaryRequest(_con, Convert.ToInt32(g.Index), retries, 300);
                 ev_res = (SCPI.GetEvSummaryRequestResult)p.Do();
 
                 if (!p.Succeeded)
@@ -2925,12 +2925,12 @@ namespace Insight {
                 }
             }
 
-            int inhibit_events = 0;
+            int retries = 0;
             foreach (GateDrive g in todo)
             {
                 foreach (CoAPResource res in g.LiveMeasurements.ToList())
                 {
-                    SCPI.GetCoapCapParamsRequest p = new SCPI.GetCoapCapParamsRequest(_con, res.Name, Convert.ToInt32(g.Index), inhibit_events, 1100);
+                    SCPI.GetCoapCapParamsRequest p = new SCPI.GetCoapCapParamsRequest(_con, res.Name, Convert.ToInt32(g.Index), retries, 1100);
                     params_res = (SCPI.GetCoapCapParamsRequestResult)p.Do();
                     if (!p.Succeeded)
                     {
