@@ -217,7 +217,7 @@ namespace Insight
 			uint crc;
 
 			if (ReadHeaderInfo(coap_retries, coap_tmout_ms, out dt, out cnt, out crc) == false) goto bail;
-			if (dt != 0)
+			if (dt != Constants.dt)
 			{
 				Console.WriteLine("Invalid descriptor type: " + dt);
 				goto bail;
