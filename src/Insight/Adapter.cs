@@ -2936,7 +2936,7 @@ namespace Insight {
                     {
                         return false;
                     }
-                    g.UpdateLiveMeasurement(res, params_res.p);
+                    g.UpdateLiveMeasurement(res, params_res.Params);
                 }
             }
 

@@ -516,7 +516,7 @@ namespace SCPI
         protected override RequestResult ExtractFromBlock()
         {
             GetCoapCapParamsRequestResult rc = new GetCoapCapParamsRequestResult();
-            rc.p = new CoAPCapParams(_name, _block);
+            rc.Params = new CoAPCapParams(_name, _block);
 
             return rc;
         }
@@ -528,7 +528,7 @@ namespace SCPI
         private RequestResult GetEmptyResult()
         {
             GetCoapCapParamsRequestResult rc = new GetCoapCapParamsRequestResult();
-            rc.p = new CoAPCapParams(_name, null);
+            rc.Params = new CoAPCapParams(_name, null);
             return rc;
         }
 

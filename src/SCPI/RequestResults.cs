@@ -331,11 +331,11 @@ namespace SCPI
     }
     public class GetCoapCapParamsRequestResult : RequestResult
     {
-        public LanviVel.CoAPCapParams p;
+        public LanviVel.CoAPCapParams Params;
         public override void Print()
         {
-            // p must be assigned before Print, because printing is delegated to it.
-            p.Print();
+            // Params must be assigned before Print, because printing is delegated to it.
+            Params.Print();
         }
     }
     /// <summary>
