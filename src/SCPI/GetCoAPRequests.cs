@@ -452,7 +452,7 @@ namespace SCPI
                     // does not catch it.
                     rc = Int32.Parse(rsp_fields[0].Trim());
 
-                    bool eom = Int32.Parse(rsp_fields[3].Trim()) == 1;
+                    bool more_flag = Int32.Parse(rsp_fields[3].Trim()) == 1;
                     _block_idx = Int32.Parse(rsp_fields[2].Trim());
 
                     // 205 is CoAP 2.05 Content, meaning a payload is present.
@@ -468,7 +468,7 @@ namespace SCPI
                             // When field 3 is 1, the state becomes NeedNextBlock and nothing is
                             // decoded yet. The payload is decoded only when field 3 is not 1 or
                             // when a single block was asked for explicitly.
-                            if (_explicit_block_req || !eom)
+                            if (_explicit_block_req || !more_flag)
                             {
                                 RequestResult res = ExtractFromBlock();
                                 // A null from ExtractFromBlock marks the request Failed instead of
