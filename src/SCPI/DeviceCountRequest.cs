@@ -19,9 +19,9 @@ namespace SCPI
         {
             if (this._rsp != null) {
                 DeviceCountRequestResult res = new DeviceCountRequestResult ();
-                if(Int32.TryParse(this._rsp, out int port_count))
+                if(Int32.TryParse(this._rsp, out int device_count))
                 {
-                    res.Count = port_count;
+                    res.Count = device_count;
                     _req_st = RequestState.Completed;
                     return res;
                 }
