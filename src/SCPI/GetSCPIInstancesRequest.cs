@@ -19,9 +19,9 @@ namespace SCPI
 
                     // The whole reply must be an integer, with surrounding whitespace allowed.
                     // Anything else sets Failed and returns null.
-                    if (Int32.TryParse (_rsp, out Int32 _int)) {
+                    if (Int32.TryParse (_rsp, out Int32 instances)) {
 
-                        e.Instances = _int;
+                        e.Instances = instances;
                         _req_st = RequestState.Completed;
                         return e;
                     }
