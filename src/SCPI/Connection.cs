@@ -835,12 +835,11 @@ namespace SCPI
             return "Console (" + DeviceName() + ")";
         }
         /// <summary>
-        /// Returns false only when the adapter keeps printing lines well after Ctrl-C. A true value
-        /// of abort means carry on.
+        /// Returns false only when the adapter keeps printing lines well after Ctrl-C.
         /// </summary>
         private Boolean CheckAdapterStartup()
         {
-            Boolean abort = true;
+            Boolean carry_on = true;
             int count = 0;
 
             DoEvent(Event.Values.Connect_INFO, "5, Checking for startup");
@@ -858,7 +857,7 @@ namespace SCPI
                 // Otherwise the adapter is taken to be booting, and lines are read until 5 s pass
                 // with no output.
                 OverrideReceiveTimeout(5000);
-                while (((line = ReceiveLine(false)) != null) && (abort == true))
+                while (((line = ReceiveLine(false)) != null) && (carry_on == true))
                 {
                     count++;
                     switch (count)
@@ -872,7 +871,7 @@ namespace SCPI
                         // program.
                         case 300:
                             DoEvent(Event.Values.Connect_INFO, "100, Terminate shell process failed");
-                            abort = false;
+                            carry_on = false;
                             break;
 
                         default:
@@ -884,7 +883,7 @@ namespace SCPI
                     }
                 }
 
-                if (abort)
+                if (carry_on)
                 {
                     DoEvent(Event.Values.Connect_INFO, "80, Adapter is booted");
                 }
@@ -894,7 +893,7 @@ namespace SCPI
                 }
             }
             RestoreReceiveTimeout();
-            return abort;
+            return carry_on;
         }
 
         /* Use this for long running commands that lack a prompt, e.g. coap requests */
