@@ -574,8 +574,8 @@ namespace SCPI
             }
             // A single CR (0x0D) during the countdown stops autoboot and brings up the loader
             // prompt.
-            Byte[] crlf = new Byte[1] { 0xD };
-            DeviceWriteBytes(crlf);
+            Byte[] cr = new Byte[1] { 0xD };
+            DeviceWriteBytes(cr);
             s = DeviceRead();
             if (s == null || !s.Contains("Insight-Adapter>"))
             {
