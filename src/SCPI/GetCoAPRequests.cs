@@ -176,13 +176,13 @@ namespace SCPI
             LanviVel.Protob.Gatedrive.cap_event_summary ev_summary = LanviVel.Protob.Gatedrive.cap_event_summary.Parser.ParseFrom(_block.SCPIBlockToByteArray());
             // The first argument is the short event name. ResetEventRequest turns such a name into
             // /data/<name>_events/reset, so "clamp" becomes /data/clamp_events/reset.
-            GateDriveEvent ev = new GateDriveEvent("desat_type1", "Short Circuit Type 1", (uint)ev_summary.DesatType1.Count, (uint)ev_summary.DesatType1.LifetimeCount);
+            GateDriveEvent ev = new GateDriveEvent("desat_type1", "Short Circuit Type 1", ev_summary.DesatType1.Count, ev_summary.DesatType1.LifetimeCount);
             rc.Events.Add(ev);
-            ev = new GateDriveEvent("desat_type2", "Short Circuit Type 2", (uint)ev_summary.DesatType2.Count, (uint)ev_summary.DesatType2.LifetimeCount);
+            ev = new GateDriveEvent("desat_type2", "Short Circuit Type 2", ev_summary.DesatType2.Count, ev_summary.DesatType2.LifetimeCount);
             rc.Events.Add(ev);
-            ev = new GateDriveEvent("clamp", "Clamps", (uint)ev_summary.Clamp.Count, (uint)ev_summary.Clamp.LifetimeCount);
+            ev = new GateDriveEvent("clamp", "Clamps", ev_summary.Clamp.Count, ev_summary.Clamp.LifetimeCount);
             rc.Events.Add(ev);
-            ev = new GateDriveEvent("undervolt", "Power Supply Under-Voltage", (uint)ev_summary.Undervolt.Count, (uint)ev_summary.Undervolt.LifetimeCount);
+            ev = new GateDriveEvent("undervolt", "Power Supply Under-Voltage", ev_summary.Undervolt.Count, ev_summary.Undervolt.LifetimeCount);
             rc.Events.Add(ev);
 
             return rc;
