@@ -41,8 +41,7 @@ namespace SCPI {
 		/// text is the payload argument.
 		/// </summary>
 		private static string ToSCPIBlockString(int value) {
-			CoAPInteger tp = new CoAPInteger (value);
-			return tp.Block;
+			return new CoAPInteger (value).Block;
 		}
 	}
 
@@ -52,8 +51,7 @@ namespace SCPI {
 		}
 
 		private static string ToSCPIBlockString(bool value) {
-			CoAPBoolean b = new CoAPBoolean (value);
-			return b.Block;
+			return new CoAPBoolean (value).Block;
 		}
 
 	}
@@ -86,8 +84,7 @@ namespace SCPI {
 		}
 
 		private static string ToSCPIBlockString(int[] values) {
-			CoAPIntegerArray tb = new CoAPIntegerArray (values);
-			return tb.Block;
+			return new CoAPIntegerArray (values).Block;
 		}
 	}
 
