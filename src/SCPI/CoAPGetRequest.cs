@@ -291,9 +291,7 @@ namespace SCPI
         {
             GetResetCountsRequestResult res = new GetResetCountsRequestResult();
 
-            LanviVel.CoAPResetCounters counts = new LanviVel.CoAPResetCounters(_block);
-
-            res.Counters = counts;
+            res.Counters = new LanviVel.CoAPResetCounters(_block);
 
             return res;
 

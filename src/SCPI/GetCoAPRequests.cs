@@ -62,8 +62,7 @@ namespace SCPI
         {
             GetCoapBooleanRequestResult rc = new GetCoapBooleanRequestResult();
 
-            CoAPBoolean coap_val = new CoAPBoolean(_block);
-            rc.Value = coap_val.Value;
+            rc.Value = new CoAPBoolean(_block).Value;
 
             return rc;
         }
@@ -90,8 +89,7 @@ namespace SCPI
         {
             GetCoapIntegerRequestResult rc = new GetCoapIntegerRequestResult();
 
-            CoAPInteger coap_val = new CoAPInteger(_block);
-            rc.Value = coap_val.Value;
+            rc.Value = new CoAPInteger(_block).Value;
 
             return rc;
         }
@@ -284,8 +282,7 @@ namespace SCPI
         {
             GetCoapBooleanRequestResult rc = new GetCoapBooleanRequestResult();
 
-            CoAPBoolean coap_val = new CoAPBoolean(_block);
-            rc.Value = coap_val.Value;
+            rc.Value = new CoAPBoolean(_block).Value;
 
             return rc;
         }
@@ -555,8 +552,7 @@ namespace SCPI
         {
             GetCoapUinteger64RequestResult rc = new GetCoapUinteger64RequestResult();
 
-            CoAPUInt64 coap_val = new CoAPUInt64(_block);
-            rc.Value = coap_val.Value;
+            rc.Value = new CoAPUInt64(_block).Value;
 
             return rc;
         }
@@ -702,8 +698,7 @@ namespace SCPI
         {
             GetCoapIntegerRequestResult rc = new GetCoapIntegerRequestResult();
 
-            CoAPInteger coap_val = new CoAPInteger(_block);
-            rc.Value = coap_val.Value;
+            rc.Value = new CoAPInteger(_block).Value;
 
             return rc;
         }
@@ -729,8 +724,7 @@ namespace SCPI
         {
             GetCoapIntegerRequestResult rc = new GetCoapIntegerRequestResult();
 
-            CoAPInteger coap_val = new CoAPInteger(_block);
-            rc.Value = coap_val.Value;
+            rc.Value = new CoAPInteger(_block).Value;
 
             return rc;
         }
@@ -760,8 +754,7 @@ namespace SCPI
         {
             GetCoapIntegerArrayRequestResult rc = new GetCoapIntegerArrayRequestResult();
 
-            CoAPIntegerArray coap_val = new CoAPIntegerArray(_block);
-            rc.Values = coap_val.Values;
+            rc.Values = new CoAPIntegerArray(_block).Values;
 
             return rc;
         }
