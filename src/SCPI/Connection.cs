@@ -50,10 +50,9 @@ namespace SCPI
 
         public virtual Boolean IsConnected()
         {
-            Boolean isconn = (_state == State.Connected_SCPI ||
+            return (_state == State.Connected_SCPI ||
                 _state == State.Connected_BLD ||
                 _state == State.Connected_Console);
-            return isconn;
         }
 
         public Boolean IsConnectedSCPI()
@@ -77,8 +76,7 @@ namespace SCPI
         public Boolean IsDisconnected()
         {
             // This is also true in the Connecting_ states, because those are not connected.
-            Boolean res = (((_state == State.Disconnected) || (!IsConnected())) ? true : false);
-            return res;
+            return (((_state == State.Disconnected) || (!IsConnected())) ? true : false);
         }
 
         public Connection()
