@@ -14,7 +14,7 @@ namespace SCPI
         override protected RequestResult Decode()
         {
             if (_rsp != null) {
-                GetPIAPartNoRequestResult e = new GetPIAPartNoRequestResult();
+                GetPIAPartNoRequestResult res = new GetPIAPartNoRequestResult();
 
                 // Captures the leading run of non-whitespace, so a reply that starts with
                 // whitespace does not match and fails. Example: "X1 extra" gives "X1".
@@ -23,9 +23,9 @@ namespace SCPI
                 Match m = _regex.Match(_rsp);
 
                 if (m.Success) {      
-                    e.PartNumber = m.Groups [1].Value;
+                    res.PartNumber = m.Groups [1].Value;
                     _req_st = RequestState.Completed;
-                    return e;
+                    return res;
                 }
             }
 

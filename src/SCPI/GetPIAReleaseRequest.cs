@@ -14,7 +14,7 @@ namespace SCPI
         override protected RequestResult Decode()
         {
             if (_rsp != null) {
-                GetPIAReleaseRequestResult e = new GetPIAReleaseRequestResult();
+                GetPIAReleaseRequestResult res = new GetPIAReleaseRequestResult();
 
                 // Captures the leading run of non-whitespace, so a reply that starts with
                 // whitespace does not match and fails. Example: "R2 build" gives "R2".
@@ -24,9 +24,9 @@ namespace SCPI
                   
 
                 if (m.Success) {      
-                    e.Release = m.Groups [1].Value;
+                    res.Release = m.Groups [1].Value;
                     _req_st = RequestState.Completed;
-                    return e;
+                    return res;
                 }
             }
 

@@ -15,15 +15,15 @@ namespace SCPI
             override protected RequestResult Decode()
             {
                 if (_rsp != null) {
-                    SCPIInstancesRequestResult e = new SCPIInstancesRequestResult();
+                    SCPIInstancesRequestResult res = new SCPIInstancesRequestResult();
 
                     // The whole reply must be an integer, with surrounding whitespace allowed.
                     // Anything else sets Failed and returns null.
                     if (Int32.TryParse (_rsp, out Int32 instances)) {
 
-                        e.Instances = instances;
+                        res.Instances = instances;
                         _req_st = RequestState.Completed;
-                        return e;
+                        return res;
                     }
                 }
 
