@@ -16,11 +16,11 @@ namespace SCPI
 
         public SerialConnection(string port, int baud, int read_timeout_ms)
         {
-            string[] p = SerialPort.GetPortNames();
+            string[] port_names = SerialPort.GetPortNames();
             // Array.Find returns null when no name matches, and the match is exact and
             // case-sensitive. The failure event is raised before the throw, so listeners see it
             // even if the caller catches the exception.
-            if (Array.Find(p, element => element == port) == null)
+            if (Array.Find(port_names, element => element == port) == null)
             {
                 DoEvent(Insight.Event.Values.Connect_FAIL, "Port cannot be found: " + port);
                 throw new ArgumentException("Port cannot be found!", "port");
