@@ -50,10 +50,9 @@ namespace SCPI
 
         public virtual Boolean IsConnected()
         {
-            Boolean isconn = (_state == State.Connected_SCPI ||
+            return (_state == State.Connected_SCPI ||
                 _state == State.Connected_BLD ||
                 _state == State.Connected_Console);
-            return isconn;
         }
 
         public Boolean IsConnectedSCPI()
@@ -77,8 +76,7 @@ namespace SCPI
         public Boolean IsDisconnected()
         {
             // This is also true in the Connecting_ states, because those are not connected.
-            Boolean res = (((_state == State.Disconnected) || (!IsConnected())) ? true : false);
-            return res;
+            return (((_state == State.Disconnected) || (!IsConnected())) ? true : false);
         }
 
         public Connection()
@@ -574,8 +572,8 @@ namespace SCPI
             }
             // A single CR (0x0D) during the countdown stops autoboot and brings up the loader
             // prompt.
-            Byte[] crlf = new Byte[1] { 0xD };
-            DeviceWriteBytes(crlf);
+            Byte[] cr = new Byte[1] { 0xD };
+            DeviceWriteBytes(cr);
             s = DeviceRead();
             if (s == null || !s.Contains("Insight-Adapter>"))
             {
@@ -835,12 +833,11 @@ namespace SCPI
             return "Console (" + DeviceName() + ")";
         }
         /// <summary>
-        /// Returns false only when the adapter keeps printing lines well after Ctrl-C. A true value
-        /// of abort means carry on.
+        /// Returns false only when the adapter keeps printing lines well after Ctrl-C.
         /// </summary>
         private Boolean CheckAdapterStartup()
         {
-            Boolean abort = true;
+            Boolean carry_on = true;
             int count = 0;
 
             DoEvent(Event.Values.Connect_INFO, "5, Checking for startup");
@@ -858,7 +855,7 @@ namespace SCPI
                 // Otherwise the adapter is taken to be booting, and lines are read until 5 s pass
                 // with no output.
                 OverrideReceiveTimeout(5000);
-                while (((line = ReceiveLine(false)) != null) && (abort == true))
+                while (((line = ReceiveLine(false)) != null) && (carry_on == true))
                 {
                     count++;
                     switch (count)
@@ -872,7 +869,7 @@ namespace SCPI
                         // program.
                         case 300:
                             DoEvent(Event.Values.Connect_INFO, "100, Terminate shell process failed");
-                            abort = false;
+                            carry_on = false;
                             break;
 
                         default:
@@ -884,7 +881,7 @@ namespace SCPI
                     }
                 }
 
-                if (abort)
+                if (carry_on)
                 {
                     DoEvent(Event.Values.Connect_INFO, "80, Adapter is booted");
                 }
@@ -894,7 +891,7 @@ namespace SCPI
                 }
             }
             RestoreReceiveTimeout();
-            return abort;
+            return carry_on;
         }
 
         /* Use this for long running commands that lack a prompt, e.g. coap requests */

@@ -62,8 +62,7 @@ namespace SCPI
         {
             GetCoapBooleanRequestResult rc = new GetCoapBooleanRequestResult();
 
-            CoAPBoolean coap_val = new CoAPBoolean(_block);
-            rc.Value = coap_val.Value;
+            rc.Value = new CoAPBoolean(_block).Value;
 
             return rc;
         }
@@ -90,8 +89,7 @@ namespace SCPI
         {
             GetCoapIntegerRequestResult rc = new GetCoapIntegerRequestResult();
 
-            CoAPInteger coap_val = new CoAPInteger(_block);
-            rc.Value = coap_val.Value;
+            rc.Value = new CoAPInteger(_block).Value;
 
             return rc;
         }
@@ -176,13 +174,13 @@ namespace SCPI
             LanviVel.Protob.Gatedrive.cap_event_summary ev_summary = LanviVel.Protob.Gatedrive.cap_event_summary.Parser.ParseFrom(_block.SCPIBlockToByteArray());
             // The first argument is the short event name. ResetEventRequest turns such a name into
             // /data/<name>_events/reset, so "clamp" becomes /data/clamp_events/reset.
-            GateDriveEvent ev = new GateDriveEvent("desat_type1", "Short Circuit Type 1", (uint)ev_summary.DesatType1.Count, (uint)ev_summary.DesatType1.LifetimeCount);
+            GateDriveEvent ev = new GateDriveEvent("desat_type1", "Short Circuit Type 1", ev_summary.DesatType1.Count, ev_summary.DesatType1.LifetimeCount);
             rc.Events.Add(ev);
-            ev = new GateDriveEvent("desat_type2", "Short Circuit Type 2", (uint)ev_summary.DesatType2.Count, (uint)ev_summary.DesatType2.LifetimeCount);
+            ev = new GateDriveEvent("desat_type2", "Short Circuit Type 2", ev_summary.DesatType2.Count, ev_summary.DesatType2.LifetimeCount);
             rc.Events.Add(ev);
-            ev = new GateDriveEvent("clamp", "Clamps", (uint)ev_summary.Clamp.Count, (uint)ev_summary.Clamp.LifetimeCount);
+            ev = new GateDriveEvent("clamp", "Clamps", ev_summary.Clamp.Count, ev_summary.Clamp.LifetimeCount);
             rc.Events.Add(ev);
-            ev = new GateDriveEvent("undervolt", "Power Supply Under-Voltage", (uint)ev_summary.Undervolt.Count, (uint)ev_summary.Undervolt.LifetimeCount);
+            ev = new GateDriveEvent("undervolt", "Power Supply Under-Voltage", ev_summary.Undervolt.Count, ev_summary.Undervolt.LifetimeCount);
             rc.Events.Add(ev);
 
             return rc;
@@ -284,8 +282,7 @@ namespace SCPI
         {
             GetCoapBooleanRequestResult rc = new GetCoapBooleanRequestResult();
 
-            CoAPBoolean coap_val = new CoAPBoolean(_block);
-            rc.Value = coap_val.Value;
+            rc.Value = new CoAPBoolean(_block).Value;
 
             return rc;
         }
@@ -452,7 +449,7 @@ namespace SCPI
                     // does not catch it.
                     rc = Int32.Parse(rsp_fields[0].Trim());
 
-                    bool eom = Int32.Parse(rsp_fields[3].Trim()) == 1;
+                    bool more_flag = Int32.Parse(rsp_fields[3].Trim()) == 1;
                     _block_idx = Int32.Parse(rsp_fields[2].Trim());
 
                     // 205 is CoAP 2.05 Content, meaning a payload is present.
@@ -468,7 +465,7 @@ namespace SCPI
                             // When field 3 is 1, the state becomes NeedNextBlock and nothing is
                             // decoded yet. The payload is decoded only when field 3 is not 1 or
                             // when a single block was asked for explicitly.
-                            if (_explicit_block_req || !eom)
+                            if (_explicit_block_req || !more_flag)
                             {
                                 RequestResult res = ExtractFromBlock();
                                 // A null from ExtractFromBlock marks the request Failed instead of
@@ -516,7 +513,7 @@ namespace SCPI
         protected override RequestResult ExtractFromBlock()
         {
             GetCoapCapParamsRequestResult rc = new GetCoapCapParamsRequestResult();
-            rc.p = new CoAPCapParams(_name, _block);
+            rc.Params = new CoAPCapParams(_name, _block);
 
             return rc;
         }
@@ -528,7 +525,7 @@ namespace SCPI
         private RequestResult GetEmptyResult()
         {
             GetCoapCapParamsRequestResult rc = new GetCoapCapParamsRequestResult();
-            rc.p = new CoAPCapParams(_name, null);
+            rc.Params = new CoAPCapParams(_name, null);
             return rc;
         }
 
@@ -555,8 +552,7 @@ namespace SCPI
         {
             GetCoapUinteger64RequestResult rc = new GetCoapUinteger64RequestResult();
 
-            CoAPUInt64 coap_val = new CoAPUInt64(_block);
-            rc.Value = coap_val.Value;
+            rc.Value = new CoAPUInt64(_block).Value;
 
             return rc;
         }
@@ -702,8 +698,7 @@ namespace SCPI
         {
             GetCoapIntegerRequestResult rc = new GetCoapIntegerRequestResult();
 
-            CoAPInteger coap_val = new CoAPInteger(_block);
-            rc.Value = coap_val.Value;
+            rc.Value = new CoAPInteger(_block).Value;
 
             return rc;
         }
@@ -729,8 +724,7 @@ namespace SCPI
         {
             GetCoapIntegerRequestResult rc = new GetCoapIntegerRequestResult();
 
-            CoAPInteger coap_val = new CoAPInteger(_block);
-            rc.Value = coap_val.Value;
+            rc.Value = new CoAPInteger(_block).Value;
 
             return rc;
         }
@@ -760,8 +754,7 @@ namespace SCPI
         {
             GetCoapIntegerArrayRequestResult rc = new GetCoapIntegerArrayRequestResult();
 
-            CoAPIntegerArray coap_val = new CoAPIntegerArray(_block);
-            rc.Values = coap_val.Values;
+            rc.Values = new CoAPIntegerArray(_block).Values;
 
             return rc;
         }
