@@ -548,7 +548,7 @@ public partial class MainWindow : Gtk.Window
 		}	
     }
 
-	protected void Opwm_ch2_tvRowActivatedt (object o, RowActivatedArgs args)
+	protected void Onpwm_ch2_tvRowActivated (object o, RowActivatedArgs args)
 	{
 		PIAdapter.Instance.UserActiveOnGUI();
 		if(args.Column.Title=="Value") {

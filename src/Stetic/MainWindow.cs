@@ -2850,7 +2850,7 @@ public partial class MainWindow
 		this.pwm_ch0_da.ExposeEvent += new global::Gtk.ExposeEventHandler (this.OnPwmCh0DaExposeEvent);
 		this.pwm_ch1_tv.RowActivated += new global::Gtk.RowActivatedHandler (this.Onpwm_ch1_tvRowActivated);
 		this.pwm_ch1_da.ExposeEvent += new global::Gtk.ExposeEventHandler (this.OnPwmCh1DaExposeEvent);
-		this.pwm_ch2_tv.RowActivated += new global::Gtk.RowActivatedHandler (this.Opwm_ch2_tvRowActivatedt);
+		this.pwm_ch2_tv.RowActivated += new global::Gtk.RowActivatedHandler (this.Onpwm_ch2_tvRowActivated);
 		this.pwm_ch2_da.ExposeEvent += new global::Gtk.ExposeEventHandler (this.OnPwmCh2DaExposeEvent);
 		this.pwm_ch3_tv.RowActivated += new global::Gtk.RowActivatedHandler (this.Onpwm_ch3_tvRowActivated);
 		this.pwm_ch3_da.ExposeEvent += new global::Gtk.ExposeEventHandler (this.OnPwmCh3DaExposeEvent);
