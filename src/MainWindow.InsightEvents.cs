@@ -80,8 +80,8 @@ public partial class MainWindow : Gtk.Window
 	private TjBoardSetup _tj_board_setup_dialog;
 	private VceCompWindow _vce_comp_window;
 	private VisualisationOptions _vis_options;
-	private long milli;
-	private System.Diagnostics.Stopwatch tmpsw;
+	private long _ivscat_interval_ms;
+	private System.Diagnostics.Stopwatch _ivscat_tick_sw;
 
 	public static void Main(string[] args)
 	{

@@ -605,8 +605,8 @@ public partial class MainWindow : Gtk.Window
 				_ivscat_timer_active = true;
 				Console.WriteLine("ivscatenable!");
 
-				tmpsw = new System.Diagnostics.Stopwatch();
-				tmpsw.Restart();
+				_ivscat_tick_sw = new System.Diagnostics.Stopwatch();
+				_ivscat_tick_sw.Restart();
 
 				GLib.Timeout.Add(10, IVScatTimer);
 				GLib.Timeout.Add(1000, IVScatFrameCount);
@@ -623,9 +623,9 @@ public partial class MainWindow : Gtk.Window
 		{
 			// This records the real gap between ticks, nominally 10 ms, for the once-a-second log
 			// line.
-			tmpsw.Stop();
-			milli = tmpsw.ElapsedMilliseconds;
-			tmpsw.Restart();
+			_ivscat_tick_sw.Stop();
+			_ivscat_interval_ms = _ivscat_tick_sw.ElapsedMilliseconds;
+			_ivscat_tick_sw.Restart();
 			if (!_iv_scat.PoppedOut) {
 				if (!TjDrawScat.IsDrawable)
 				{
@@ -681,7 +681,7 @@ public partial class MainWindow : Gtk.Window
 		{
 			uint currfps = _iv_scat.GetFrameCount(true);
 			Console.WriteLine("IVScat: " + currfps + "fps, last draw = " + _iv_scat.GetLastDrawMs() + "ms, last disp = "
-							  + _iv_scat.GetLastDispTicks() + "ticks (" + _iv_scat.GetLastDispMs() + "ms), interval = " + milli + "ms");
+							  + _iv_scat.GetLastDispTicks() + "ticks (" + _iv_scat.GetLastDispMs() + "ms), interval = " + _ivscat_interval_ms + "ms");
 			if (currfps > 0) {
 				// Example: 25 frames counted in the last second passes 0.5 to AdjustFrameRate. A
 				// zero count is skipped, so this never passes zero.
