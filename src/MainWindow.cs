@@ -25,22 +25,22 @@ public partial class MainWindow : Gtk.Window
 {
 		bool OfferUpgrade(string msg)
 		{
-			bool yes = false;
+			bool suppressed = false;
 
 			Insight.Registry.ReadKey ("UpgradeOfferDontAsk", out string dontask_str);
 			Insight.Registry.ReadKey ("LastOfferedUpgradeVsn", out string last_offer_str);
 
-			// Here yes means the offer is suppressed. It starts true only after the user has
+			// The offer is suppressed only after the user has
 			// ticked "don't ask".
-			yes = (dontask_str != null) && (dontask_str.Equals ("yes"));
+			suppressed = (dontask_str != null) && (dontask_str.Equals ("yes"));
 
-			if (yes && (last_offer_str != null)) {
+			if (suppressed && (last_offer_str != null)) {
 				double last_offer;
 				// The value is parsed with en-US rules, so a stored "0.9" reads the same under any
 				// locale. A stored 0.9 keeps the offer suppressed, while a stored 0.8 falls below
 				// the threshold and the dialog shows again.
 				if (double.TryParse (last_offer_str, NumberStyles.Number, CultureInfo.CreateSpecificCulture ("en-US"), out last_offer)) {
-					yes = last_offer >= 0.9;
+					suppressed = last_offer >= 0.9;
 				} else {
 					Console.WriteLine ("Error in registry key!");
 					Insight.Registry.DeleteKey ("LastOfferedUpgradeVsn");
@@ -48,7 +48,7 @@ public partial class MainWindow : Gtk.Window
 			}
 
 
-			if (!yes) {
+			if (!suppressed) {
 				PIGUI.ConfirmNoRemindDialog msg_box = new PIGUI.ConfirmNoRemindDialog (msg, "UpgradeOfferDontAsk", "Yes", "No", Gtk.Stock.DialogQuestion);
 				ResponseType response = (ResponseType)msg_box.Run ();
 				Console.WriteLine ("response was " + response.ToString ());
