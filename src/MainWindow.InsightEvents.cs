@@ -392,7 +392,7 @@ public partial class MainWindow : Gtk.Window
 			GdInfo inf = _gd_infos[g.IPv6Address];
 			if (g == _gd) {
 				g.EventSummaryTextReport(evsumm_tv.Buffer);
-				bool seen = gdConfigNotebook.Page == 1;
+				bool seen = gdConfigNotebook.Page == DeviceNotebook.FaultReportPage;
 				if (g.EventSummary.NewEventOccurred && !seen && _fr_toggle_timer == null) {
 					System.Timers.Timer t = new System.Timers.Timer(500.0);
 					// A tick still queued when the timer is stopped is dropped.

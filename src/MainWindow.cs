@@ -817,7 +817,7 @@ public partial class MainWindow : Gtk.Window
 						// Flashing starts only when no flash timer exists yet and the Fault Report
 						// page (page 1) is not showing. One timer is shared across all drives.
 						if (_gd.EventSummary.NewEventOccurred &&
-							(gdConfigNotebook.Page != 1) &&
+							(gdConfigNotebook.Page != DeviceNotebook.FaultReportPage) &&
 							(_fr_toggle_timer == null))
 						{
 
@@ -841,7 +841,7 @@ public partial class MainWindow : Gtk.Window
 							// Once the new event is gone or page 1 is in view, flashing stops, the
 							// label is reset and the flag is cleared so flashing does not restart.
 							if ((!_gd.EventSummary.NewEventOccurred) ||
-							   (gdConfigNotebook.Page == 1))
+							   (gdConfigNotebook.Page == DeviceNotebook.FaultReportPage))
 							{
 								_fr_toggle_timer.Stop();
 								_fr_toggle_timer = null;
@@ -850,7 +850,7 @@ public partial class MainWindow : Gtk.Window
 							}
 						}
 						else if (_gd.EventSummary.NewEventOccurred &&
-							(gdConfigNotebook.Page == 1))
+							(gdConfigNotebook.Page == DeviceNotebook.FaultReportPage))
 						{
 							// Already viewing page 1 counts as having seen the new event.
 							_gd.EventSummary.ClearNewEventFlag();

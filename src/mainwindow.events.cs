@@ -393,7 +393,7 @@ public partial class MainWindow : Gtk.Window
 
 			// Page 1 is the fault report. Viewing it stops the label toggle timer, restores the
 			// plain label and clears the drive's new-event flag.
-			if (_fr_toggle_timer != null && gdConfigNotebook.Page == 1) {
+			if (_fr_toggle_timer != null && gdConfigNotebook.Page == DeviceNotebook.FaultReportPage) {
 				_fr_toggle_timer.Stop ();
 				_fr_toggle_timer = null;
 				faultrepLabel.LabelProp = "<span>Fault Report</span>";
@@ -403,7 +403,7 @@ public partial class MainWindow : Gtk.Window
 
 			// Page numbers are fixed indices into gdConfigNotebook. Entering the measurements page
 			// sets RequestedNalpDisabled on every drive and turns auto-scan off.
-			if (gdConfigNotebook.Page == 6) {      // MEASUREMENTS
+			if (gdConfigNotebook.Page == DeviceNotebook.MeasurementsPage) {
 
 				foreach (var gd in PIAdapter.Instance.GateDrives) {
 					gd.RequestedNalpDisabled = true;
@@ -412,7 +412,7 @@ public partial class MainWindow : Gtk.Window
 				PIAdapter.Instance.AutoScan (false);
 				scanAction.VisibleHorizontal = true;
 
-			} else if (gdConfigNotebook.Page == 9 || gdConfigNotebook.Page == 7) {
+			} else if (gdConfigNotebook.Page == DeviceNotebook.IVNotebookPage || gdConfigNotebook.Page == DeviceNotebook.IVPage) {
 				// 9 == tj_iv_nbook
 				// 7 == tj_iv_page
 
@@ -420,7 +420,7 @@ public partial class MainWindow : Gtk.Window
 			}
 
 			// When we leave the measurement tab..
-			if (_last_nb_page == 6) {   // MEASUREMENTS
+			if (_last_nb_page == DeviceNotebook.MeasurementsPage) {
 
 				foreach (var gd in PIAdapter.Instance.GateDrives) {
 					gd.RequestedNalpDisabled = false;
