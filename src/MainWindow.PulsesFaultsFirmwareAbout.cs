@@ -643,7 +643,7 @@ public partial class MainWindow : Gtk.Window
         ls.AppendValues("Network Mask", adapter.ActualNetMask.ToString());
         ls.AppendValues("Default Gateway", adapter.ActualDefGateway.ToString());
         // This row appears only from SCPI version 0.8, the same threshold that gates auto scan.
-        if (adapter.SCPIVersion >= 0.8)
+        if (adapter.SCPIVersion >= Insight.Constants.MinSCPIInstancesVersion)
         {
             ls.AppendValues("SCPI Instances", adapter.SCPIInstances.ToString());
         }
