@@ -35,9 +35,9 @@ public class ScatPersistValues
 
             case LanviVel.IV.ScatPersist.Persist_Full:
                 this.LtAlpha = 1.0;
-                // 2147483647 is int.MaxValue, the largest interval that still fits a signed 32-bit
+                // int.MaxValue is the largest interval that still fits a signed 32-bit
                 // value.
-                this.LtAlphaInterval = 2147483647;
+                this.LtAlphaInterval = int.MaxValue;
                 this.StAlpha = 0.7;
                 this.StAlphaInterval = 10;
                 break;
