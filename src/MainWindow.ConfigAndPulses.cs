@@ -385,7 +385,7 @@ public partial class MainWindow : Gtk.Window
 		
 		ResponseType response=(ResponseType)md2.Run();
 		md2.Destroy();
-		if((int)response==(int)ResponseType.Ok) 
+		if(response==ResponseType.Ok) 
 		{
 			Adapter adapter=PIAdapter.Instance;
 
@@ -400,7 +400,7 @@ public partial class MainWindow : Gtk.Window
 									"Unsaved changes have been made to the other Gate Drive's configurations, are you sure?");
 				response=(ResponseType)wmd.Run();
 				wmd.Destroy();
-				if((int)response!=(int)ResponseType.Ok) {
+				if(response!=ResponseType.Ok) {
 					return;
 				}
 			}
