@@ -326,7 +326,6 @@ public partial class MainWindow : Gtk.Window
 
 	protected void applyButtonPressed(object sender, EventArgs e)
 	{
-		Adapter adapter=PIAdapter.Instance;
 		PIAdapter.Instance.UserActiveOnGUI();
 		if(_gd!=null) {
 			DefaultUndoRedoButtons();
@@ -387,11 +386,8 @@ public partial class MainWindow : Gtk.Window
 		md2.Destroy();
 		if(response==ResponseType.Ok) 
 		{
-			Adapter adapter=PIAdapter.Instance;
-
-			GateDrive gd=_gd;
 			// Note: ensuring old changes for the other gate drives don't lapse
-			if(AreAnyOtherConfigsChanged(gd, filteredGds))
+			if(AreAnyOtherConfigsChanged(_gd, filteredGds))
 			{
 				MessageDialog wmd = new MessageDialog(this, 
 									DialogFlags.DestroyWithParent, 

@@ -562,7 +562,7 @@ public partial class MainWindow : Gtk.Window
 				b.Authors = new string[] { "Jordan Blake" };
 				b.Logo = Gtk.Image.LoadFromResource("InsightConfig.caldatrologo.png").Pixbuf;
 				b.WidthRequest = 400;
-				int response = b.Run();
+				b.Run();
 
 				b.Destroy();
 			}
