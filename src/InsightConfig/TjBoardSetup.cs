@@ -48,7 +48,7 @@ namespace InsightConfig
                 throw new Exception("Internal error - couldnt read configs");
             }
 
-            // Need to store the axis a tesite belongs to
+            // Need to store the axis a setting belongs to
             _axis_refs = new Dictionary<string, List<Axis<float>>>();
 
             // Initialise TJ setup infrastructure
