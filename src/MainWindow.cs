@@ -25,22 +25,22 @@ public partial class MainWindow : Gtk.Window
 {
 		bool OfferUpgrade(string msg)
 		{
-			bool yes = false;
+			bool suppressed = false;
 
 			Insight.Registry.ReadKey ("UpgradeOfferDontAsk", out string dontask_str);
 			Insight.Registry.ReadKey ("LastOfferedUpgradeVsn", out string last_offer_str);
 
-			// Here yes means the offer is suppressed. It starts true only after the user has
+			// The offer is suppressed only after the user has
 			// ticked "don't ask".
-			yes = (dontask_str != null) && (dontask_str.Equals ("yes"));
+			suppressed = (dontask_str != null) && (dontask_str.Equals ("yes"));
 
-			if (yes && (last_offer_str != null)) {
+			if (suppressed && (last_offer_str != null)) {
 				double last_offer;
 				// The value is parsed with en-US rules, so a stored "0.9" reads the same under any
 				// locale. A stored 0.9 keeps the offer suppressed, while a stored 0.8 falls below
 				// the threshold and the dialog shows again.
 				if (double.TryParse (last_offer_str, NumberStyles.Number, CultureInfo.CreateSpecificCulture ("en-US"), out last_offer)) {
-					yes = last_offer >= 0.9;
+					suppressed = last_offer >= 0.9;
 				} else {
 					Console.WriteLine ("Error in registry key!");
 					Insight.Registry.DeleteKey ("LastOfferedUpgradeVsn");
@@ -48,7 +48,7 @@ public partial class MainWindow : Gtk.Window
 			}
 
 
-			if (!yes) {
+			if (!suppressed) {
 				PIGUI.ConfirmNoRemindDialog msg_box = new PIGUI.ConfirmNoRemindDialog (msg, "UpgradeOfferDontAsk", "Yes", "No", Gtk.Stock.DialogQuestion);
 				ResponseType response = (ResponseType)msg_box.Run ();
 				Console.WriteLine ("response was " + response.ToString ());
@@ -562,7 +562,7 @@ public partial class MainWindow : Gtk.Window
 				b.Authors = new string[] { "Jordan Blake" };
 				b.Logo = Gtk.Image.LoadFromResource("InsightConfig.caldatrologo.png").Pixbuf;
 				b.WidthRequest = 400;
-				int response = b.Run();
+				b.Run();
 
 				b.Destroy();
 			}
@@ -605,8 +605,8 @@ public partial class MainWindow : Gtk.Window
 				_ivscat_timer_active = true;
 				Console.WriteLine("ivscatenable!");
 
-				tmpsw = new System.Diagnostics.Stopwatch();
-				tmpsw.Restart();
+				_ivscat_tick_sw = new System.Diagnostics.Stopwatch();
+				_ivscat_tick_sw.Restart();
 
 				GLib.Timeout.Add(10, IVScatTimer);
 				GLib.Timeout.Add(1000, IVScatFrameCount);
@@ -623,9 +623,9 @@ public partial class MainWindow : Gtk.Window
 		{
 			// This records the real gap between ticks, nominally 10 ms, for the once-a-second log
 			// line.
-			tmpsw.Stop();
-			milli = tmpsw.ElapsedMilliseconds;
-			tmpsw.Restart();
+			_ivscat_tick_sw.Stop();
+			_ivscat_interval_ms = _ivscat_tick_sw.ElapsedMilliseconds;
+			_ivscat_tick_sw.Restart();
 			if (!_iv_scat.PoppedOut) {
 				if (!TjDrawScat.IsDrawable)
 				{
@@ -681,7 +681,7 @@ public partial class MainWindow : Gtk.Window
 		{
 			uint currfps = _iv_scat.GetFrameCount(true);
 			Console.WriteLine("IVScat: " + currfps + "fps, last draw = " + _iv_scat.GetLastDrawMs() + "ms, last disp = "
-							  + _iv_scat.GetLastDispTicks() + "ticks (" + _iv_scat.GetLastDispMs() + "ms), interval = " + milli + "ms");
+							  + _iv_scat.GetLastDispTicks() + "ticks (" + _iv_scat.GetLastDispMs() + "ms), interval = " + _ivscat_interval_ms + "ms");
 			if (currfps > 0) {
 				// Example: 25 frames counted in the last second passes 0.5 to AdjustFrameRate. A
 				// zero count is skipped, so this never passes zero.
@@ -817,7 +817,7 @@ public partial class MainWindow : Gtk.Window
 						// Flashing starts only when no flash timer exists yet and the Fault Report
 						// page (page 1) is not showing. One timer is shared across all drives.
 						if (_gd.EventSummary.NewEventOccurred &&
-							(gdConfigNotebook.Page != 1) &&
+							(gdConfigNotebook.Page != DeviceNotebook.FaultReportPage) &&
 							(_fr_toggle_timer == null))
 						{
 
@@ -841,7 +841,7 @@ public partial class MainWindow : Gtk.Window
 							// Once the new event is gone or page 1 is in view, flashing stops, the
 							// label is reset and the flag is cleared so flashing does not restart.
 							if ((!_gd.EventSummary.NewEventOccurred) ||
-							   (gdConfigNotebook.Page == 1))
+							   (gdConfigNotebook.Page == DeviceNotebook.FaultReportPage))
 							{
 								_fr_toggle_timer.Stop();
 								_fr_toggle_timer = null;
@@ -850,7 +850,7 @@ public partial class MainWindow : Gtk.Window
 							}
 						}
 						else if (_gd.EventSummary.NewEventOccurred &&
-							(gdConfigNotebook.Page == 1))
+							(gdConfigNotebook.Page == DeviceNotebook.FaultReportPage))
 						{
 							// Already viewing page 1 counts as having seen the new event.
 							_gd.EventSummary.ClearNewEventFlag();

@@ -326,7 +326,6 @@ public partial class MainWindow : Gtk.Window
 
 	protected void applyButtonPressed(object sender, EventArgs e)
 	{
-		Adapter adapter=PIAdapter.Instance;
 		PIAdapter.Instance.UserActiveOnGUI();
 		if(_gd!=null) {
 			DefaultUndoRedoButtons();
@@ -385,13 +384,10 @@ public partial class MainWindow : Gtk.Window
 		
 		ResponseType response=(ResponseType)md2.Run();
 		md2.Destroy();
-		if((int)response==(int)ResponseType.Ok) 
+		if(response==ResponseType.Ok) 
 		{
-			Adapter adapter=PIAdapter.Instance;
-
-			GateDrive gd=_gd;
 			// Note: ensuring old changes for the other gate drives don't lapse
-			if(AreAnyOtherConfigsChanged(gd, filteredGds))
+			if(AreAnyOtherConfigsChanged(_gd, filteredGds))
 			{
 				MessageDialog wmd = new MessageDialog(this, 
 									DialogFlags.DestroyWithParent, 
@@ -400,7 +396,7 @@ public partial class MainWindow : Gtk.Window
 									"Unsaved changes have been made to the other Gate Drive's configurations, are you sure?");
 				response=(ResponseType)wmd.Run();
 				wmd.Destroy();
-				if((int)response!=(int)ResponseType.Ok) {
+				if(response!=ResponseType.Ok) {
 					return;
 				}
 			}
@@ -548,7 +544,7 @@ public partial class MainWindow : Gtk.Window
 		}	
     }
 
-	protected void Opwm_ch2_tvRowActivatedt (object o, RowActivatedArgs args)
+	protected void Onpwm_ch2_tvRowActivated (object o, RowActivatedArgs args)
 	{
 		PIAdapter.Instance.UserActiveOnGUI();
 		if(args.Column.Title=="Value") {
