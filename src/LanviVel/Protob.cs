@@ -137,8 +137,8 @@ namespace LanviVel
             // data blocks. For example, 2500 bytes gives 2 + 1 + 1 = 4 blocks, with data blocks 1
             // to 3 at offsets 0, 1024 and 2048. 2048 bytes gives 3, and an empty file gives 1,
             // which means no data blocks are sent.
-            _num_blocks = _file_len / 1024 + 1;
-            _num_blocks += (_file_len % 1024) > 0 ? 1 : 0;
+            _num_blocks = _file_len / YMODEMConstants.BlockSize + 1;
+            _num_blocks += (_file_len % YMODEMConstants.BlockSize) > 0 ? 1 : 0;
             _conn.SendCmd("loady");
             String resp = _conn.ReceiveResp(true);
             byte b;
@@ -192,7 +192,7 @@ namespace LanviVel
                 // Data block i carries the payload from offset (i - 1) * 1024, because block 0
                 // holds the file name. The sequence byte is truncated to 8 bits, so it wraps from
                 // 255 to 0.
-                block = BuildDataBlock((byte)i, (i - 1) * 1024);
+                block = BuildDataBlock((byte)i, (i - 1) * YMODEMConstants.BlockSize);
                 if (!SendBlock(block))
                 {
                     Console.WriteLine("DoTransfer: Failed on block: " + i);
@@ -209,20 +209,20 @@ namespace LanviVel
         /// </summary>
         bool FinishTransfer()
         {
-            int tries = 10;
+            int tries = YMODEMConstants.TxRetries;
             byte rx;
-            byte[] tx = { 0x04 };   // EOT
+            byte[] tx = { YMODEMConstants.EOT };
 
             Console.WriteLine("YMODEM: Finish Transfer");
 
             do
             {
                 tries--;
-                Console.WriteLine("FinishTransfer: Sending EOT attempt:" + (10 - tries));
+                Console.WriteLine("FinishTransfer: Sending EOT attempt:" + (YMODEMConstants.TxRetries - tries));
                 _conn.SendBytes(tx);
                 if (_conn.ReceiveByte(out rx, true))
                 {
-                    if (rx == 0x06) // ACK
+                    if (rx == YMODEMConstants.ACK)
                         return true;
                 }
 
@@ -285,7 +285,7 @@ namespace LanviVel
         /// </summary>
         bool SendBlock(byte[] block)
         {
-            int retries = 10;
+            int retries = YMODEMConstants.TxRetries;
             byte resp;
 
             do
@@ -301,7 +301,7 @@ namespace LanviVel
                         break;
                     }
 
-                    if (resp == 6)
+                    if (resp == YMODEMConstants.ACK)
                     {
                         return true;
                     }
@@ -337,19 +337,19 @@ namespace LanviVel
 
         byte[] BuildDataBlock(byte seq, int payload_idx)
         {
-            byte[] block = new byte[1024 + 5];
-            block[0] = 0x02;
+            byte[] block = new byte[YMODEMConstants.PduSize];
+            block[0] = YMODEMConstants.PduStartByte;
             block[1] = seq;
             // The third header byte is the ones' complement of the sequence number, for example
             // seq 3 gives 252.
             block[2] = (byte)(255 - seq);
             // The last block may be short. For example, 2500 bytes leaves 452 bytes at offset
             // 2048, and the remaining 572 bytes are padded with 0x1a.
-            int length = Math.Min(1024, _file_len - payload_idx);
+            int length = Math.Min(YMODEMConstants.BlockSize, _file_len - payload_idx);
             Array.Copy(_payload, payload_idx, block, 3, length);
-            for (int i = length; i < 1024; i++)
+            for (int i = length; i < YMODEMConstants.BlockSize; i++)
             {
-                block[i + 3] = 0x1a;
+                block[i + 3] = YMODEMConstants.CPMEOF;
             }
 
             CRCBlock(block);
@@ -375,8 +375,8 @@ namespace LanviVel
         {
             int i = 3;
 
-            byte[] block = new byte[1024 + 5];
-            block[0] = 0x02;   // <STX>
+            byte[] block = new byte[YMODEMConstants.PduSize];
+            block[0] = YMODEMConstants.PduStartByte;   // <STX>
             block[1] = 0;
             block[2] = 255;
 
@@ -414,7 +414,7 @@ namespace LanviVel
         void CRCBlock(byte[] block)
         {
             int i = 3;
-            ushort crc = 0;
+            ushort crc = YMODEMConstants.CRCSeed;
 
             for (; i < block.Length - 2; i++)
             {
