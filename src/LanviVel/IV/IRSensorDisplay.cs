@@ -295,7 +295,7 @@ namespace LanviVel.IV
             _colours = ColourSchemes.GenColours(ColourSchemes.ColourScheme.Jet);
             // QueueData writes these slots by list position, but Draw reads slot (int)d.Device.
             // Each Device value must therefore equal its entry's index in _devices.
-            _last_temps = new double[12];
+            _last_temps = new double[(int)Device.Num_Devices];
 
             // The order must match the index mapping in QueueData. Positions are fractions of the
             // scaled board picture, and the last argument is the emissivity.
