@@ -212,13 +212,13 @@ namespace LanviVel
         /* Shouldn't happen, not the user's fault */
         throw new IndexOutOfRangeException ("Internal error");
       
-      ConfigParameter cfg = (ConfigParameter) _tv.Model.GetValue (iter, 0);
+      ConfigParameter cfg = (ConfigParameter) _tv.Model.GetValue (iter, (int) CfgTreeView.ListStoreIndices.ConfigParam);
       // A unit of " -" is shown as nothing.
       String units = (cfg.Units == " -") ? "" : cfg.Units;
       
       /* Special-case for enums - convert double values of enums into entry descriptions */
       if (cfg.Type == ConfigParameter.CfgParamType.Combo) {
-        ComboCfg combos = (ComboCfg) _tv.Model.GetValue (iter, 2);
+        ComboCfg combos = (ComboCfg) _tv.Model.GetValue (iter, (int) CfgTreeView.ListStoreIndices.ComboObject);
         Dictionary<int, String> values = combos.EntriesNoUnits();
 
         /* Cope with old values where the equivalent enum entry doesn't exist */
@@ -265,7 +265,7 @@ namespace LanviVel
         /* Shouldn't happen, not the user's fault */
         throw new IndexOutOfRangeException ("Internal error");
 
-      _tv.Model.SetValue(iter, 1, _new_value);
+      _tv.Model.SetValue(iter, (int) CfgTreeView.ListStoreIndices.Value, _new_value);
       Console.WriteLine (DoDescription());
       return true;
     }
@@ -278,7 +278,7 @@ namespace LanviVel
         /* Shouldn't happen, not the user's fault */
         throw new IndexOutOfRangeException ("Internal error");
 
-      _tv.Model.SetValue(iter, 1, _old_value);
+      _tv.Model.SetValue(iter, (int) CfgTreeView.ListStoreIndices.Value, _old_value);
       Console.WriteLine (UndoDescription());
       return true;
     }

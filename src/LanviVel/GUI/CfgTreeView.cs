@@ -13,8 +13,8 @@ namespace LanviVel.GUI
     public static class CfgTreeView
     {
         /// <summary>
-        /// Column layout of the list store built by TreeModelFromCfg. The code below mostly uses
-        /// the bare numbers 0 to 3, so keep this order if columns are added.
+        /// Column layout of the list store built by TreeModelFromCfg. The store's column types and
+        /// the values it appends follow this order, so keep it if columns are added.
         /// </summary>
         public enum ListStoreIndices
         {
@@ -98,9 +98,9 @@ namespace LanviVel.GUI
             model.GetIterFirst(out itr);
             for (int i = 0; i < model.IterNChildren(); i++)
             {
-                if (((ConfigParameter)model.GetValue(itr, 0)).Type == ConfigParameter.CfgParamType.Combo)
+                if (((ConfigParameter)model.GetValue(itr, (int)ListStoreIndices.ConfigParam)).Type == ConfigParameter.CfgParamType.Combo)
                 {
-                    ComboCfg ccfg = (ComboCfg)model.GetValue(itr, 2);
+                    ComboCfg ccfg = (ComboCfg)model.GetValue(itr, (int)ListStoreIndices.ComboObject);
                     Gtk.ListStore _store = new Gtk.ListStore(typeof(string));
                     foreach (KeyValuePair<int,string> kv in ccfg.Entries())
                     {
@@ -199,7 +199,7 @@ namespace LanviVel.GUI
                 Gtk.TreeIter itr;
                 if (FindEntryByDescr(model, p.Description, out itr))
                 {
-                    model.SetValue(itr, 1, p.ValueAsString());
+                    model.SetValue(itr, (int)ListStoreIndices.Value, p.ValueAsString());
                 }
                 else
                 {
@@ -225,7 +225,7 @@ namespace LanviVel.GUI
                 Gtk.TreeIter itr;
                 if (FindEntryByDescr(model, p.Description, out itr))
                 {
-                    model.SetValue(itr, 0, p);
+                    model.SetValue(itr, (int)ListStoreIndices.ConfigParam, p);
                 }
                 else
                 {
@@ -262,7 +262,7 @@ namespace LanviVel.GUI
                 Gtk.TreeIter itr;
                 if (FindEntryByDescr(model, p.Description, out itr))
                 {
-                    double val = Convert.ToDouble(model.GetValue(itr, 1));
+                    double val = Convert.ToDouble(model.GetValue(itr, (int)ListStoreIndices.Value));
                     p.Value = val;
                 }
                 else
@@ -282,7 +282,7 @@ namespace LanviVel.GUI
             model.GetIterFirst(out iter);
             for (int i = 0; i < model.IterNChildren(); i++)
             {
-                if (((ConfigParameter)model.GetValue(iter, 0)).Description == descr)
+                if (((ConfigParameter)model.GetValue(iter, (int)ListStoreIndices.ConfigParam)).Description == descr)
                 {
                     return true;
                 }
@@ -310,8 +310,8 @@ namespace LanviVel.GUI
             model.GetIterFirst(out itr);
             for (int i = 0; i < model.IterNChildren(); i++)
             {
-                ConfigParameter p = (ConfigParameter)model.GetValue(itr, 0);
-                double val = Convert.ToDouble(model.GetValue(itr, 1));
+                ConfigParameter p = (ConfigParameter)model.GetValue(itr, (int)ListStoreIndices.ConfigParam);
+                double val = Convert.ToDouble(model.GetValue(itr, (int)ListStoreIndices.Value));
                 if (val != p.Value)
                 {
                     return true;
@@ -370,8 +370,8 @@ namespace LanviVel.GUI
                 if (tp != null)
                 {
                     tv.Model.GetIter(out itr, tp);
-                    ConfigParameter p = (ConfigParameter)tv.Model.GetValue(itr, 0);
-                    double val = Convert.ToDouble(tv.Model.GetValue(itr, 1));
+                    ConfigParameter p = (ConfigParameter)tv.Model.GetValue(itr, (int)ListStoreIndices.ConfigParam);
+                    double val = Convert.ToDouble(tv.Model.GetValue(itr, (int)ListStoreIndices.Value));
                     // A tooltip appears only for changed rows. RetVal false suppresses it.
                     if (val != p.Value)
                     {
@@ -380,7 +380,7 @@ namespace LanviVel.GUI
                         string units = (p.Units == " -" ? "" : p.Units);
                         if (p.Type == ConfigParameter.CfgParamType.Combo)
                         {
-                            var entrs = ((ComboCfg)tv.Model.GetValue(itr, 2)).EntriesNoUnits();
+                            var entrs = ((ComboCfg)tv.Model.GetValue(itr, (int)ListStoreIndices.ComboObject)).EntriesNoUnits();
                             // The original value is truncated to int to look it up among the combo
                             // keys.
                             if (entrs.ContainsKey((int)(p.Value)))
@@ -419,7 +419,7 @@ namespace LanviVel.GUI
             Gtk.TreeModel model = tv.Model;
             Gtk.TreeIter itr;
             model.GetIter(out itr, tp);
-            ConfigParameter p = (ConfigParameter)model.GetValue(itr, 0);
+            ConfigParameter p = (ConfigParameter)model.GetValue(itr, (int)ListStoreIndices.ConfigParam);
             string val1 = args.NewText;
 
             try
@@ -449,7 +449,7 @@ namespace LanviVel.GUI
                 else
                 {
                     // ignore edit if it is the same as current value
-                    double cur_val = Convert.ToDouble(tv.Model.GetValue(itr, 1));
+                    double cur_val = Convert.ToDouble(tv.Model.GetValue(itr, (int)ListStoreIndices.Value));
                     // The new value equals the original but the display differs, meaning the user
                     // typed the original back in. This is recorded as a change from the displayed
                     // value.
@@ -493,7 +493,7 @@ namespace LanviVel.GUI
             Gtk.TreeModel model = tv.Model;
             Gtk.TreeIter itr;
             model.GetIter(out itr, tp);
-            ConfigParameter p = (ConfigParameter)model.GetValue(itr, 0);
+            ConfigParameter p = (ConfigParameter)model.GetValue(itr, (int)ListStoreIndices.ConfigParam);
             string val1 = args.NewText;
             // Balances the COMBOSTART raised in EditingStarted.
             Event.RaiseEvent(Event.Values.Treeview_COMBOSTOP,null);
@@ -504,7 +504,7 @@ namespace LanviVel.GUI
                 int val = -1;
                 // The reverse lookup returns the first key whose text matches. -1 marks "not
                 // found", so an entry whose key is -1 is never accepted.
-                foreach (KeyValuePair<int, string> kv in ((ComboCfg)model.GetValue(itr, 2)).Entries())
+                foreach (KeyValuePair<int, string> kv in ((ComboCfg)model.GetValue(itr, (int)ListStoreIndices.ComboObject)).Entries())
                 {
                     if (kv.Value == val1) {
                         val = kv.Key;
@@ -526,7 +526,7 @@ namespace LanviVel.GUI
                 else
                 {
                     // ignore edit if it is the same as current value
-                    double cur_val = Convert.ToDouble(tv.Model.GetValue(itr, 1));
+                    double cur_val = Convert.ToDouble(tv.Model.GetValue(itr, (int)ListStoreIndices.Value));
                     if (cur_val != dval)
                     {
                         // not the same as at beginning of edit, so publish changes
@@ -560,7 +560,7 @@ namespace LanviVel.GUI
         /// </summary>
         private static void ComboPic(Gtk.TreeViewColumn column, Gtk.CellRenderer cell, Gtk.TreeModel model, Gtk.TreeIter iter)
         {
-            ConfigParameter p = (ConfigParameter)model.GetValue(iter, 0);
+            ConfigParameter p = (ConfigParameter)model.GetValue(iter, (int)ListStoreIndices.ConfigParam);
             (cell as Gtk.CellRendererPixbuf).Visible = (p.Type == ConfigParameter.CfgParamType.Combo);
         }
 
@@ -571,7 +571,7 @@ namespace LanviVel.GUI
         private static void ComboValue(Gtk.TreeViewColumn column, Gtk.CellRenderer cell, Gtk.TreeModel model, Gtk.TreeIter iter)
         {
 
-            ConfigParameter p = (ConfigParameter)model.GetValue(iter, 0);
+            ConfigParameter p = (ConfigParameter)model.GetValue(iter, (int)ListStoreIndices.ConfigParam);
             Gtk.CellRendererCombo renderer = cell as Gtk.CellRendererCombo;
 
             // This is hidden only for rows whose type is the enum's default value. Every other
@@ -583,14 +583,14 @@ namespace LanviVel.GUI
             }
             renderer.Visible = true;
 
-            Gtk.ComboBox _cb = (Gtk.ComboBox)model.GetValue(iter, 3);
+            Gtk.ComboBox _cb = (Gtk.ComboBox)model.GetValue(iter, (int)ListStoreIndices.ComboBox);
             if (_cb == null)
             {
                 Console.WriteLine("Eek! - couldnt find combobox object?");
                 return;
             }
 
-            ComboCfg cfg = (ComboCfg)model.GetValue(iter, 2);
+            ComboCfg cfg = (ComboCfg)model.GetValue(iter, (int)ListStoreIndices.ComboObject);
             if (cfg == null)
             {
                 Console.WriteLine("Eek! - couldnt find combocfg object?");
@@ -599,7 +599,7 @@ namespace LanviVel.GUI
 
             Dictionary<int,string> entrs = cfg.Entries();
 
-            int val = Convert.ToInt32(model.GetValue(iter, 1));
+            int val = Convert.ToInt32(model.GetValue(iter, (int)ListStoreIndices.Value));
 
             // The drop-down lists this row's entries.
             renderer.Model = _cb.Model;
@@ -678,8 +678,8 @@ namespace LanviVel.GUI
         /// </summary>
         private static void RenderValue (Gtk.TreeViewColumn column, Gtk.CellRenderer cell, Gtk.TreeModel model, Gtk.TreeIter iter)
         {
-            string val0 = (string)model.GetValue(iter, 1);
-            ConfigParameter p = (ConfigParameter)model.GetValue(iter, 0);
+            string val0 = (string)model.GetValue(iter, (int)ListStoreIndices.Value);
+            ConfigParameter p = (ConfigParameter)model.GetValue(iter, (int)ListStoreIndices.ConfigParam);
             double val = Convert.ToDouble(val0);
             Gtk.CellRendererText renderer = cell as Gtk.CellRendererText;
 
@@ -709,7 +709,7 @@ namespace LanviVel.GUI
         /// </summary>
         private static void RenderUnits(Gtk.TreeViewColumn column, Gtk.CellRenderer cell, Gtk.TreeModel model, Gtk.TreeIter iter)
         {
-            ConfigParameter p = (ConfigParameter)model.GetValue(iter, 0);
+            ConfigParameter p = (ConfigParameter)model.GetValue(iter, (int)ListStoreIndices.ConfigParam);
             if (p.Type == ConfigParameter.CfgParamType.Combo)
             {
                 (cell as Gtk.CellRendererText).Visible = false;
@@ -723,13 +723,13 @@ namespace LanviVel.GUI
 
         private static void RenderDescr(Gtk.TreeViewColumn column, Gtk.CellRenderer cell, Gtk.TreeModel model, Gtk.TreeIter iter)
         {
-            ConfigParameter p = (ConfigParameter)model.GetValue(iter, 0);
+            ConfigParameter p = (ConfigParameter)model.GetValue(iter, (int)ListStoreIndices.ConfigParam);
             (cell as Gtk.CellRendererText).Text = p.Description;
         }
 
         private static void RenderMin(Gtk.TreeViewColumn column, Gtk.CellRenderer cell, Gtk.TreeModel model, Gtk.TreeIter iter)
         {
-            ConfigParameter p = (ConfigParameter)model.GetValue(iter, 0);
+            ConfigParameter p = (ConfigParameter)model.GetValue(iter, (int)ListStoreIndices.ConfigParam);
             (cell as Gtk.CellRendererText).Foreground = "grey";
             (cell as Gtk.CellRendererText).Weight = 400;
             // Unitless limits use "n0" and others "n2". For example, 1234.56 shows as "1,235" or
@@ -740,7 +740,7 @@ namespace LanviVel.GUI
 
         private static void RenderMax(Gtk.TreeViewColumn column, Gtk.CellRenderer cell, Gtk.TreeModel model, Gtk.TreeIter iter)
         {
-            ConfigParameter p = (ConfigParameter)model.GetValue(iter, 0);
+            ConfigParameter p = (ConfigParameter)model.GetValue(iter, (int)ListStoreIndices.ConfigParam);
             (cell as Gtk.CellRendererText).Foreground = "grey";
             (cell as Gtk.CellRendererText).Weight = 400;
             // Same formatting rule as RenderMin.
