@@ -256,7 +256,7 @@ namespace LanviVel.IV
 
             foreach ((Point, double) p in points) {
                 Point point = p.Item1;
-                double x = p.Item2;
+                double tdegc = p.Item2;
 
                 if (
                     (point.IFlags & 4) == 0 &&
@@ -268,7 +268,7 @@ namespace LanviVel.IV
                 {
                     // The second tuple item is the temperature, coloured by its position in the
                     // reference temperature range.
-                    Colour colour = ColourSchemes.GetColourFromRange(_colours, _range_tref, x);
+                    Colour colour = ColourSchemes.GetColourFromRange(_colours, _range_tref, tdegc);
                     // Screen y grows downwards, so the current axis is flipped: position 0.25 at
                     // height 400 gives y = 300.
                     double y = (1 - _range_i.GetPositionInRange(point.I)) * dimension.Height;
