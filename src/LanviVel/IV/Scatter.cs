@@ -482,11 +482,11 @@ namespace LanviVel.IV
             //The font extents position the titles at the top of the plots.
             c.Save();
             c.SetFontSize(20);
-            // overview_font_y centres a 20-point title in the band above the plot and is used by
-            // the single-device views. detail_font_y is used by the half-scale overview. For
-            // example, with PlotOriginY = 35 it is 17.5 minus half the font height.
-            double overview_font_y = PlotOriginY / 2 - (c.FontExtents.Ascent + c.FontExtents.Descent) / 2;
-            double detail_font_y = 30 - (c.FontExtents.Ascent + c.FontExtents.Descent);
+            // detail_font_y centres a 20-point title in the band above the plot and is used by
+            // the single-device views. overview_font_y is used by the half-scale overview. For
+            // example, with PlotOriginY = 35 detail_font_y is 17.5 minus half the font height.
+            double detail_font_y = PlotOriginY / 2 - (c.FontExtents.Ascent + c.FontExtents.Descent) / 2;
+            double overview_font_y = 30 - (c.FontExtents.Ascent + c.FontExtents.Descent);
             c.Restore();
 
             switch (this._update_state)
@@ -496,13 +496,13 @@ namespace LanviVel.IV
                     // right and bottom quadrants of the window.
                     c.Scale(0.5, 0.5);
                     DrawAxes(c, _axes_border + _overview_x_offset, _overview_y_offset, true);
-                    DrawTitle(c, _ui, "Upper IGBT", _overview_x_offset, detail_font_y, 40, colour);
+                    DrawTitle(c, _ui, "Upper IGBT", _overview_x_offset, overview_font_y, 40, colour);
                     DrawAxes(c, _axes_border + Width + _overview_x_offset, _overview_y_offset, true);
-                    DrawTitle(c, _ud, "Upper Diode", Width + _overview_x_offset, detail_font_y, 40, colour);
+                    DrawTitle(c, _ud, "Upper Diode", Width + _overview_x_offset, overview_font_y, 40, colour);
                     DrawAxes(c, _axes_border + _overview_x_offset, Height + _overview_y_offset, true);
-                    DrawTitle(c, _li, "Lower IGBT", _overview_x_offset, Height + detail_font_y, 40, colour);
+                    DrawTitle(c, _li, "Lower IGBT", _overview_x_offset, Height + overview_font_y, 40, colour);
                     DrawAxes(c, (Width + _axes_border) + _overview_x_offset, Height + _overview_y_offset, true);
-                    DrawTitle(c, _ld, "Lower Diode", Width + _overview_x_offset, Height + detail_font_y, 40, colour);
+                    DrawTitle(c, _ld, "Lower Diode", Width + _overview_x_offset, Height + overview_font_y, 40, colour);
                     string label = "Click a plot for more detail";
                     c.SetFontSize(24);
                     TextExtents te = c.TextExtents(label);
@@ -512,25 +512,25 @@ namespace LanviVel.IV
 
                 case UpdateStates.LowerIGBT:
                     DrawAxes(c, PlotOriginX, PlotOriginY, false);
-                    DrawTitle(c, _li, "Lower IGBT", 0, overview_font_y, 20, colour);
+                    DrawTitle(c, _li, "Lower IGBT", 0, detail_font_y, 20, colour);
                     DrawTempSource(c);
                     break;
 
                 case UpdateStates.UpperIBGT:
                     DrawAxes(c, PlotOriginX, PlotOriginY, false);
-                    DrawTitle(c, _ui, "Upper IGBT", 0, overview_font_y, 20, colour);
+                    DrawTitle(c, _ui, "Upper IGBT", 0, detail_font_y, 20, colour);
                     DrawTempSource(c);
                     break;
 
                 case UpdateStates.UpperDiode:
                     DrawAxes(c, PlotOriginX, PlotOriginY, false);
-                    DrawTitle(c, _ud, "Upper Diode", 0, overview_font_y, 20, colour);
+                    DrawTitle(c, _ud, "Upper Diode", 0, detail_font_y, 20, colour);
                     DrawTempSource(c);
                     break;
 
                 case UpdateStates.LowerDiode:
                     DrawAxes(c, PlotOriginX, PlotOriginY, false);
-                    DrawTitle(c, _ld, "Lower Diode", 0, overview_font_y, 20, colour);
+                    DrawTitle(c, _ld, "Lower Diode", 0, detail_font_y, 20, colour);
                     DrawTempSource(c);
                     break;
 
