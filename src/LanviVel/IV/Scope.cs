@@ -948,11 +948,11 @@ namespace LanviVel.IV
                 // N format with dec_places decimals, so current-culture separators apply.
                 string txt = string.Format("{0:N" + dec_places.ToString() + "}", value);
                 value -= range.Extent / 10;
-                var text_y = rhs ? text_x + size - 2 - c.FontExtents.Ascent
+                var label_x = rhs ? text_x + size - 2 - c.FontExtents.Ascent
                                 : text_x + size + 10;
-                var text_x_loc = rhs ? -(c.TextExtents(txt).Width / 2)
+                var label_y_offset = rhs ? -(c.TextExtents(txt).Width / 2)
                                         : (c.TextExtents(txt).Width / 2);
-                PrintVertical(c, txt, text_y, y + text_x_loc, rhs);
+                PrintVertical(c, txt, label_x, y + label_y_offset, rhs);
             }
 
             PrintYAxisLabel(c, markup, (int)padding, (int)(PlotOriginY + PlotHeight / 2), rhs);
