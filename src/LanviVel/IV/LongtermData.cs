@@ -824,22 +824,22 @@ namespace LanviVel.IV
 
 		private void PrintYAxisLabel(Context c, string markup, int x, int y, bool rhs)
 		{
-			double mult;
+			double rotation;
 			// About ±π/2 radians: text on the right axis turns clockwise, and text on the left
 			// axis turns anticlockwise.
 			if (rhs)
-				mult = 1.5708;
+				rotation = 1.5708;
 			else
-				mult = -1.5708;
+				rotation = -1.5708;
 			c.Save();
 			var layout = Pango.CairoHelper.CreateLayout(c);
 			layout.SetMarkup(markup);
 			Pango.Rectangle ink_rect, logi_rect;
 			layout.GetPixelExtents(out ink_rect, out logi_rect);
-			double y_adjust = rhs ? ink_rect.Height : -ink_rect.Height;
-			double x_adjust = rhs ? -(ink_rect.Width / 2) : ink_rect.Width / 2;
-			c.MoveTo(x + y_adjust, y + x_adjust);
-			c.Rotate(mult);
+			double x_adjust = rhs ? ink_rect.Height : -ink_rect.Height;
+			double y_adjust = rhs ? -(ink_rect.Width / 2) : ink_rect.Width / 2;
+			c.MoveTo(x + x_adjust, y + y_adjust);
+			c.Rotate(rotation);
 			var fontface = c.GetContextFontFace();
 			layout.FontDescription = Pango.FontDescription.FromString(fontface.ToString());
 			fontface.Dispose();
@@ -851,15 +851,15 @@ namespace LanviVel.IV
 
 		void PrintVertical(Context c, string text, double x, double y, bool rhs)
 		{
-			double mult;
+			double rotation;
 
 			if (rhs)
-				mult = 1.5708;
+				rotation = 1.5708;
 			else
-				mult = -1.5708;
+				rotation = -1.5708;
 			c.Save();
 			c.MoveTo(x, y);
-			c.Rotate(mult);
+			c.Rotate(rotation);
 			c.ShowText(text);
 			c.Restore();
 		}
