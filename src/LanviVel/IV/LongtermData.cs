@@ -245,7 +245,7 @@ namespace LanviVel.IV
 			double tref1, tref2, tref3, tc1, tc2;
 			lock (_sample_lock)
 			{
-				double I, ISq, TjiEst, TjdEst, TjiAct, TjdAct;
+				double I, IRms, TjiEst, TjdEst, TjiAct, TjdAct;
 				// Every field ignores NaN samples. Max/Average throw InvalidOperationException on
 				// an empty sequence, which happens when all 500 values are NaN, and that becomes
 				// NaN so the point still exists but is skipped when drawn.
@@ -262,11 +262,11 @@ namespace LanviVel.IV
 				{
 					// Root of the mean of the squared values. For example, squares 4 and 16 give
 					// sqrt(10) ≈ 3.16. The line above takes the peak instead.
-					ISq = Math.Sqrt(_pending_samples.Select(x => x.Upper.ISquared).Where(x => !Double.IsNaN(x)).ToList().Average());
+					IRms = Math.Sqrt(_pending_samples.Select(x => x.Upper.ISquared).Where(x => !Double.IsNaN(x)).ToList().Average());
 				}
 				catch (System.InvalidOperationException)
 				{
-					ISq = double.NaN;
+					IRms = double.NaN;
 				}
 				
 				try
@@ -305,7 +305,7 @@ namespace LanviVel.IV
 					TjdAct = double.NaN;
 				}
 				
-				upp = new LongTermDeviceData(ISq, I, TjiEst, TjdEst, TjiAct, TjdAct);
+				upp = new LongTermDeviceData(IRms, I, TjiEst, TjdEst, TjiAct, TjdAct);
 				
 				try
 				{
@@ -318,11 +318,11 @@ namespace LanviVel.IV
 				
 				try
 				{
-					ISq = Math.Sqrt(_pending_samples.Select(x => x.Lower.ISquared).Where(x => !Double.IsNaN(x)).ToList().Average());
+					IRms = Math.Sqrt(_pending_samples.Select(x => x.Lower.ISquared).Where(x => !Double.IsNaN(x)).ToList().Average());
 				}
 				catch (System.InvalidOperationException)
 				{
-					ISq = double.NaN;
+					IRms = double.NaN;
 				}
 				
 				try
@@ -362,7 +362,7 @@ namespace LanviVel.IV
 					TjdAct = double.NaN;
 				}
 				
-				low = new LongTermDeviceData(ISq, I, TjiEst, TjdEst, TjiAct, TjdAct);
+				low = new LongTermDeviceData(IRms, I, TjiEst, TjdEst, TjiAct, TjdAct);
 				
 				try
 				{
