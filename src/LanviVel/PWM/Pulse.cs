@@ -260,9 +260,9 @@ namespace LanviVel.PWM
             XmlSerializer xmlSerializer = new XmlSerializer(typeof(double[]));
             try
             {
-                using (TextReader writer = new StreamReader(filename))
+                using (TextReader reader = new StreamReader(filename))
                 {
-                    dWidths = (double[])xmlSerializer.Deserialize(writer); writer.Close();
+                    dWidths = (double[])xmlSerializer.Deserialize(reader); reader.Close();
                     if (dWidths.Length == 6)
                     {
                         Set(Param.StartOffset, dWidths[0]);
@@ -529,7 +529,7 @@ namespace LanviVel.PWM
             w = end_x - start_x;
 
             // for lack of floating point modulo
-            double d_ns = end_time_us - start_time_us;
+            double d_us = end_time_us - start_time_us;
             long x = 0;
             int i = 0;
             while(x < end_x)
@@ -537,7 +537,7 @@ namespace LanviVel.PWM
                 // Example: period 10, window 0 to 50 and width 500 put lines at x 100, 200, 300,
                 // 400 and 500. Boundaries before the window give a negative x and are skipped.
                 double time = (i + 1) * _period_us - start_time_us;
-                x = (long)(start_x + w * (time/d_ns));
+                x = (long)(start_x + w * (time/d_us));
                 if(x <= end_x && x >= start_x)
                 {
                     cr.MoveTo(x, lower_y);
