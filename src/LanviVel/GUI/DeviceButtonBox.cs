@@ -154,11 +154,11 @@ namespace LanviVel.GUI
             var serial_number = ((gd.SerialNumber != "None") ? gd.SerialNumber : "No serial number");
             var display_name = ((gd.FriendlyName != null) ? gd.FriendlyName : gd.ProductCode);
             // An unsupported drive shows its PLD part number with a "?" in place of "GATE DRIVE".
-            var display_name2 = ((gd.Unsupported) ? gd.PldPartNumber + "?" : "GATE DRIVE");
+            var device_type = ((gd.Unsupported) ? gd.PldPartNumber + "?" : "GATE DRIVE");
 
             // These lines must match the markup in SetGDButtonChanged, which shows the same text
             // in bold red.
-            return "\n Port " + gd.PortNumber.ToString() + ": " + GLib.Markup.EscapeText(display_name2) + "\n " + GLib.Markup.EscapeText(display_name)
+            return "\n Port " + gd.PortNumber.ToString() + ": " + GLib.Markup.EscapeText(device_type) + "\n " + GLib.Markup.EscapeText(display_name)
                            + "\n " + GLib.Markup.EscapeText(serial_number);
         }
 
@@ -251,14 +251,14 @@ namespace LanviVel.GUI
             button_img_label.BorderWidth = 2;
             // A new Image is made from the shared pixbuf because a GTK widget can have only one
             // parent.
-            var various_images = new Image(image.Pixbuf);
-            var markup = new Label();
-            markup.UseMarkup = true;
-            markup.LabelProp = label_text;
-            various_images.Show();
-            markup.Show();
-            button_img_label.PackStart(various_images, false, false, 2);
-            button_img_label.PackStart(markup, false, false, 2);
+            var button_image = new Image(image.Pixbuf);
+            var label = new Label();
+            label.UseMarkup = true;
+            label.LabelProp = label_text;
+            button_image.Show();
+            label.Show();
+            button_img_label.PackStart(button_image, false, false, 2);
+            button_img_label.PackStart(label, false, false, 2);
             button.Add(button_img_label);
             button_img_label.Show();
             // Toggled fires on every change of state, both on and off.
@@ -360,10 +360,10 @@ namespace LanviVel.GUI
         {
             var serial_number = ((gd.SerialNumber != "None") ? gd.SerialNumber : "No serial number");
             var display_name = ((gd.FriendlyName != null) ? gd.FriendlyName : gd.ProductCode);
-            var display_name2 = ((gd.Unsupported) ? gd.PldPartNumber + "?" : "GATE DRIVE");
+            var device_type = ((gd.Unsupported) ? gd.PldPartNumber + "?" : "GATE DRIVE");
             // Red bold text marks a drive whose settings have unsaved changes.
             var markup = "<span foreground=\"red\"><b>"
-                       + "\n Port " + gd.PortNumber.ToString() + ": " + GLib.Markup.EscapeText(display_name2)
+                       + "\n Port " + gd.PortNumber.ToString() + ": " + GLib.Markup.EscapeText(device_type)
                        + "\n " + GLib.Markup.EscapeText(display_name)
                        + "\n " + GLib.Markup.EscapeText(serial_number)
                        + "</b></span>";
