@@ -972,9 +972,7 @@ namespace LanviVel
             }
             set
             {
-                string key = GetResetKeyFromName(value);
-
-                _rc.Last = key;
+                _rc.Last = GetResetKeyFromName(value);
             }
         }
 
@@ -1002,8 +1000,7 @@ namespace LanviVel
             _rc.Software = software;
             _rc.LowPower = low_power;
             _rc.Repeated = repeated;
-            string key = GetResetKeyFromName(last);
-            _rc.Last = key;
+            _rc.Last = GetResetKeyFromName(last);
         }
 
         string GetResetKeyFromName(string name)

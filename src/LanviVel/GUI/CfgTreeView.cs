@@ -131,8 +131,7 @@ namespace LanviVel.GUI
 
             /*** Renderer for combo button image ***/
             Gtk.CellRendererPixbuf drop_down = new Gtk.CellRendererPixbuf();
-            Gtk.Image im = Gtk.Image.LoadFromResource("InsightConfig.down_arrow.png");
-            drop_down.Pixbuf = im.Pixbuf;
+            drop_down.Pixbuf = Gtk.Image.LoadFromResource("InsightConfig.down_arrow.png").Pixbuf;
             drop_down.Visible = true;
             valColumn.PackStart(drop_down, false);
             valColumn.SetCellDataFunc(drop_down, ComboPic);
@@ -176,8 +175,7 @@ namespace LanviVel.GUI
                         break;
                     }
 
-                    object getterreturn = pi.GetValue(gd, null);
-                    _list.AppendValues(p, p.ValueAsString(), getterreturn);
+                    _list.AppendValues(p, p.ValueAsString(), pi.GetValue(gd, null));
                 }
                 else
                 {
@@ -262,8 +260,7 @@ namespace LanviVel.GUI
                 Gtk.TreeIter itr;
                 if (FindEntryByDescr(model, p.Description, out itr))
                 {
-                    double val = Convert.ToDouble(model.GetValue(itr, (int)ListStoreIndices.Value));
-                    p.Value = val;
+                    p.Value = Convert.ToDouble(model.GetValue(itr, (int)ListStoreIndices.Value));
                 }
                 else
                 {

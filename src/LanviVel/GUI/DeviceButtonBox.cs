@@ -422,8 +422,7 @@ namespace LanviVel.GUI
             button.Name = name;
             button.UseUnderline = true;
             button.Label = label;
-            var various_images = new Image(image.Pixbuf);
-            button.Image = various_images;
+            button.Image = new Image(image.Pixbuf);
             button.Pressed += ev;
             bbox.Add(button);
             button.ImagePosition = Gtk.PositionType.Top;

@@ -433,8 +433,7 @@ namespace LanviVel.IV
 
             foreach (DrawnDevice d in _devices)
             {
-                double temp = _last_temps[(int)d.Device];
-                DrawDevice(c, d, temp);
+                DrawDevice(c, d, _last_temps[(int)d.Device]);
             }
 
             c.Dispose();

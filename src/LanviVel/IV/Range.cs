@@ -57,8 +57,7 @@ namespace LanviVel.IV
         {
             // Not clamped. With Min 20 and Max 80, v = 50 gives 0.5 and returns true; v = 110
             // gives 1.5 and returns false.
-            double p = (v - Min) / Extent;
-            pos = p;
+            pos = (v - Min) / Extent;
 
             return Contains(v);
         }

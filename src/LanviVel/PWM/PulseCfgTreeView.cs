@@ -111,8 +111,7 @@ namespace LanviVel.PWM
         }
         static void RenderDescr(TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter)
         {
-            string sValue = (string)model.GetValue(iter, (int) PulseCfgTreeView.ListStoreIndices.Name);
-            (cell as CellRendererText).Text = sValue;
+            (cell as CellRendererText).Text = (string)model.GetValue(iter, (int) PulseCfgTreeView.ListStoreIndices.Name);
         }
 
         static void RenderValue(TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter)
