@@ -135,7 +135,7 @@ namespace LanviVel.PWM
             model.GetIter(out iter, path);
             double oldValue = (double)model.GetValue(iter, (int) PulseCfgTreeView.ListStoreIndices.Value);
 
-            string editedValue = (string)args.NewText;
+            string editedValue = args.NewText;
             
             try
             {
