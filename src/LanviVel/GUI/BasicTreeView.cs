@@ -25,17 +25,17 @@ namespace LanviVel.GUI
         /// </summary>
         public static bool Populate(Gtk.TreeView tv, List<string> col_titles, Gtk.TreeModel model)
         {
-            int cols1 = model.NColumns;
-            if (col_titles.Count != cols1)
+            int cols = model.NColumns;
+            if (col_titles.Count != cols)
             {
-                Console.WriteLine("BasicTreeView: Number of titles (\"" + col_titles.Count.ToString() + "\") does not match number of colums (\"" + cols1.ToString() + "\")!");
+                Console.WriteLine("BasicTreeView: Number of titles (\"" + col_titles.Count.ToString() + "\") does not match number of colums (\"" + cols.ToString() + "\")!");
                 return false;
             }
 
             Clear(tv);
 
-            Gtk.TreeViewColumn[] col = new Gtk.TreeViewColumn[cols1];
-            for (int i = 0; i < cols1; i++)
+            Gtk.TreeViewColumn[] col = new Gtk.TreeViewColumn[cols];
+            for (int i = 0; i < cols; i++)
             {
                 col[i] = new Gtk.TreeViewColumn();
                 col[i].Title = col_titles[i];

@@ -417,11 +417,11 @@ namespace LanviVel.GUI
             Gtk.TreeIter itr;
             model.GetIter(out itr, tp);
             ConfigParameter p = (ConfigParameter)model.GetValue(itr, (int)ListStoreIndices.ConfigParam);
-            string val1 = args.NewText;
+            string new_text = args.NewText;
 
             try
             {
-                double val = Convert.ToDouble(val1);
+                double val = Convert.ToDouble(new_text);
                 // Truncation happens before the range check, so the limits are tested against the
                 // stored form of the value.
                 val = p.TruncateValue(val);
@@ -475,7 +475,7 @@ namespace LanviVel.GUI
             catch (FormatException e)
             {
                 // Text that does not parse is dropped, with only a console message.
-                Console.WriteLine("Invalid entry! \"" + val1 + "\":" + e.ToString());
+                Console.WriteLine("Invalid entry! \"" + new_text + "\":" + e.ToString());
                 return;
             }
         }
@@ -491,7 +491,7 @@ namespace LanviVel.GUI
             Gtk.TreeIter itr;
             model.GetIter(out itr, tp);
             ConfigParameter p = (ConfigParameter)model.GetValue(itr, (int)ListStoreIndices.ConfigParam);
-            string val1 = args.NewText;
+            string new_text = args.NewText;
             // Balances the COMBOSTART raised in EditingStarted.
             Event.RaiseEvent(Event.Values.Treeview_COMBOSTOP,null);
 
@@ -503,7 +503,7 @@ namespace LanviVel.GUI
                 // found", so an entry whose key is -1 is never accepted.
                 foreach (KeyValuePair<int, string> kv in ((ComboCfg)model.GetValue(itr, (int)ListStoreIndices.ComboObject)).Entries())
                 {
-                    if (kv.Value == val1) {
+                    if (kv.Value == new_text) {
                         val = kv.Key;
                         break;
                     }
@@ -675,9 +675,9 @@ namespace LanviVel.GUI
         /// </summary>
         private static void RenderValue (Gtk.TreeViewColumn column, Gtk.CellRenderer cell, Gtk.TreeModel model, Gtk.TreeIter iter)
         {
-            string val0 = (string)model.GetValue(iter, (int)ListStoreIndices.Value);
+            string text = (string)model.GetValue(iter, (int)ListStoreIndices.Value);
             ConfigParameter p = (ConfigParameter)model.GetValue(iter, (int)ListStoreIndices.ConfigParam);
-            double val = Convert.ToDouble(val0);
+            double val = Convert.ToDouble(text);
             Gtk.CellRendererText renderer = cell as Gtk.CellRendererText;
 
             if (p.Type == ConfigParameter.CfgParamType.Combo)
@@ -697,7 +697,7 @@ namespace LanviVel.GUI
                 renderer.Foreground = "red";
                 renderer.Weight = 800;
             }
-            renderer.Text = val0;
+            renderer.Text = text;
         }
 
         /// <summary>
