@@ -245,7 +245,7 @@ namespace LanviVel.IV
 			double tref1, tref2, tref3, tc1, tc2;
 			lock (_sample_lock)
 			{
-				double I, ISq, TjiEst, TjdEst, TjiAct, TjdAct;
+				double I, IRms, TjiEst, TjdEst, TjiAct, TjdAct;
 				// Every field ignores NaN samples. Max/Average throw InvalidOperationException on
 				// an empty sequence, which happens when all 500 values are NaN, and that becomes
 				// NaN so the point still exists but is skipped when drawn.
@@ -262,11 +262,11 @@ namespace LanviVel.IV
 				{
 					// Root of the mean of the squared values. For example, squares 4 and 16 give
 					// sqrt(10) ≈ 3.16. The line above takes the peak instead.
-					ISq = Math.Sqrt(_pending_samples.Select(x => x.Upper.ISquared).Where(x => !Double.IsNaN(x)).ToList().Average());
+					IRms = Math.Sqrt(_pending_samples.Select(x => x.Upper.ISquared).Where(x => !Double.IsNaN(x)).ToList().Average());
 				}
 				catch (System.InvalidOperationException)
 				{
-					ISq = double.NaN;
+					IRms = double.NaN;
 				}
 				
 				try
@@ -305,7 +305,7 @@ namespace LanviVel.IV
 					TjdAct = double.NaN;
 				}
 				
-				upp = new LongTermDeviceData(ISq, I, TjiEst, TjdEst, TjiAct, TjdAct);
+				upp = new LongTermDeviceData(IRms, I, TjiEst, TjdEst, TjiAct, TjdAct);
 				
 				try
 				{
@@ -318,11 +318,11 @@ namespace LanviVel.IV
 				
 				try
 				{
-					ISq = Math.Sqrt(_pending_samples.Select(x => x.Lower.ISquared).Where(x => !Double.IsNaN(x)).ToList().Average());
+					IRms = Math.Sqrt(_pending_samples.Select(x => x.Lower.ISquared).Where(x => !Double.IsNaN(x)).ToList().Average());
 				}
 				catch (System.InvalidOperationException)
 				{
-					ISq = double.NaN;
+					IRms = double.NaN;
 				}
 				
 				try
@@ -362,7 +362,7 @@ namespace LanviVel.IV
 					TjdAct = double.NaN;
 				}
 				
-				low = new LongTermDeviceData(ISq, I, TjiEst, TjdEst, TjiAct, TjdAct);
+				low = new LongTermDeviceData(IRms, I, TjiEst, TjdEst, TjiAct, TjdAct);
 				
 				try
 				{
@@ -824,22 +824,22 @@ namespace LanviVel.IV
 
 		private void PrintYAxisLabel(Context c, string markup, int x, int y, bool rhs)
 		{
-			double mult;
+			double rotation;
 			// About ±π/2 radians: text on the right axis turns clockwise, and text on the left
 			// axis turns anticlockwise.
 			if (rhs)
-				mult = 1.5708;
+				rotation = 1.5708;
 			else
-				mult = -1.5708;
+				rotation = -1.5708;
 			c.Save();
 			var layout = Pango.CairoHelper.CreateLayout(c);
 			layout.SetMarkup(markup);
 			Pango.Rectangle ink_rect, logi_rect;
 			layout.GetPixelExtents(out ink_rect, out logi_rect);
-			double y_adjust = rhs ? ink_rect.Height : -ink_rect.Height;
-			double x_adjust = rhs ? -(ink_rect.Width / 2) : ink_rect.Width / 2;
-			c.MoveTo(x + y_adjust, y + x_adjust);
-			c.Rotate(mult);
+			double x_adjust = rhs ? ink_rect.Height : -ink_rect.Height;
+			double y_adjust = rhs ? -(ink_rect.Width / 2) : ink_rect.Width / 2;
+			c.MoveTo(x + x_adjust, y + y_adjust);
+			c.Rotate(rotation);
 			var fontface = c.GetContextFontFace();
 			layout.FontDescription = Pango.FontDescription.FromString(fontface.ToString());
 			fontface.Dispose();
@@ -851,15 +851,15 @@ namespace LanviVel.IV
 
 		void PrintVertical(Context c, string text, double x, double y, bool rhs)
 		{
-			double mult;
+			double rotation;
 
 			if (rhs)
-				mult = 1.5708;
+				rotation = 1.5708;
 			else
-				mult = -1.5708;
+				rotation = -1.5708;
 			c.Save();
 			c.MoveTo(x, y);
-			c.Rotate(mult);
+			c.Rotate(rotation);
 			c.ShowText(text);
 			c.Restore();
 		}
