@@ -165,6 +165,7 @@ namespace InsightConfig
 			this.DefaultHeight = 178;
 			this.Show ();
 			// These are connected last, after Show. See the note on Build.
+			this.DeleteEvent += new global::Gtk.DeleteEventHandler (this.OnDeleteEvent);
 			this.upperScale.ValueChanged += new global::System.EventHandler (this.OnUpperScaleValueChanged);
 			this.savecloseButton.Clicked += new global::System.EventHandler (this.OnSavecloseButtonClicked);
 			this.lowerScale.ValueChanged += new global::System.EventHandler (this.OnLowerScaleValueChanged);

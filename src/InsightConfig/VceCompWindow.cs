@@ -74,6 +74,15 @@ namespace InsightConfig
 			Destroy ();
 		}
 
+		/// <summary>
+		/// The title bar's close button raises the same CLOSED event; the default close then
+		/// destroys the window.
+		/// </summary>
+		protected void OnDeleteEvent (object o, DeleteEventArgs args)
+		{
+			Insight.Event.RaiseEvent (Insight.Event.Values.VceCompWindow_CLOSED, null);
+		}
+
 		protected void OnSavecloseButtonClicked (object sender, System.EventArgs e)
 		{
 			MessageDialog m = new MessageDialog (this, DialogFlags.Modal, MessageType.Warning, 

@@ -30,7 +30,7 @@ namespace InsightConfig.Tests
 		}
 
 		/// <summary>The window manager's close button.</summary>
-		static void Close(Gtk.Window w)
+		internal static void Close(Gtk.Window w)
 		{
 			Gdk.Event ev = Gdk.EventHelper.New(Gdk.EventType.Delete);
 			w.ProcessEvent(ev);

@@ -139,6 +139,13 @@ namespace InsightConfig.Tests
 				Gui.Call(win, "OnVcecompActionActivated", null, EventArgs.Empty);
 				vce = Gui.Field<VceCompWindow>(win, "_vce_comp_window");
 				Assert.Equal(0.15, Gui.Field<HScale>(vce, "lowerScale").Value, 2);
+				// the title bar's close button lets it open again too
+				PlotTests.Close(vce);
+				Assert.True(Gui.Pump(() => Gui.Field<VceCompWindow>(win, "_vce_comp_window") == null), "closed by the title bar");
+				vce.Destroy();
+				Gui.Call(win, "OnVcecompActionActivated", null, EventArgs.Empty);
+				vce = Gui.Field<VceCompWindow>(win, "_vce_comp_window");
+				Assert.True(vce != null && vce.Visible, "it opens again");
 				Gui.Field<Button>(vce, "closeButton").Click();
 			});
 		}
